@@ -1,0 +1,10 @@
+namespace PrisaRix.WindowsService.DownloadManagerImpl
+{
+  public enum DownloadErrorType
+  {
+    None,
+    Http403,
+    RetryTimeout,
+    Unknown
+  }
+}

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Dispatcher;
+
+namespace PrisaRix.Core.WCF
+{
+    internal class ClientInspector : System.ServiceModel.Dispatcher.IClientMessageInspector
+    {
+
+        /// <summary>
+        /// Hash codes of client runtimes that have already sent their token. A runtime is added
+        /// only after its first request, so later requests go out without token headers.
+        /// </summary>
+        static readonly IList<int> instanceIdList = new List<int>();
+
+        /// <summary>
+        /// unique identifier of process
+        /// </summary>
+        internal static readonly string AppId = Guid.NewGuid().ToString();
+
+        /// <summary>
+        /// dictionary of APIs and tokens
+        /// </summary>
+        internal static readonly ConcurrentDictionary<string, byte[]> ApiTokens = new ConcurrentDictionary<string, byte[]>();
+
+        System.Uri uri;
+
+        System.ServiceModel.Dispatcher.ClientRuntime instance;
+
+        public ClientInspector(System.Uri uri,ClientRuntime instance)
+        {
+            this.uri = uri;
+            this.instance = instance;
+        }
+
+
+        public void AfterReceiveReply(ref System.ServiceModel.Channels.Message reply,
+            object correlationState)
+        {
+
+        }
+
+        public object BeforeSendRequest(ref System.ServiceModel.Channels.Message request,
+            System.ServiceModel.IClientChannel channel)
+        {
+            // Only the first request through a runtime carries the token. This matches the
+            // service, which verifies once per instance context and then removes the token.
+            if (!instanceIdList.Contains(instance.GetHashCode()))
+            {
+                AttachToken(ref request);
+                // Added only after AttachToken returns, so if the lookup throws, the next request
+                // through this runtime tries again.
+                instanceIdList.Add(instance.GetHashCode());
+            }
+            
+            return null;
+        }
+
+
+        private void AttachToken(ref Message message)
+        {
+
+            // A request that already has either header is left unchanged, so token headers are
+            // never added twice.
+            if (message.Headers.Any(h =>
+                h.Name == AuthenticationRequiredAttribute.HEADER_TOKEN_Key ||
+                h.Name == AuthenticationRequiredAttribute.HEADER_TOKEN_VALUE))
+            {
+                //already has a token
+                return;
+            }
+
+
+
+            // The key is AppId followed directly by uri.AbsoluteUri, with no separator. If
+            // ApiTokens lacks this key, the indexer throws KeyNotFoundException and the call
+            // fails.
+            string key = AppId + uri.AbsoluteUri;
+
+            byte[] token = ApiTokens[key];
+
+            var headKey = MessageHeader.CreateHeader(AuthenticationRequiredAttribute.HEADER_TOKEN_Key, AuthenticationRequiredAttribute.HEADER_NS, key);
+            var token_value = MessageHeader.CreateHeader(AuthenticationRequiredAttribute.HEADER_TOKEN_VALUE, AuthenticationRequiredAttribute.HEADER_NS, token);
+
+            message.Headers.Add(headKey);
+            message.Headers.Add(token_value);
+
+        }
+        
+    }
+
+}

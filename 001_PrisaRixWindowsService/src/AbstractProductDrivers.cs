@@ -5,7 +5,7 @@ using System.Linq;
 using PrisaRix.Catalog;
 using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
-using PrisaRix.Core.k;
+using static PrisaRix.Core.k;
 using PrisaRix.WindowsService.Scanning;
 using log4net;
 using Microsoft.Win32;

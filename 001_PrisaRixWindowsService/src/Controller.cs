@@ -248,22 +248,7 @@ namespace PrisaRix.WindowsService
                 UiPrisaRixWcfSession.OnPauseAllOperations += _downloadManager.PauseAll;
                 #endregion
 
-                _host = new ServiceHost(typeof(UiPrisaRixWcfSession), new Uri(string.Format("{0}{1}", k.WinSvcPipeBaseUri, k.WinSvcPipeName)));
-                
-                var secureSessionBinding = new ReliableSessionBindingElement 
-                { 
-                    Ordered = true, // => Messages are guaranteed to be delivered in sending order 
-                    InactivityTimeout = TimeSpan.MaxValue 
-                };
-
-                CustomBinding binding = new CustomBinding(
-                    secureSessionBinding,
-                    new NamedPipeTransportBindingElement());
-
-                binding.ReceiveTimeout = TimeSpan.MaxValue;
-
-                _host.AddServiceEndpoint(typeof(IPrisaRixWcfSession), binding, k.WinSvcEndpointName);
-                _host.Open();
+                _host = WcfServiceUtil.StandupServiceHost(typeof(UiPrisaRixWcfSession), typeof(IPrisaRixWcfSession), k.WinSvcEndpointName);
 
 
                 #region Check to see if we should launch the tray app
@@ -905,7 +890,7 @@ namespace PrisaRix.WindowsService
                             DriverUpdatesFoundState = new UpdateInfoList();
                             AppStateData.AppState = AppState.Polling;
                             AppStateData.LastPollingTime = DateTime.Now;
-                            WindowsService.Logging.WriteEventLogEntry(Strings.EventLogEntryScanningForUpdates, EventLogEntryType.Information);
+                            Core.Logging.WriteEventLogEntry(Strings.EventLogEntryScanningForUpdates, EventLogEntryType.Information);
 
                             /* While we're still polling for updates, load under-the-hood configurations if they're available */
                             if (!ProcessAppConfig())
@@ -922,7 +907,7 @@ namespace PrisaRix.WindowsService
                             /* Find applicable updates */
                             List<UpdateInfo> applicable_updates = productDrivers.GetApplicableUpdates();
 
-                            WindowsService.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryDriverUpdatesFound, applicable_updates.Count), EventLogEntryType.Information);
+                            Core.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryDriverUpdatesFound, applicable_updates.Count), EventLogEntryType.Information);
 
                             Log.Info(applicable_updates.Count + " applicable updates found.");
                             if (applicable_updates.Count > 0)
@@ -1311,7 +1296,7 @@ namespace PrisaRix.WindowsService
                 });
             }
 
-            WindowsService.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryDownloadComplete, updateInfo.DisplayName), EventLogEntryType.Information);
+            Core.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryDownloadComplete, updateInfo.DisplayName), EventLogEntryType.Information);
             AppStateData.DownloadsCompleted += 1;
 
             var appState = AppStateData;
@@ -1575,7 +1560,7 @@ namespace PrisaRix.WindowsService
                     AdditionalData1 = updateInfo.PackageId
                 });
 
-            WindowsService.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryInstalling, updateInfo.DisplayName), EventLogEntryType.Information);
+            Core.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryInstalling, updateInfo.DisplayName), EventLogEntryType.Information);
             State.Default.Save();
         }
 
@@ -1728,7 +1713,7 @@ namespace PrisaRix.WindowsService
 
             if (arg.Installed)
             {
-                WindowsService.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryInstallationSuccessful, updateInfo.DisplayName), EventLogEntryType.Information);
+                Core.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryInstallationSuccessful, updateInfo.DisplayName), EventLogEntryType.Information);
 
                 MiscUtils.LogEventToRenvovik(new MiviRex.Event()
                 {
@@ -1744,7 +1729,7 @@ namespace PrisaRix.WindowsService
             }
             else
             {
-                WindowsService.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryInstallationFailed, updateInfo.DisplayName), EventLogEntryType.Error);
+                Core.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryInstallationFailed, updateInfo.DisplayName), EventLogEntryType.Error);
 
                 Log.Error(string.Format("PID:{0} not installed!", updateInfo.PackageId));
 
@@ -1804,7 +1789,7 @@ namespace PrisaRix.WindowsService
         private static void OnInstallInterrupted(object sender, OnInstallEventArgs arg)
         {
             UpdateInfo updateInfo = arg.UpdateInfo;
-            WindowsService.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryInstallationInterrupted, updateInfo.DisplayName), EventLogEntryType.Information);
+            Core.Logging.WriteEventLogEntry(String.Format(Strings.EventLogEntryInstallationInterrupted, updateInfo.DisplayName), EventLogEntryType.Information);
             State.Default.Save();
         }
 

@@ -1,6 +1,6 @@
 using System;
 using System.Security.Principal;
-using PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
+using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 
 namespace PrisaRix.WindowsService
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Xml;
 using log4net;
 using PrisaRix.Core;
-using PrisaRix.Core.k;
+using static PrisaRix.Core.k;
 using PrisaRix.WindowsService.Drivers.RemoteServices;
 using UpdateInfo = PrisaRix.Core.Drivers.Models.SystemUpdateInfo.UpdateInfo;
 using SystemInformation = PrisaRix.Core.Drivers.Models.SystemUpdateInfo.SystemInformation;
@@ -390,7 +390,7 @@ namespace PrisaRix.WindowsService
                             updateInfo.Version = devicenode.Attributes["VendorVersion"].Value;
                             updateInfo.Hash = rnd.Next(10000000, 99999999).ToString();
                             updateInfo.dateTime = System.DateTime.Now.ToLongDateString() + " " + System.DateTime.Now.ToLongTimeString();
-                            updateInfo.QuariVik = devicenode.Attributes["Version"].Value;
+                            updateInfo.TorritixVersion = devicenode.Attributes["Version"].Value;
                             updateInfo.ComponentType = devicenode.Attributes["Type"].Value;
 
                             updateInfo.Importance = devicenode.Attributes["Importance"].Value;
@@ -739,7 +739,7 @@ namespace PrisaRix.WindowsService
                                             updateInfo.DisplayName = n.Attributes["DisplayName"].Value;
                                             updateInfo.PackageId = n.Attributes["ID"].Value;
                                             updateInfo.Version = n.Attributes["Version"].Value;
-                                            updateInfo.QuariVik = n.Attributes["QuariVik"].Value;
+                                            updateInfo.TorritixVersion = n.Attributes["QuariVik"].Value;
 
 
                                             updateInfo.Importance = n.Attributes["Importance"].Value;
@@ -869,7 +869,7 @@ namespace PrisaRix.WindowsService
                                             {
                                                 updateInfo.IgnoreAutoCheck = false;
                                             }
-                                            updateInfo.UniqueId = updateInfo.ComponentType + "_" +  updateInfo.PackageId + "_" +updateInfo.QuariVik + "_" +updateInfo.Version;
+                                            updateInfo.UniqueId = updateInfo.ComponentType + "_" +  updateInfo.PackageId + "_" +updateInfo.TorritixVersion + "_" +updateInfo.Version;
                                             updateList.Add(updateInfo);
                                         }
                                         catch (Exception ex)

@@ -14,7 +14,7 @@ using System.Xml.Serialization;
 using PrisaRix.WindowsService.Scanning;
 using PrisaRix.ExtApi;
 using PrisaRix.WindowsService.Plugin;
-using PrisaRix.Core.k;
+using static PrisaRix.Core.k;
 
 namespace PrisaRix.WindowsService
 {
@@ -378,7 +378,7 @@ namespace PrisaRix.WindowsService
 
                     // Download file to local drive.  Downloaded file will be placed in the
                     // PrisaRix\System\Downloads folder.
-                    using (var webClient = new PrisaRixWebClient(networkCredentials: null))
+                    using (var webClient = new PrisaRixWebClient(nc: null))
                     {
                         webClient.DownloadFile(address: ri.resourceLocation, fileName: ri.absolutePath);
                     }
@@ -514,11 +514,11 @@ namespace PrisaRix.WindowsService
 
             // Collect additional event data. Check debug options to determine if event is coming 
             // from a developer and flag accordingly.
-            if (RegistryHelper.GetSetting(ConfigKey.Debug_UseTestServerCatalogs, defaultReg: 0) == 1)
+            if (RegistryHelper.GetSetting(ConfigKey.Debug_UseTestServerCatalogs, defaultValue: 0) == 1)
             {
                 eventToLog.AdditionalData2 = "Test Server";
             }
-            else if (RegistryHelper.SettingExists(keyName: "UseLocalDrive"))
+            else if (RegistryHelper.SettingExists(settingName: "UseLocalDrive"))
             {
                 eventToLog.AdditionalData2 = "Local Machine";
             }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Management;
 using System.ServiceModel;
 using PrisaRix.Core;
-using PrisaRix.Core.Extensions;
 using PrisaRix.Core.WCF;
 using log4net;
 

@@ -16,9 +16,8 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using PrisaRix.Core.WCF;
-using PrisaRix.Core.TelemetryWrapper;
-using ConfigKey = PrisaRix.Core.Constants.ConfigKey;
-using ConfigDefault = PrisaRix.Core.Constants.ConfigDefault;
+using ConfigKey = PrisaRix.Core.k.ConfigKey;
+using ConfigDefault = PrisaRix.Core.k.ConfigDefault;
 
 namespace PrisaRix.WindowsService
 {
@@ -97,7 +96,7 @@ namespace PrisaRix.WindowsService
 
             try
             {
-                FileUtils.SetNtfsPermissionsForEveryone(Constants.File.AppDataPath, FileSystemRights.FullControl, AccessControlType.Allow);
+                FileUtils.SetNtfsPermissionsForEveryone(k.File.AppDataPath, FileSystemRights.FullControl, AccessControlType.Allow);
             }
             catch (Exception ex)
             {
@@ -251,7 +250,7 @@ namespace PrisaRix.WindowsService
         private static void PreStopOperations()
         {
             // log uninstall event
-            if (ClientUninstalled(Constants.AppDisplayName))
+            if (ClientUninstalled(k.AppDisplayName))
             {
                 Log.Info("   ****** Application uninstalled.");
                 MiscUtils.LogEventToRenvovik(new Event {EventType = EventType.ServiceUninstalled}, true);
@@ -285,10 +284,10 @@ namespace PrisaRix.WindowsService
                 RegistryKey hklmx64 = null;
                 RegistryKey hklmx86 = null;
 
-                try { hklmx64 = RegistryFake4.GetKeyFromKeyName(@"HKEY_LOCAL_MACHINE\" + ConfigKey.uninstall32RegKey, RegistryFake4.RegistryView.Default); }
+                try { hklmx64 = RegistryFake4.GetKeyFromKeyName(@"HKEY_LOCAL_MACHINE\" + ConfigKey.uninstall32RegKey, RegistryFake4.RegistryView.Registry64, false); }
                 catch { } // typically caused by not found key
 
-                try { hklmx86 = RegistryFake4.GetKeyFromKeyName(@"HKEY_LOCAL_MACHINE\" + ConfigKey.uninstall32RegKey, RegistryFake4.RegistryView.Registry32); }
+                try { hklmx86 = RegistryFake4.GetKeyFromKeyName(@"HKEY_LOCAL_MACHINE\" + ConfigKey.uninstall32RegKey, RegistryFake4.RegistryView.Registry32, false); }
                 catch { } // typically caused by not found key
 
                 for (int i = 0; i < 2; i++)  // don't bother with the "not a server" flavour

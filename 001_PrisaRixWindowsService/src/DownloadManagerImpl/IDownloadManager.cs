@@ -1,7 +1,7 @@
 namespace PrisaRix.WindowsService.DownloadManagerImpl
 {
     using System;
-    using Core.Drivers.Models.SystemUpdateInfo;
+    using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 
     /// <summary>
     /// Queues update packages for background transfer, controls pausing and resuming, and reports

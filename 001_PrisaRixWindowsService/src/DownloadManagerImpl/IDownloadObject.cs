@@ -1,5 +1,5 @@
 using System;
-using PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
+using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 
 namespace PrisaRix.WindowsService.DownloadManagerImpl
 {

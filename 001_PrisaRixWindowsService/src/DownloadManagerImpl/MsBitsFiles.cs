@@ -3,25 +3,22 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
 {
     public class MsBitsFiles : MsBitsEnum<BackgroundCopyManager.IBackgroundCopyFile>
   {
-    protected override IEnumerator<BackgroundCopyManager.IBackgroundCopyFile> CreateEnumerator() {
-      BackgroundCopyManager.IEnumBackgroundCopyFiles files = new BackgroundCopyManager.IEnumBackgroundCopyFiles();
+    public MsBitsFiles(BackgroundCopyManager.IEnumBackgroundCopyFiles files)
+      : base(() => files.Reset(), () => fileItem(files), () => jobCount(files)) {
+    }
 
       // Enumerate over the files.
-      BackgroundCopyManager.IBackgroundCopyFile fileItem() {
+      static BackgroundCopyManager.IBackgroundCopyFile fileItem(BackgroundCopyManager.IEnumBackgroundCopyFiles files) {
         BackgroundCopyManager.IBackgroundCopyFile file;
         uint fetched = 0;
         files.Next(1, out file, out fetched);
         return fetched == 1 ? file : null;
       }
 
-      int jobCount() {
+      static int jobCount(BackgroundCopyManager.IEnumBackgroundCopyFiles files) {
         uint count;
         files.GetCount(out count);
         return (int)count;
       }
-
-      return new MsBitsEnumerator<BackgroundCopyManager.IBackgroundCopyFile>(delegate { return files != null; },
-        fileItem, jobCount);
-    }
   }
 }

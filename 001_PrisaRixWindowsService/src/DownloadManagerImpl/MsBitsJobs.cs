@@ -2,26 +2,23 @@ using System.Collections.Generic;
 namespace PrisaRix.WindowsService.DownloadManagerImpl
 {
     public class MsBitsJobs : MsBitsEnum<BackgroundCopyManager.IBackgroundCopyJob> {
-    protected override IEnumerator<BackgroundCopyManager.IBackgroundCopyJob> CreateEnumerator() {
-      BackgroundCopyManager.IEnumBackgroundCopyJobs jobs = new BackgroundCopyManager.IEnumBackgroundCopyJobs();
+    public MsBitsJobs(BackgroundCopyManager.IEnumBackgroundCopyJobs jobs)
+      : base(() => jobs.Reset(), () => jobItem(jobs), () => jobCount(jobs)) {
+    }
 
       // Enumerate over the jobs.
-      BackgroundCopyManager.IBackgroundCopyJob jobItem() {
+      static BackgroundCopyManager.IBackgroundCopyJob jobItem(BackgroundCopyManager.IEnumBackgroundCopyJobs jobs) {
         BackgroundCopyManager.IBackgroundCopyJob job;
         uint fetched = 0;
         jobs.Next(1, out job, out fetched);
         return fetched == 1 ? job : null;
       }
 
-      int jobCount() {
+      static int jobCount(BackgroundCopyManager.IEnumBackgroundCopyJobs jobs) {
         uint count;
         jobs.GetCount(out count);
         return (int)count;
       }
-
-      return new MsBitsEnumerator<BackgroundCopyManager.IBackgroundCopyJob>(delegate { return jobs != null; },
-        jobItem, jobCount);
-    }
 
   }
 }

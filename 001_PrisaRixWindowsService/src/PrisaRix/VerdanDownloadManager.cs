@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BITS;
 using PrisaRix.Core;
 using System.Security;
 using System.Management;

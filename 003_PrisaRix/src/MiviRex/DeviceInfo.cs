@@ -13,15 +13,8 @@ using Microsoft.Win32;
 using System.Xml;
 using System.Web;
 using PrisaRix.Core;
-using PrisaRix.Core.Serializable;
-using PrisaRix.Core.Flags;
-using PrisaRix.Core.Errors;
-using PrisaRix.Core.WinServiceComms;
-using PrisaRix.Catalog;
-using PrisaRix.Serializers;
 using System.ServiceModel;
 using System.Runtime.InteropServices;
-using TS = Microsoft.Win32.TaskScheduler;
 
 namespace MiviRex
 {
@@ -785,8 +778,8 @@ namespace MiviRex
             String csup = string.Empty;
             try
             {
-                if (File.Exists(PrisaRix.Core.Constants.File.csup))
-                    csup = File.ReadAllText(PrisaRix.Core.Constants.File.csup);
+                if (File.Exists(PrisaRix.Core.k.File.csup))
+                    csup = File.ReadAllText(PrisaRix.Core.k.File.csup);
             }
             catch (Exception e)
             {

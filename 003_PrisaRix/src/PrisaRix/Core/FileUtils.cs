@@ -667,7 +667,10 @@ namespace PrisaRix.Core
 
 								if (psProvCert.cbStruct > 0)
 								{
-									si.Certificate = new X509Certificate2(psProvCert.pCert);
+									// CERT_CONTEXT { dwCertEncodingType; pbCertEncoded; cbCertEncoded; ... }
+									var certEncoded = new byte[Marshal.ReadInt32(psProvCert.pCert, 2 * IntPtr.Size)];
+									Marshal.Copy(Marshal.ReadIntPtr(psProvCert.pCert, IntPtr.Size), certEncoded, 0, certEncoded.Length);
+									si.Certificate = new X509Certificate2(certEncoded);
 									result.Add(si);
 								}
 							}

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using k = PrisaRix.Core.Constants;
 
 namespace PrisaRix.Core
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Reflection;
-using PrisaRix.Core.Helper;
 using log4net;
 
 namespace PrisaRix.Core

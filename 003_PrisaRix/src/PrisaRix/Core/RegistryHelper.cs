@@ -46,7 +46,7 @@ namespace PrisaRix.Core
         /// Every default setting lives under
         /// HKLM\SOFTWARE\&lt;Manufacturer&gt;\&lt;ApplicationName&gt;.
         /// </summary>
-        static readonly string DefaultSubKey = String.Format(@"SOFTWARE\{0}\{1}", Constants.Registry.Manufacturer, Constants.Registry.ApplicationName);
+        static readonly string DefaultSubKey = String.Format(@"SOFTWARE\{0}\{1}", k.Registry.Manufacturer, k.Registry.ApplicationName);
         static readonly log4net.ILog Log = Logging.GetWinServiceLogger();
 
         /// <summary>

@@ -93,6 +93,7 @@ namespace PrisaRix.Core
             /// 60 * 24 * 10 = 14400 minutes.
             /// </summary>
             public static readonly Int32 PollingIntervalMinutes = 60 * 24 * 10; // 10 days
+            public static readonly int WcfTcpPort = 8733;
         }
 
         /// <summary>
@@ -162,6 +163,21 @@ namespace PrisaRix.Core
             public static readonly string PlugInName = "Name";
             public static readonly string PlugInLocation = "Location";
             public static readonly string Debug_TurnOffPlugInTimeouts = "Debug_TurnOffPlugInTimeouts";
+
+            /// <summary>
+            /// Port of the net.tcp endpoint served where the runtime is Mono, which has no duplex
+            /// named pipes.
+            /// </summary>
+            public static readonly string WcfTcpPort = "WcfTcpPort";
+        }
+
+        /// <summary>
+        /// The parts of HKLM\SOFTWARE\Manufacturer\ApplicationName, where the settings live.
+        /// </summary>
+        public static class Registry
+        {
+            public const string Manufacturer = ManufacturerName;
+            public const string ApplicationName = AppName;
         }
 
         /// <summary>

@@ -2,7 +2,7 @@ namespace PrisaRix.Core.WCF
 {
    
     /// <summary>
-    /// Members have implicit values 0 to 6; reordering changes the values WCF clients see.
+    /// Members have implicit values 0 to 9; reordering changes the values WCF clients see.
     /// </summary>
     public enum UpdateStatus
     {
@@ -12,6 +12,9 @@ namespace PrisaRix.Core.WCF
         ReadyToInstall,
         Installed,
         InstallFailed,
-        InstalledRebootRequired
+        InstalledRebootRequired,
+        Listed,
+        Error,
+        Completed
     }
 }

@@ -302,7 +302,7 @@ namespace PrisaRix.Core.Drivers.Models
                         // paths are cleaned out first.
                         var safeDisplayName = FileUtils.CleanDirNameForInvalidChars(DisplayName);
                         // Layout is DownloadsPath\ComponentType\DisplayName\fileName.
-                        var dir = Path.Combine(Configuration.File.DownloadsPath, ComponentType + "\\" + safeDisplayName + "\\");
+                        var dir = Path.Combine(k.File.DownloadsPath, ComponentType + "\\" + safeDisplayName + "\\");
                         var localPath = Path.Combine(dir, fileName);
                         _localPath = localPath;
                     }

@@ -1,0 +1,12 @@
+// Stand-in for the Windows Task Scheduler 2.0 COM interop (TaskScheduler, from taskschd.dll): records tasks in a file, never runs them.
+namespace TaskScheduler
+{
+    public interface ITaskSettings
+    {
+        bool DisallowStartIfOnBatteries { get; set; }
+
+        bool StopIfGoingOnBatteries { get; set; }
+
+        string DeleteExpiredTaskAfter { get; set; }
+    }
+}

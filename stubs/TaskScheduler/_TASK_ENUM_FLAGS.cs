@@ -1,0 +1,8 @@
+// Stand-in for the Windows Task Scheduler 2.0 COM interop (TaskScheduler, from taskschd.dll): records tasks in a file, never runs them.
+namespace TaskScheduler
+{
+    public enum _TASK_ENUM_FLAGS
+    {
+        TASK_ENUM_HIDDEN = 1
+    }
+}

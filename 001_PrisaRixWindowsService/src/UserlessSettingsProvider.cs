@@ -234,12 +234,12 @@ namespace PrisaRix.WindowsService
       }
       if (settingValueNode != null)
       {
-        settingValueNode.InnerText = propVal.SerializedValue.ToString();
+        settingValueNode.InnerText = Convert.ToString(propVal.SerializedValue);
       }
       else
       {
         settingValueNode = SettingsXML.CreateElement(propVal.Name);
-        settingValueNode.InnerText = propVal.SerializedValue.ToString();
+        settingValueNode.InnerText = Convert.ToString(propVal.SerializedValue);
         SettingsXML.SelectSingleNode(SettingsRoot).AppendChild(settingValueNode);
       }
     }
@@ -463,12 +463,12 @@ namespace PrisaRix.WindowsService
       }
       if (settingValueNode != null)
       {
-        settingValueNode.InnerText = propVal.SerializedValue.ToString();
+        settingValueNode.InnerText = Convert.ToString(propVal.SerializedValue);
       }
       else
       {
         settingValueNode = SettingsXML.CreateElement(propVal.Name);
-        settingValueNode.InnerText = propVal.SerializedValue.ToString();
+        settingValueNode.InnerText = Convert.ToString(propVal.SerializedValue);
         SettingsXML.SelectSingleNode(SettingsRoot).AppendChild(settingValueNode);
       }
     }

@@ -41,7 +41,7 @@ namespace PrisaRix.Core.WCF
 
             host.AddServiceEndpoint(contractType, binding, endpointName);
             host.Open();
-            Log.InfoFormat("Service host open at {0}{1}", host.BaseAddresses[0], endpointName);
+            Log.InfoFormat("Service host open at {0}", host.Description.Endpoints[0].Address);
             return host;
         }
     }

@@ -7,4 +7,5 @@ dotnet build PrisaRix.slnx -nologo -v q
 export MONO_IOMAP=all
 export MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$(mktemp -d)}
 export WMI_MACHINE_FILE=${WMI_MACHINE_FILE:-$PWD/stubs/machine/torritix-laptop.xml}
+sh stubs/seed-registry.sh 001_PrisaRixWindowsService/bin/Debug/net48/PrisaRixWindowsService.exe
 mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe tests/bin/Debug/net48/PrisaRix.Tests.dll -parallel none "$@"

@@ -15,9 +15,6 @@ namespace PrisaRix.WindowsService
     {
         private static readonly ILog Log = Logging.GetWinServiceLogger();
 
-        private const uint PROCESS_QUERY_INFORMATION = 0x0400;
-        private const uint TOKEN_DUPLICATE = 0x0002;
-        private const uint TOKEN_QUERY = 0x0008;
         private const uint NO_ACTIVE_SESSION = 0xFFFFFFFF;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -63,12 +60,6 @@ namespace PrisaRix.WindowsService
             IntPtr processAttributes, IntPtr threadAttributes, bool inheritHandles, uint creationFlags,
             IntPtr environment, string currentDirectory, ref STARTUPINFO startupInfo,
             out PROCESS_INFORMATION processInformation);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern IntPtr OpenProcess(uint desiredAccess, bool inheritHandle, int processId);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr token);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool CloseHandle(IntPtr handle);
@@ -128,32 +119,7 @@ namespace PrisaRix.WindowsService
         /// </summary>
         public static WindowsIdentity GetIdentityOfProcess(int processId)
         {
-            IntPtr process = IntPtr.Zero;
-            IntPtr token = IntPtr.Zero;
-            try
-            {
-                process = OpenProcess(PROCESS_QUERY_INFORMATION, false, processId);
-                if (process == IntPtr.Zero || !OpenProcessToken(process, TOKEN_QUERY | TOKEN_DUPLICATE, out token))
-                {
-                    Log.WarnFormat("Unable to read the token of process {0} (error {1})", processId, Marshal.GetLastWin32Error());
-                    return null;
-                }
-
-                // WindowsIdentity keeps its own duplicate of the token.
-                return new WindowsIdentity(token);
-            }
-            catch (Exception ex)
-            {
-                Log.WarnFormat("Unable to get the identity of process {0}: {1}", processId, ex.Message);
-                return null;
-            }
-            finally
-            {
-                if (token != IntPtr.Zero)
-                    CloseHandle(token);
-                if (process != IntPtr.Zero)
-                    CloseHandle(process);
-            }
+            return Impersonator.GetIdentityOfProcess(processId);
         }
     }
 }

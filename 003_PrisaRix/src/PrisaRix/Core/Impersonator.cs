@@ -19,7 +19,7 @@ namespace PrisaRix.Core
         private const uint TOKEN_QUERY = 0x0008;
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern IntPtr OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);
+        private static extern IntPtr OpenProcess(uint desiredAccess, bool inheritHandle, int processId);
 
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr tokenHandle);
@@ -39,23 +39,13 @@ namespace PrisaRix.Core
         /// </summary>
         public static bool RunImpersonated(Action action, string description)
         {
-            IntPtr process = IntPtr.Zero;
-            IntPtr token = IntPtr.Zero;
             WindowsImpersonationContext context = null;
             try
             {
-                if (ProcessId != 0)
+                using (var identity = ProcessId != 0 ? GetIdentityOfProcess((int)ProcessId) : null)
                 {
-                    try
-                    {
-                        process = OpenProcess(PROCESS_QUERY_INFORMATION, false, ProcessId);
-                        if (process != IntPtr.Zero && OpenProcessToken(process, TOKEN_QUERY | TOKEN_DUPLICATE | TOKEN_IMPERSONATE, out token))
-                            context = WindowsIdentity.Impersonate(token);
-                    }
-                    catch (Exception e)
-                    {
-                        Log.DebugFormat("Cannot impersonate process {0}: {1}", ProcessId, e.Message);
-                    }
+                    if (identity != null)
+                        context = identity.Impersonate();
                 }
                 Log.DebugFormat("{0} as {1}.", description, context != null ? "the tray app's user" : "the service");
                 action();
@@ -70,6 +60,35 @@ namespace PrisaRix.Core
             {
                 if (context != null)
                     context.Undo();
+            }
+        }
+
+        /// <summary>
+        /// The identity the given process runs as, or null when its token cannot be read.
+        /// </summary>
+        public static WindowsIdentity GetIdentityOfProcess(int processId)
+        {
+            IntPtr process = IntPtr.Zero;
+            IntPtr token = IntPtr.Zero;
+            try
+            {
+                process = OpenProcess(PROCESS_QUERY_INFORMATION, false, processId);
+                if (process == IntPtr.Zero || !OpenProcessToken(process, TOKEN_QUERY | TOKEN_DUPLICATE | TOKEN_IMPERSONATE, out token))
+                {
+                    Log.WarnFormat("Unable to read the token of process {0} (error {1})", processId, Marshal.GetLastWin32Error());
+                    return null;
+                }
+
+                // WindowsIdentity keeps its own duplicate of the token.
+                return new WindowsIdentity(token);
+            }
+            catch (Exception ex)
+            {
+                Log.WarnFormat("Unable to get the identity of process {0}: {1}", processId, ex.Message);
+                return null;
+            }
+            finally
+            {
                 if (token != IntPtr.Zero)
                     CloseHandle(token);
                 if (process != IntPtr.Zero)

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using PrisaRix.Core;
 using PrisaRix.Core.WCF;
+using PrisaRix.Examples;
+using PrisaRix.WindowsService;
+using PrisaRix.WindowsService.Plugin;
 using Xunit;
 
 namespace PrisaRix.Tests
@@ -28,6 +36,138 @@ namespace PrisaRix.Tests
                     Assert.All(status.Updates, u => Assert.Equal(UpdateStatus.Listed, u.Status));
                 }
             }
+        }
+
+        [Fact]
+        public void WithAutoCheckOffAPollThatIsNotManualLeavesTheVisibleUpdatesOut()
+        {
+            CatalogHelpers.Sample().Serve();
+            RegistryHelper.SaveSetting(k.ConfigKey.AutoCheckEnabled, 0);
+            RegistryHelper.SaveSetting(k.ConfigKey.ManualCheckForUpdates, 0);
+            RegistryHelper.SaveSetting(k.ConfigKey.Debug_EnableDebugLogging, 1);
+            try
+            {
+                using (var service = new ServiceRunner())
+                {
+                    service.Start();
+                    using (var client = service.Connect())
+                    {
+                        Assert.True(client.Session.Initialize(1, k.WcfAuthKey));
+                        Assert.Equal(AppState.Idle, Poll(client).AppState);
+                        string log = service.Log();
+                        Assert.Contains("3 applicable updates found.", log);
+                        Assert.Equal(3, log.Split(new[] { "AutoCheck is disabled and this is not manual check for updates, skipping" }, StringSplitOptions.None).Length - 1);
+                    }
+                }
+            }
+            finally
+            {
+                RegistryHelper.SaveSetting(k.ConfigKey.Debug_EnableDebugLogging, 0);
+            }
+        }
+
+        [Fact]
+        public void WithImportanceOneOnlyUrgentUpdatesAreListed()
+        {
+            var catalog = CatalogHelpers.Sample();
+            catalog.Apps[0].Importance = "Urgent";
+            catalog.Serve();
+            RegistryHelper.SaveSetting(k.ConfigKey.Criticality, 1);
+            try
+            {
+                var updates = new ProductDrivers(new List<PluginAdaptor>()).GetApplicableUpdates();
+                Assert.Equal(new[] { "Torritix Power Manager", "Torritix Corvane 5430 System BIOS" }, updates.Select(u => u.DisplayName));
+            }
+            finally
+            {
+                RegistryHelper.SaveSetting(k.ConfigKey.Criticality, 2);
+            }
+        }
+
+        [Fact]
+        public void ACatalogWithNothingNewerBringsIdle()
+        {
+            var catalog = CatalogHelpers.Sample();
+            catalog.Drivers[0].Version = "22.200.0.6";
+            catalog.Drivers[2].Version = catalog.Drivers[2].TorritixVersion = "1.14.0";
+            catalog.Apps.Clear();
+            catalog.Serve();
+            using (var service = new ServiceRunner())
+            {
+                service.Start();
+                using (var client = service.Connect())
+                {
+                    Assert.True(client.Session.Initialize(1, k.WcfAuthKey));
+                    client.Session.SetAppSettingInt(k.ConfigKey.ManualCheckForUpdates, 1);
+                    var status = Poll(client);
+                    Assert.Equal(AppState.Idle, status.AppState);
+                }
+            }
+        }
+
+        [Fact]
+        public void AProductMatchingNoCatalogEntryIsLoggedAndAppsAreStillListed()
+        {
+            var catalog = CatalogHelpers.Sample();
+            catalog.BiosSysId = "0C11";
+            catalog.Serve();
+            int logStart = File.Exists(ServiceRunner.ServiceLog) ? File.ReadAllText(ServiceRunner.ServiceLog).Length : 0;
+            var updates = new ProductDrivers(new List<PluginAdaptor>()).GetApplicableUpdates();
+            Assert.Equal(new[] { "Torritix Power Manager" }, updates.Select(u => u.DisplayName));
+            string log = File.ReadAllText(ServiceRunner.ServiceLog).Substring(logStart);
+            Assert.Contains("Unable to find catalog for systemID: B2C", log);
+            Assert.Contains("No catalog found for this platform: Torritix Corvane 5430", log);
+        }
+
+        [Fact]
+        public void AHiddenUpdateTakesTheHiddenPathAndIsNotListed()
+        {
+            var catalog = CatalogHelpers.Sample();
+            catalog.Apps[0].Hidden = true;
+            catalog.Serve();
+            RegistryHelper.SaveSetting(k.ConfigKey.AutoCheckEnabled, 1);
+            RegistryHelper.SaveSetting(k.ConfigKey.Debug_EnableDebugLogging, 1);
+            try
+            {
+                using (var service = new ServiceRunner())
+                {
+                    service.Start();
+                    using (var client = service.Connect())
+                    {
+                        Assert.True(client.Session.Initialize(1, k.WcfAuthKey));
+                        var status = Poll(client);
+                        Assert.Equal(new[] { "Intel Wi-Fi 6E AX211 Driver", "Torritix Corvane 5430 System BIOS" }, status.Updates.Select(u => u.Name));
+                        string log = service.Log();
+                        Assert.Contains("HU: 1 updates to download/install", log);
+                        Assert.Contains("HU: Downloading update 'Torritix Power Manager' (APP1)", log);
+                    }
+                }
+            }
+            finally
+            {
+                RegistryHelper.SaveSetting(k.ConfigKey.AutoCheckEnabled, 0);
+                RegistryHelper.SaveSetting(k.ConfigKey.Debug_EnableDebugLogging, 0);
+            }
+        }
+
+        /// <summary>
+        /// Polls as the tray app does and returns the status once the scan has ended.
+        /// </summary>
+        private static ApplicationStatus Poll(TrayClient client)
+        {
+            lock (client.Callbacks)
+                client.Callbacks.Clear();
+            client.Session.PollForUpdates();
+            ServiceRunner.WaitForCallback(client, "SetAppStateData Polling");
+            var sw = Stopwatch.StartNew();
+            while (sw.Elapsed.TotalSeconds < 120)
+            {
+                lock (client.Callbacks)
+                    if (client.Callbacks.Any(c => c.StartsWith("SetAppStateData Idle") || c.StartsWith("SetAppStateData Listed")))
+                        return client.Session.RequestApplicationStatus();
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("The scan did not end: " + string.Join(" | ", client.Callbacks));
         }
     }
 }

@@ -140,15 +140,18 @@ namespace MiviRex
                     var request = CreateRenvovikRequest(LogEventUrlBase, queryStringParameters, apiKey, secretKey, ServiceTag);
                     var sw = new Stopwatch();
                     sw.Start();
-                    var response = (HttpWebResponse)request.GetResponse();
-                    sw.Stop();
-                    if (response.StatusCode == HttpStatusCode.OK)
+                    // The response is closed, or it keeps one of the host's two connections busy.
+                    using (var response = (HttpWebResponse)request.GetResponse())
                     {
-                        Log.DebugFormat("Successfully logged {0} event; Response received in {1}ms.", eventTypeName, sw.ElapsedMilliseconds);
-                        return true;
+                        sw.Stop();
+                        if (response.StatusCode == HttpStatusCode.OK)
+                        {
+                            Log.DebugFormat("Successfully logged {0} event; Response received in {1}ms.", eventTypeName, sw.ElapsedMilliseconds);
+                            return true;
+                        }
+                        else
+                            Log.WarnFormat("Failed to log {0} event; HTTP Status Code {1}; Response received in {2}ms", eventTypeName, response.StatusCode, sw.ElapsedMilliseconds);
                     }
-                    else
-                        Log.WarnFormat("Failed to log {0} event; HTTP Status Code {1}; Response received in {2}ms", eventTypeName, response.StatusCode, sw.ElapsedMilliseconds);
                 }
                 catch (WebException exWeb)
                 {
@@ -607,17 +610,19 @@ namespace MiviRex
             var request = CreateRenvovikRequest(LogEventUrlBase, queryStringParameters, k.RenvovikApiKey, k.DSK, "");
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            var response = (HttpWebResponse)request.GetResponse();
-            sw.Stop();
-            if (response.StatusCode == HttpStatusCode.OK)
+            using (var response = (HttpWebResponse)request.GetResponse())
             {
-                Log.DebugFormat("Successfully logged queued event; Response received in {0}ms.", sw.ElapsedMilliseconds);
-                return true;
-            }
-            else
-            {
-                Log.WarnFormat("Failed to log queued event; HTTP Status Code {0}; Response received in {1}ms", response.StatusCode, sw.ElapsedMilliseconds);
-                return false;
+                sw.Stop();
+                if (response.StatusCode == HttpStatusCode.OK)
+                {
+                    Log.DebugFormat("Successfully logged queued event; Response received in {0}ms.", sw.ElapsedMilliseconds);
+                    return true;
+                }
+                else
+                {
+                    Log.WarnFormat("Failed to log queued event; HTTP Status Code {0}; Response received in {1}ms", response.StatusCode, sw.ElapsedMilliseconds);
+                    return false;
+                }
             }
         }
 

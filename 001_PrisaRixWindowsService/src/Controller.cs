@@ -357,8 +357,7 @@ namespace PrisaRix.WindowsService
                                 UiPrisaRixWcfSession.ServiceShuttingDown();
                                 /* Stop this service because the upgrade will upgrade it */
                                 Log.InfoFormat("Stopping windows service because upgrade is about to be installed.");
-                                ServiceController sc = new ServiceController("PrisaRix");
-                                sc.Stop();
+                                StopThisService();
                                 return true; // Yes we stopped the service for self-update!
                             }
                             else
@@ -513,6 +512,19 @@ namespace PrisaRix.WindowsService
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Stops this service through the service control manager. Mono's ServiceController
+        /// cannot stop a service; there the stop is the SIGTERM to mono-service's process (the
+        /// pid in its lock file, which is this process), on which mono-service runs OnStop.
+        /// </summary>
+        private static void StopThisService()
+        {
+            if (Type.GetType("Mono.Runtime") == null)
+                new ServiceController("PrisaRix").Stop();
+            else
+                Process.Start("kill", "-TERM " + Process.GetCurrentProcess().Id);
         }
 
         #endregion
@@ -1029,8 +1041,7 @@ namespace PrisaRix.WindowsService
 
                                 /* Stop this service because the upgrade will upgrade it */
                                 Log.InfoFormat("Stopping windows service because upgrade is about to be installed.");
-                                ServiceController sc = new ServiceController("PrisaRix");
-                                sc.Stop();
+                                StopThisService();
                                 return false; // Yes we started the upgrade, so do not resume scanning operation!
                             }
                             else

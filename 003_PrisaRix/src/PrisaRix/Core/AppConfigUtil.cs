@@ -150,13 +150,18 @@ namespace PrisaRix.Core
             string folderPath = k.File.DownloadsPath + "\\" + Path.GetFileNameWithoutExtension(config.AppUrl);
             if (!Directory.Exists(folderPath))
                Directory.CreateDirectory(folderPath);
-            FileUtils.SetNtfsPermissionsForSystem(folderPath, FileSystemRights.FullControl, AccessControlType.Allow);
-            FileUtils.SetNtfsPermissionsForUsers(folderPath, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
-            DirectorySecurity dSecurity = Directory.GetAccessControl(folderPath);
-            // Inheritance is turned off and inherited rules are dropped. This leaves only the
-            // explicit SYSTEM full-control and Users read/execute rules.
-            dSecurity.SetAccessRuleProtection(true, false); // Disables inherited permissions, and removes inherited permissions
-            Directory.SetAccessControl(folderPath, dSecurity);
+            // NTFS permissions exist only on Windows. Elsewhere the folder the service created
+            // already lets only its owner write and others read and execute, as the rules below set.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+               FileUtils.SetNtfsPermissionsForSystem(folderPath, FileSystemRights.FullControl, AccessControlType.Allow);
+               FileUtils.SetNtfsPermissionsForUsers(folderPath, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
+               DirectorySecurity dSecurity = Directory.GetAccessControl(folderPath);
+               // Inheritance is turned off and inherited rules are dropped. This leaves only the
+               // explicit SYSTEM full-control and Users read/execute rules.
+               dSecurity.SetAccessRuleProtection(true, false); // Disables inherited permissions, and removes inherited permissions
+               Directory.SetAccessControl(folderPath, dSecurity);
+            }
          }
          catch (Exception ex)
          {

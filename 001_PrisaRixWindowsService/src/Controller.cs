@@ -515,13 +515,13 @@ namespace PrisaRix.WindowsService
         }
 
         /// <summary>
-        /// Stops this service through the service control manager. Mono's ServiceController
-        /// cannot stop a service; there the stop is the SIGTERM to mono-service's process (the
-        /// pid in its lock file, which is this process), on which mono-service runs OnStop.
+        /// Stops this service through the service control manager. Off Windows, where Mono's
+        /// ServiceController cannot stop a service, the stop is the SIGTERM to mono-service's
+        /// process (the pid in its lock file, which is this process), on which it runs OnStop.
         /// </summary>
         private static void StopThisService()
         {
-            if (Type.GetType("Mono.Runtime") == null)
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                 new ServiceController("PrisaRix").Stop();
             else
                 Process.Start("kill", "-TERM " + Process.GetCurrentProcess().Id);

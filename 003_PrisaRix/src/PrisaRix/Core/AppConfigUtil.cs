@@ -150,8 +150,8 @@ namespace PrisaRix.Core
             string folderPath = k.File.DownloadsPath + "\\" + Path.GetFileNameWithoutExtension(config.AppUrl);
             if (!Directory.Exists(folderPath))
                Directory.CreateDirectory(folderPath);
-            // NTFS permissions exist only on Windows. Elsewhere the folder the service created
-            // already lets only its owner write and others read and execute, as the rules below set.
+            // NTFS permissions exist only on Windows. Elsewhere the folder, made by the service
+            // under its root-owned AppData folder, is already writable by its owner only.
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                FileUtils.SetNtfsPermissionsForSystem(folderPath, FileSystemRights.FullControl, AccessControlType.Allow);

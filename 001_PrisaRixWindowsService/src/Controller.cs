@@ -377,8 +377,7 @@ namespace PrisaRix.WindowsService
                 if (isCommercial)
                 {
                     Log.InfoFormat("Stopping windows service because this is a commercial system.");
-                    ServiceController sc = new ServiceController("PrisaRix");
-                    sc.Stop();
+                    StopThisService();
                     return true;
                 }
 

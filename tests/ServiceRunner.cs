@@ -16,6 +16,8 @@ namespace PrisaRix.Tests
         public static readonly string ServiceLog = Path.Combine(k.File.LogPath, "Service.Log");
         private static readonly string ExeDir = Path.Combine(StandIns.Repo, "001_PrisaRixWindowsService", "bin", "Debug", "net48");
         public const string AppConfigPath = "noauth/prisarix_appconfig_v1.txt";
+        /// <summary>The WMI machine file for the next start, when not the one of the environment.</summary>
+        public string MachineFile;
         private Process _process;
         private long _logStart;
 
@@ -32,6 +34,8 @@ namespace PrisaRix.Tests
             start.EnvironmentVariables["PRISARIX_TASKS_FILE"] = Path.Combine(StandIns.Root, "tasks.txt");
             start.EnvironmentVariables["PRISARIX_REBOOT_FILE"] = Path.Combine(StandIns.Root, "reboot.txt");
             start.EnvironmentVariables["PRISARIX_BITS_DIR"] = Path.Combine(StandIns.Root, "bits");
+            if (MachineFile != null)
+                start.EnvironmentVariables["WMI_MACHINE_FILE"] = MachineFile;
             _process = Process.Start(start);
             if (waitFor != null)
                 WaitForLog(waitFor, 90);

@@ -1661,7 +1661,7 @@ namespace PrisaRix.WindowsService
                                         MiscUtils.LogEventAndUploadFileToRenvovik(new MiviRex.Event
                                         {
                                             EventType = MiviRex.EventType.DUPLog,
-                                            FileSize = FileUtils.SafeNullableFileSize(fileName),
+                                            FileSize = FileUtils.SafeNullableFileSize(filePath),
                                             ItemName = updateInfo.DisplayName,
                                             ExitCode = exitCode,
                                             EventTrackingCode = eventTrackingCode,

@@ -220,6 +220,9 @@ namespace PrisaRix.WindowsService
                 updateInfo.Status = UpdateStatus.Installed;
 
             Raise(InstallCompleted, new OnInstallEventArgs(updateInfo, installed, exitCode));
+            // The package's folder goes once it has run, as Controller.DownloadAndInstallHU says.
+            if (Directory.Exists(updateInfo.LocalDestinationDirectory))
+                Directory.Delete(updateInfo.LocalDestinationDirectory, true);
 
             if (isBios && installed)
             {

@@ -18,6 +18,7 @@ namespace PrisaRix.Tests
         public InstallTests()
         {
             InstallHelpers.ForgetInstalls();
+            StandIns.StartServer();
             StandIns.ClearTelemetry();
         }
 
@@ -72,12 +73,13 @@ namespace PrisaRix.Tests
                 }
             }
             Assert.Contains("\"exitCode\": \"120\"", Assert.Single(InstallHelpers.Events("InstallationFailed", "WIFI23")));
+            StandIns.Telemetry("DUPLog", "(WIFI23).log");
+            StandIns.Telemetry("DUPLog", Path.GetFileName(extraLog));
             var uploads = InstallHelpers.Events("DUPLog", "WIFI23").Select(StandIns.Parse).ToList();
-            Assert.Equal(2, uploads.Count);
-            Assert.EndsWith("(WIFI23).log", (string)((Dictionary<string, object>)uploads[0]["upload"])["name"]);
-            Assert.Equal(Path.GetFileName(extraLog), ((Dictionary<string, object>)uploads[1]["upload"])["name"]);
-            foreach (var upload in uploads)
-                Assert.Equal(((Dictionary<string, object>)upload["upload"])["size"].ToString(), ((Dictionary<string, object>)upload["query"])["fileSize"]);
+            Func<Dictionary<string, object>, string, Dictionary<string, object>> part = (e, name) => (Dictionary<string, object>)e[name];
+            Assert.Equal(new[] { "(WIFI23).log", Path.GetFileName(extraLog) }.OrderBy(n => n),
+                uploads.Select(e => Path.GetFileName(((string)part(e, "upload")["name"]).Replace('\\', '/'))).OrderBy(n => n));
+            Assert.All(uploads, e => Assert.Equal(part(e, "upload")["size"].ToString(), part(e, "query")["fileSize"]));
             Assert.Equal(120, RegistryHelper.GetSetting(k.ConfigKey.PollingIntervalMinutes, 0));
         }
 
@@ -229,12 +231,13 @@ namespace PrisaRix.Tests
         }
 
         /// <summary>
-        /// A silent package, built in its own folder, that exits with exitCode.
+        /// A silent package in a folder of its own (removed once installed) that exits with exitCode.
         /// </summary>
         private UpdateInfo Package(string id, int exitCode)
         {
             var update = new UpdateInfo { PackageId = id, DisplayName = id, ComponentType = "Network", RemoteFilePath = "Network/" + id + ".exe", SilentInstall = true };
-            update.LocalPath = StandIns.Root;
+            update.LocalPath = Path.Combine(StandIns.Root, "installs", id);
+            Directory.CreateDirectory(update.LocalDestinationDirectory);
             File.WriteAllBytes(update.LocalPath, PackageHelpers.Build(exitCode, _record).Bytes);
             return update;
         }

@@ -1688,7 +1688,7 @@ namespace PrisaRix.WindowsService
                                         MiscUtils.LogEventToRenvovik(new MiviRex.Event
                                         {
                                             EventType = MiviRex.EventType.DUPLogSkippedForLargeSize,
-                                            FileSize = FileUtils.SafeNullableFileSize(fileName),
+                                            FileSize = FileUtils.SafeNullableFileSize(filePath),
                                             ItemName = updateInfo.DisplayName,
                                             ExitCode = exitCode,
                                             EventTrackingCode = eventTrackingCode,

@@ -256,10 +256,16 @@ static int verify_signed_data(PKCS7 *p7, const unsigned char *file, size_t check
     return result;
 }
 
-/* Reads the signature of a PE file; on success *signature holds it. */
-static int verify_file(const char *path, PKCS7 **signature)
+/* Reads the signature of a PE file; on success *signature holds it. The path may use Windows'
+ * backslashes, as the code builds its download paths: they are read as '/'. */
+static int verify_file(const char *windowsPath, PKCS7 **signature)
 {
+    char *path = strdup(windowsPath), *c;
+    for (c = path; *c; c++)
+        if (*c == '\\')
+            *c = '/';
     int fd = open(path, O_RDONLY);
+    free(path);
     struct stat info;
     unsigned char *file;
     const unsigned char *p;

@@ -142,6 +142,7 @@ namespace MiviRex
                     sw.Start();
                     var response = (HttpWebResponse)request.GetResponse();
                     sw.Stop();
+                    using (response) // frees the connection; without it the third event waits for one
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
                         Log.DebugFormat("Successfully logged {0} event; Response received in {1}ms.", eventTypeName, sw.ElapsedMilliseconds);

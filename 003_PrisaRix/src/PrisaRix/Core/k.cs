@@ -251,7 +251,7 @@ namespace PrisaRix.Core
 
             public static readonly string csup = @"C:\Windows\csup.txt";
 
-            public static readonly string DownloadsPath = @"C:\ProgramData\Torritix\Update\Downloads";
+            public static readonly string DownloadsPath = Path.Combine(AppDataPath, "Downloads");
             public static readonly string TrayAppExe = @"TorritixUpTray.exe";
             /// <summary>
             /// The "32"/"64" suffix refers to the OS bitness. On 64-bit Windows the 32-bit tray app

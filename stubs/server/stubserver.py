@@ -3,7 +3,9 @@
 # download hosts (serves a folder of files for every host name) and the Renvovik telemetry host
 # (records GET /Action/LogEvent and POST /Action/UploadFile, see MiviRex/RenvovikLogger.cs).
 # Telemetry is recorded as one JSON object per line in STATE/telemetry.log. While a file
-# STATE/refuse exists, telemetry is answered with the status it contains (503 when empty).
+# STATE/refuse exists, telemetry is answered with the status it contains (503 when empty); while
+# STATE/slow exists, packages (/Downloads/...) are sent at the bytes per second it contains (1024
+# when empty).
 import argparse
 import functools
 import http.server
@@ -37,7 +39,7 @@ class Handler(http.server.SimpleHTTPRequestHandler):
 
     def telemetry(self, upload):
         path, _, query = self.path.partition("?")
-        status = refusal(self.server.state) or 200
+        status = state_number(self.server.state, "refuse", 503) or 200
         entry = {
             "time": time.strftime("%Y-%m-%dT%H:%M:%S"),
             "status": status,
@@ -55,12 +57,21 @@ class Handler(http.server.SimpleHTTPRequestHandler):
         self.send_header("Content-Length", "0")
         self.end_headers()
 
+    def copyfile(self, source, outputfile):
+        rate = state_number(self.server.state, "slow", 1024)
+        if rate is None or not self.path.startswith("/Downloads/"):
+            return super().copyfile(source, outputfile)
+        while chunk := source.read(max(1, rate // 10)):
+            outputfile.write(chunk)
+            outputfile.flush()
+            time.sleep(0.1)
 
-def refusal(state):
-    """The status to answer telemetry with while STATE/refuse exists, else None."""
+
+def state_number(state, name, default):
+    """The number in the file STATE/name (default when empty), None while it does not exist."""
     try:
-        with open(os.path.join(state, "refuse")) as f:
-            return int(f.read().strip() or 503)
+        with open(os.path.join(state, name)) as f:
+            return int(f.read().strip() or default)
     except FileNotFoundError:
         return None
 

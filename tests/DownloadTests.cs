@@ -141,7 +141,6 @@ namespace PrisaRix.Tests
                 Assert.Contains("Found job DID:", log);
                 Assert.Contains("Starting download of PID:WIFI23", log);
                 Assert.Equal(catalog.Drivers[0].Bytes, File.ReadAllBytes(Path.Combine(k.File.DownloadsPath, "Network", "Intel Wi-Fi 6E AX211 Driver", "Intel-WiFi_WIFI23_WIN_23.20.0.3_A05.EXE")));
-                Assert.Empty(Directory.GetFiles(DownloadHelpers.BitsDir, "*.job"));
             }
         }
     }

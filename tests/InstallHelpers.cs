@@ -130,6 +130,12 @@ namespace PrisaRix.Tests
         public static void ForgetInstalls()
         {
             File.Delete(PersistentState);
+            // The in-process InstallationManager test fills this process's own copy of the list,
+            // which a later in-process save would write back.
+            object state = typeof(InstallationManager).Assembly.GetType("PrisaRix.WindowsService.State").GetProperty("Default").GetValue(null);
+            var failed = (FailedInstallList)state.GetType().GetProperty("SuccessfulDUPInstalls").GetValue(state);
+            if (failed != null)
+                failed.FailedInstalls.Clear();
             RegistryHelper.SaveSetting(k.ConfigKey.SystemRestarted, 0);
             RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempted, 0);
             RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempts, 0);

@@ -14,7 +14,7 @@ namespace BackgroundCopyManager
         public void EnumJobs(uint flags, out IEnumBackgroundCopyJobs jobs)
         {
             // flags 0 asks for this user's jobs: here all jobs of this process and those kept by earlier ones.
-            jobs = new JobEnumerator(JobQueue.All());
+            jobs = new ListEnumerator(JobQueue.All());
         }
     }
 }

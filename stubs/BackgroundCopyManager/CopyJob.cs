@@ -141,7 +141,7 @@ namespace BackgroundCopyManager
         {
             lock (_sync)
             {
-                files = new FileEnumerator(_files.ToList());
+                files = new ListEnumerator(_files.ToList());
             }
         }
 

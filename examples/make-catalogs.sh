@@ -5,7 +5,9 @@
 # Catalog/Apps.xml (plain XML), and the packages they name under Downloads/ with their size and
 # SHA-256. Offered: a Wi-Fi driver newer than the installed one, a graphics driver equal to the
 # installed one (not offered), BIOS 1.15.0 (installed 1.14.0) and an app that is not installed.
-# A package is a few bytes naming it, or a copy of $PACKAGE when that is set.
+# A package is a few bytes naming it, or a copy of $PACKAGE when that is set. Also writes the
+# example plug-in's (examples/Plugin) manifest and package under Plugin/; PLUGIN_SILENT=true makes
+# the manifest ask for a silent install during the scan.
 # Usage: sh examples/make-catalogs.sh [SITE]
 set -e
 site=${1:-$(dirname "$0")/site}
@@ -63,4 +65,12 @@ cat > "$site/Catalog/Apps.xml" <<EOF
          OS="WB64" LOB="ALL" SYSTEMID="ALL" InstallIfAbsent="Y" H="N" />
   </AppList>
 </AppCatalog>
+EOF
+
+package PLUGIN ../Plugin/ExampleTool.exe
+cat > "$site/Plugin/manifest.txt" <<EOF
+name=Torritix Example Tool
+version=2.0.0.0
+package=https://downloads.example/Plugin/ExampleTool.exe
+plugin.host.issilent=${PLUGIN_SILENT:-false}
 EOF

@@ -46,11 +46,19 @@ namespace PrisaRix.Tests
             if (signer != null)
             {
                 string signed = Path.Combine(work, "signed.exe");
-                string cert = Certificate(signer);
-                Run("osslsigncode", string.Format("sign -certs \"{0}.crt\" -key \"{0}.key\" -in \"{1}\" -out \"{2}\"", cert, exe, signed));
+                Sign(exe, signed, signer);
                 exe = signed;
             }
             return new Package { Bytes = File.ReadAllBytes(exe), Size = new FileInfo(exe).Length, Sha256 = EncryptionUtils.Sha256(exe) };
+        }
+
+        /// <summary>
+        /// Writes the file signed with CN=signer to output.
+        /// </summary>
+        public static void Sign(string file, string output, string signer = Torritix)
+        {
+            string cert = Certificate(signer);
+            Run("osslsigncode", string.Format("sign -certs \"{0}.crt\" -key \"{0}.key\" -in \"{1}\" -out \"{2}\"", cert, file, output));
         }
 
         /// <summary>
@@ -59,6 +67,7 @@ namespace PrisaRix.Tests
         /// </summary>
         private static string Certificate(string name)
         {
+            Directory.CreateDirectory(Dir);
             string path = Path.Combine(Dir, name.Replace(' ', '_'));
             if (!File.Exists(path + ".crt"))
                 Run("openssl", string.Format("req -x509 -newkey rsa:2048 -nodes -days 30 -subj \"/CN={0}\" -keyout \"{1}.key\" -out \"{1}.crt\"", name, path));

@@ -437,7 +437,7 @@ namespace PrisaRix.WindowsService.Plugin
         {
             int Timout = (_plugInApiTimeout);
 
-            // The error object is passed to the plugin as it is, while packages goes through the
+            // The error becomes the plugin's own DUPluginError, and packages goes through the
             // exchanger first.
             Thread t = new Thread(() => OnErrorThread(error, packages));
             t.Start();
@@ -473,7 +473,7 @@ namespace PrisaRix.WindowsService.Plugin
                 object ret = method.Invoke(_pluginObj,  // this
                         // parameters
                         new object[]{
-                            error,
+                            Enum.ToObject(method.GetParameters()[0].ParameterType, error),
                             _exchanger.ConvertDownloadInfo(packages)
                         });
             }

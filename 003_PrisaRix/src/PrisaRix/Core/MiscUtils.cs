@@ -28,9 +28,15 @@ namespace PrisaRix.Core
         private const string UnknownOsCode = "Unknown";
 
         /// <summary>
-        /// Sends the event on a background thread. It is dropped when the app config turned
-        /// LogEventsToRenvovik off, unless downloadBypass is set (self-upgrade events). logInfo
-        /// also writes the event to the service log.
+        /// Events are sent one at a time: on Mono, two HTTPS requests that are a process's first
+        /// can both fail the TLS handshake (the service sends two events at once at start).
+        /// </summary>
+        private static readonly object SendLock = new object();
+
+        /// <summary>
+        /// Sends the event on a background thread, one event at a time. It is dropped when the
+        /// app config turned LogEventsToRenvovik off, unless downloadBypass is set (self-upgrade
+        /// events). logInfo also writes the event to the service log.
         /// </summary>
         public static void LogEventToRenvovik(Event evt, bool logInfo = false, bool downloadBypass = false)
         {
@@ -39,7 +45,7 @@ namespace PrisaRix.Core
             if (!downloadBypass && !LoggingToRenvovikEnabled(evt))
                 return;
             CompleteEvent(evt);
-            Task.Run(() => RenvovikLogger.LogEvent(evt));
+            Task.Run(() => { lock (SendLock) RenvovikLogger.LogEvent(evt); });
         }
 
         public static void LogEventAndUploadFileToRenvovik(Event evt)
@@ -47,7 +53,7 @@ namespace PrisaRix.Core
             if (!LoggingToRenvovikEnabled(evt))
                 return;
             CompleteEvent(evt);
-            Task.Run(() => RenvovikLogger.LogEventAndUploadFile(evt));
+            Task.Run(() => { lock (SendLock) RenvovikLogger.LogEventAndUploadFile(evt); });
         }
 
         public static void SendQueuedRenvovikMessages(string appState)

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using PrisaRix.Core;
-using PrisaRix.Examples;
 using Xunit;
 
 namespace PrisaRix.Tests

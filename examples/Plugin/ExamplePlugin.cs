@@ -1,7 +1,6 @@
 // Example plug-in (plug-ins are other programs, registered under the app key's "plugins" subkeys
 // and loaded by the service's PlugIn/PluginAdaptor): asks the service to fetch its manifest,
 // offers the packages the manifest names and installs them by running each one silently.
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;

@@ -50,9 +50,7 @@ namespace PrisaRix.Tests
         public static TrayClient Scan(ServiceRunner service)
         {
             var client = service.Connect();
-            Assert.True(client.Session.Initialize(1, k.WcfAuthKey));
-            client.Session.SetAppSettingInt(k.ConfigKey.ManualCheckForUpdates, 1);
-            client.Session.PollForUpdates();
+            InstallHelpers.Scan(client);
             ServiceRunner.WaitForCallback(client, "SetAppStateData Listed [Intel Wi-Fi 6E AX211 Driver Listed, Torritix Power Manager Listed]", 120);
             return client;
         }

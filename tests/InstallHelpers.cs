@@ -76,6 +76,20 @@ namespace PrisaRix.Tests
             ServiceRunner.WaitForCallback(client, "SetAppStateData Downloaded", 120);
         }
 
+        /// <summary>
+        /// Scans and downloads as ScanAndDownload, then installs those updates (install, or
+        /// install-bios) and returns the InstallationComplete callback.
+        /// </summary>
+        public static string ScanDownloadAndInstall(TrayClient client, string names, bool bios = false)
+        {
+            ScanAndDownload(client, names);
+            if (bios)
+                client.Session.InstallBios(client.Pick(names));
+            else
+                client.Session.Install(client.Pick(names));
+            return ServiceRunner.WaitForCallback(client, "SetAppStateData InstallationComplete", 120);
+        }
+
         public static void Scan(TrayClient client)
         {
             if (!client.Session.Initialize(1, k.WcfAuthKey))

@@ -40,10 +40,8 @@ namespace PrisaRix.Tests
                 service.Start();
                 using (var client = service.Connect())
                 {
-                    InstallHelpers.ScanAndDownload(client, "Wi-Fi,Power Manager");
-                    client.Session.Install(client.Pick("Wi-Fi,Power Manager"));
+                    InstallHelpers.ScanDownloadAndInstall(client, "Wi-Fi,Power Manager");
                     ServiceRunner.WaitForCallback(client, "SetAppStateData Installing");
-                    ServiceRunner.WaitForCallback(client, "SetAppStateData InstallationComplete", 120);
                 }
             }
             Assert.Equal(new[] { "/s /app", "/s /wifi" }, File.ReadAllLines(_record).OrderBy(l => l));
@@ -67,9 +65,7 @@ namespace PrisaRix.Tests
                 service.Start();
                 using (var client = service.Connect())
                 {
-                    InstallHelpers.ScanAndDownload(client, "Wi-Fi");
-                    client.Session.Install(client.Pick("Wi-Fi"));
-                    ServiceRunner.WaitForCallback(client, "SetAppStateData InstallationComplete", 120);
+                    InstallHelpers.ScanDownloadAndInstall(client, "Wi-Fi");
                 }
             }
             Assert.Contains("\"exitCode\": \"120\"", Assert.Single(InstallHelpers.Events("InstallationFailed", "WIFI23")));
@@ -94,9 +90,7 @@ namespace PrisaRix.Tests
                 service.Start();
                 using (var client = service.Connect())
                 {
-                    InstallHelpers.ScanAndDownload(client, "Wi-Fi");
-                    client.Session.Install(client.Pick("Wi-Fi"));
-                    ServiceRunner.WaitForCallback(client, "SetAppStateData InstallationComplete", 120);
+                    InstallHelpers.ScanDownloadAndInstall(client, "Wi-Fi");
                 }
                 service.Stop();
                 var failed = Assert.Single(InstallHelpers.FailedInstalls().FailedInstalls);
@@ -223,9 +217,7 @@ namespace PrisaRix.Tests
                 service.Start();
                 using (var client = service.Connect())
                 {
-                    InstallHelpers.ScanAndDownload(client, "System BIOS");
-                    client.Session.InstallBios(client.Pick("System BIOS"));
-                    ServiceRunner.WaitForCallback(client, "SetAppStateData InstallationComplete", 120);
+                    InstallHelpers.ScanDownloadAndInstall(client, "System BIOS", bios: true);
                 }
             }
         }

@@ -43,11 +43,9 @@ namespace PrisaRix.Tests
                 Assert.Contains("ExamplePlugin: Initialize " + k.File.DownloadsPath, service.Log());
                 using (var client = service.Connect())
                 {
-                    InstallHelpers.ScanAndDownload(client, "Example Tool");
+                    Assert.Contains("Torritix Example Tool Installed", InstallHelpers.ScanDownloadAndInstall(client, "Example Tool"));
                     Assert.Contains("Intel Wi-Fi 6E AX211 Driver Listed, Torritix Power Manager Listed, Torritix Corvane 5430 System BIOS Listed, Torritix Example Tool Listed",
                         ServiceRunner.WaitForCallback(client, "SetAppStateData Listed"));
-                    client.Session.Install(client.Pick("Example Tool"));
-                    Assert.Contains("Torritix Example Tool Installed", ServiceRunner.WaitForCallback(client, "SetAppStateData InstallationComplete", 120));
                 }
                 Assert.Contains("ExamplePlugin: InitiateUpdate ran", service.Log());
                 service.Stop();

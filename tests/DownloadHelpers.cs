@@ -77,14 +77,18 @@ namespace PrisaRix.Tests
         }
 
         /// <summary>
-        /// Waits until the server has been asked for the file more than the given number of times
-        /// (the scan asks once, the transfer again).
+        /// Starts the download of both updates (after the scan) and waits until both BITS jobs
+        /// exist and the Wi-Fi package's transfer has asked the server for it; the app's job
+        /// waits for it, as one transfer runs at a time.
         /// </summary>
-        public static void WaitForGet(string file, int times)
+        public static void StartTransfer(ServiceRunner service, TrayClient client)
         {
-            for (int i = 0; i < 600 && Gets(file) <= times; i++)
+            int gets = Gets(WiFiFile);
+            client.Run("download", () => "all");
+            service.WaitForLog("New MS BITS job created for PID:APP1");
+            for (int i = 0; i < 600 && Gets(WiFiFile) <= gets; i++)
                 System.Threading.Thread.Sleep(100);
-            Assert.True(Gets(file) > times, "The server was never asked for " + file);
+            Assert.True(Gets(WiFiFile) > gets, "The server was never asked for " + WiFiFile);
         }
     }
 }

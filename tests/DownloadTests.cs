@@ -100,17 +100,16 @@ namespace PrisaRix.Tests
         {
             DownloadHelpers.TwoUpdates().Serve();
             DownloadHelpers.Slow(100);
-            int gets = DownloadHelpers.Gets(DownloadHelpers.WiFiFile);
             using (var service = new ServiceRunner())
             {
                 service.Start();
                 using (var client = DownloadHelpers.Scan(service))
                 {
-                    client.Run("download", () => "all");
-                    DownloadHelpers.WaitForGet(DownloadHelpers.WiFiFile, gets + 1);
+                    DownloadHelpers.StartTransfer(service, client);
                     client.Run("cancel", null);
                     ServiceRunner.WaitForCallback(client, "SetAppStateData Cancelling");
                     Assert.Contains("Deleting BITS job for PID:WIFI23", service.Log());
+                    Assert.Contains("Deleting BITS job for PID:APP1", service.Log());
                     Assert.Empty(Directory.GetFiles(DownloadHelpers.BitsDir, "*.job"));
                     Assert.Empty(Directory.GetFiles(k.File.DownloadsPath, "*", SearchOption.AllDirectories));
                 }
@@ -123,14 +122,12 @@ namespace PrisaRix.Tests
             var catalog = DownloadHelpers.TwoUpdates();
             catalog.Serve();
             DownloadHelpers.Slow(100);
-            int gets = DownloadHelpers.Gets(DownloadHelpers.WiFiFile);
             using (var service = new ServiceRunner())
             {
                 service.Start();
                 using (var client = DownloadHelpers.Scan(service))
                 {
-                    client.Run("download", () => "all");
-                    DownloadHelpers.WaitForGet(DownloadHelpers.WiFiFile, gets + 1);
+                    DownloadHelpers.StartTransfer(service, client);
                 }
                 service.Stop();
                 Assert.DoesNotContain("PID:WIFI23 download complete", service.Log());

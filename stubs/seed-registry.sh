@@ -5,6 +5,8 @@
 #   SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State  ImageState = IMAGE_STATE_COMPLETE (RegistryHelper.SystemIsInAuditMode)
 #   SYSTEM\Setup                                          OOBEInProgress = 0 (RegistryHelper.SystemOobeIsInProgress, W7/W8 branch)
 #   SYSTEM\CurrentControlSet\Services\PrisaRix            ImagePath = the service exe (read by the ServiceController stand-in)
+#   SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\PrisaRix  DisplayName = PrisaRix, DisplayVersion = the service exe's
+#                                                         version (UpdateService.ClientUninstalled, at each stop)
 # Mono writes the values itself, so the on-disk format (values.xml per key) is Mono's own.
 # Usage: stubs/seed-registry.sh /full/path/to/PrisaRixWindowsService.exe
 set -e
@@ -16,4 +18,9 @@ using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\Set
     key.SetValue("OOBEInProgress", 0, Microsoft.Win32.RegistryValueKind.DWord);
 using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\PrisaRix"))
     key.SetValue("ImagePath", System.Environment.GetEnvironmentVariable("PRISARIX_IMAGE_PATH"), Microsoft.Win32.RegistryValueKind.ExpandString);
+using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\PrisaRix"))
+{
+    key.SetValue("DisplayName", "PrisaRix");
+    key.SetValue("DisplayVersion", System.Reflection.AssemblyName.GetAssemblyName(System.Environment.GetEnvironmentVariable("PRISARIX_IMAGE_PATH")).Version.ToString());
+}
 '

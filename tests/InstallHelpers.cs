@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using Microsoft.Win32;
 using PrisaRix.Core;
 using PrisaRix.Examples;
 using PrisaRix.WindowsService;
@@ -14,7 +15,7 @@ namespace PrisaRix.Tests
     /// <summary>
     /// What the install tests share: catalog attributes that CatalogHelpers does not write
     /// (CommandLineArgs, UploadDUPLog, AdditionalLogFiles), a scan and download through the
-    /// tray client, a copy of the sample machine file with another BIOS revision or BIOS
+    /// tray client, a program's Uninstall entry, a copy of the sample machine file with another BIOS revision or BIOS
     /// password, and the service state a failed install leaves behind.
     /// </summary>
     public static class InstallHelpers
@@ -88,6 +89,25 @@ namespace PrisaRix.Tests
             else
                 client.Session.Install(client.Pick(names));
             return ServiceRunner.WaitForCallback(client, "SetAppStateData InstallationComplete", 120);
+        }
+
+        /// <summary>
+        /// Lists the program as installed in this version under the Uninstall key, as its
+        /// installer does, or removes its entry (null); a service started afterwards reads it.
+        /// </summary>
+        public static void SetInstalled(string displayName, string version)
+        {
+            string key = k.ConfigKey.uninstall32RegKey + @"\" + displayName;
+            if (version == null)
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(key, false);
+                return;
+            }
+            using (var entry = Registry.LocalMachine.CreateSubKey(key))
+            {
+                entry.SetValue("DisplayName", displayName);
+                entry.SetValue("DisplayVersion", version);
+            }
         }
 
         public static void Scan(TrayClient client)

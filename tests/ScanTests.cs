@@ -38,6 +38,33 @@ namespace PrisaRix.Tests
             }
         }
 
+        [Theory]
+        [InlineData("3.0.0.0", true, "Found update for application 'Torritix Power Manager' from version 3.0.0.0 to version 3.1.0.0")]
+        [InlineData("3.1.0.0", false, "Application update for 'Torritix Power Manager' not necessary (installed: 3.1.0.0; available: 3.1.0.0)")]
+        public void AnInstalledAppIsListedOnlyWhenOlderThanTheCatalogs(string installed, bool listed, string logged)
+        {
+            CatalogHelpers.Sample().Serve();
+            InstallHelpers.SetInstalled("Torritix Power Manager", installed);
+            try
+            {
+                using (var service = new ServiceRunner())
+                {
+                    service.Start();
+                    using (var client = service.Connect())
+                    {
+                        Assert.True(client.Session.Initialize(1, k.WcfAuthKey));
+                        client.Session.SetAppSettingInt(k.ConfigKey.ManualCheckForUpdates, 1);
+                        Assert.Equal(listed, Poll(client).Updates.Any(u => u.Name == "Torritix Power Manager"));
+                        Assert.Contains(logged, service.Log());
+                    }
+                }
+            }
+            finally
+            {
+                InstallHelpers.SetInstalled("Torritix Power Manager", null);
+            }
+        }
+
         [Fact]
         public void WithAutoCheckOffAPollThatIsNotManualLeavesTheVisibleUpdatesOut()
         {

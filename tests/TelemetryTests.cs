@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using PrisaRix.Core;
+using PrisaRix.WindowsService;
 using Xunit;
 
 namespace PrisaRix.Tests
@@ -102,6 +103,30 @@ namespace PrisaRix.Tests
                 service.Start(appConfig: "1.0.0.0\nhttp://updater.example/Downloads/PrisaRix.msi\n" + new string('0', 32) + "\n1440\n0\n");
                 Assert.Contains("Renvovik event LaunchedAppFirstTimeOnBootup", service.Log());
                 Assert.Empty(StandIns.Telemetry("LaunchedAppFirstTimeOnBootup"));
+            }
+        }
+
+        [Fact]
+        public void AStopReportsServiceUninstalledOnlyWhenTheServiceHasNoUninstallEntry()
+        {
+            StandIns.ClearTelemetry();
+            using (var service = new ServiceRunner())
+            {
+                service.Start();
+                service.Stop();
+                Assert.DoesNotContain("ServiceUninstalled", TelemetryHelpers.Events());
+
+                InstallHelpers.SetInstalled(k.AppDisplayName, null);
+                try
+                {
+                    service.Start();
+                    service.Stop();
+                    Assert.Single(TelemetryHelpers.Events("ServiceUninstalled"), "ServiceUninstalled");
+                }
+                finally
+                {
+                    InstallHelpers.SetInstalled(k.AppDisplayName, typeof(UpdateService).Assembly.GetName().Version.ToString());
+                }
             }
         }
 

@@ -34,9 +34,10 @@ namespace PrisaRix.Core
         private static readonly object SendLock = new object();
 
         /// <summary>
-        /// Sends the event on a background thread, one event at a time. It is dropped when the
-        /// app config turned LogEventsToRenvovik off, unless downloadBypass is set (self-upgrade
-        /// events). logInfo also writes the event to the service log.
+        /// Sends the event on the caller's thread, so that one sent at stop arrives before the
+        /// process ends, and one event at a time. It is dropped when the app config turned
+        /// LogEventsToRenvovik off, unless downloadBypass is set (self-upgrade events). logInfo
+        /// also writes the event to the service log.
         /// </summary>
         public static void LogEventToRenvovik(Event evt, bool logInfo = false, bool downloadBypass = false)
         {
@@ -45,7 +46,8 @@ namespace PrisaRix.Core
             if (!downloadBypass && !LoggingToRenvovikEnabled(evt))
                 return;
             CompleteEvent(evt);
-            Task.Run(() => { lock (SendLock) RenvovikLogger.LogEvent(evt); });
+            lock (SendLock)
+                RenvovikLogger.LogEvent(evt);
         }
 
         public static void LogEventAndUploadFileToRenvovik(Event evt)

@@ -106,6 +106,13 @@ namespace PrisaRix.Core
                 return null;
             }
             string subKeyPath = keyName.Substring(separatorIndex + 1, keyName.Length - separatorIndex - 1);
+            // Off Windows the runtime keeps its own registry, which RegOpenKeyEx and FromHandle cannot reach.
+            // It has one view, and Mono shares one handle per key, so closing the key opened in one view
+            // would break it in the other: the 32-bit view is left null there.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return view == RegistryView.Registry32 ? null : RegistryKey.OpenBaseKey((RegistryHive)hiveHandle.ToUInt32(), Microsoft.Win32.RegistryView.Registry64).OpenSubKey(subKeyPath, isWritable);
+            }
             KeyAccess keyAccess = (view == RegistryView.Registry32 ? KeyAccess.KeyWrite | KeyAccess.KeyWow6432Key : KeyAccess.KeyWrite | KeyAccess.KeyWow6464Key);
             if (!isWritable)
             {

@@ -15,8 +15,8 @@ namespace PrisaRix.Tests
     /// <summary>
     /// What the install tests share: catalog attributes that CatalogHelpers does not write
     /// (CommandLineArgs, UploadDUPLog, AdditionalLogFiles), a scan and download through the
-    /// tray client, a program's Uninstall entry, a copy of the sample machine file with another BIOS revision or BIOS
-    /// password, and the service state a failed install leaves behind.
+    /// tray client, a program's Uninstall entry, a copy of the sample machine file with another
+    /// BIOS revision or BIOS password, and the service state a failed install leaves behind.
     /// </summary>
     public static class InstallHelpers
     {

@@ -28,8 +28,8 @@ namespace PrisaRix.Core
         private const string UnknownOsCode = "Unknown";
 
         /// <summary>
-        /// Events are sent one at a time: on Mono, two HTTPS requests that are a process's first
-        /// can both fail the TLS handshake (the service sends two events at once at start).
+        /// Events are sent one at a time, whichever thread sends them (the upload's is a background
+        /// one): on Mono, two HTTPS requests that are a process's first can both fail the TLS handshake.
         /// </summary>
         private static readonly object SendLock = new object();
 

@@ -55,5 +55,24 @@ namespace PrisaRix.Tests
             Assert.Equal("DownloadStarted", parameters["eventTypeName"]);
             Assert.Contains("\"X-Torritix-RenvovikApiKey\": \"" + k.RenvovikApiKey + "\"", line);
         }
+
+        [Theory]
+        [InlineData("proxy.example:8080", "http=http://proxy.example:8080 https=http://proxy.example:8080")]
+        [InlineData("http=proxy.example:8080;https=proxy.example:8443", "http=http://proxy.example:8080 https=http://proxy.example:8443")]
+        public void BitsIsGivenTheUsersProxyWithAnHttpSchemeForBothProtocols(string proxyServer, string bitsProxy)
+        {
+            // The SID that the machine file's explorer.exe owner has.
+            const string UserSid = "S-1-5-21-3623811015-3361044348-30300820-1001";
+            using (var settings = Microsoft.Win32.Registry.Users.CreateSubKey(UserSid + @"\Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
+                settings.SetValue("ProxyServer", proxyServer);
+            try
+            {
+                Assert.Equal(bitsProxy, NetworkUtils.GetBitsFormatedProxyServer());
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.Users.DeleteSubKeyTree(UserSid, false);
+            }
+        }
     }
 }

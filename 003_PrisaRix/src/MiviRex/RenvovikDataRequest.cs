@@ -146,9 +146,9 @@ namespace MiviRex
                     {
                         try
                         {
-                            FilterParam fParam = new FilterParam();
                             foreach (System.Xml.XmlNode childNode in node.ChildNodes)
                             {
+                                FilterParam fParam = new FilterParam();
                                 fParam.FilterType = childNode.Name;
                                 try
                                 {

@@ -130,8 +130,8 @@ namespace PrisaRix.Core
 
       /// <summary>
       /// Downloads, verifies and schedules the installer. It returns false if folder setup, the
-      /// signature check or the hash check fails. The download itself is not wrapped in a try, so
-      /// its errors propagate to the caller.
+      /// signature check, the hash check or scheduling fails. The download itself is not wrapped
+      /// in a try, so its errors propagate to the caller.
       /// </summary>
       public static bool UpgradeClient(AppConfig config)
       {
@@ -193,9 +193,9 @@ namespace PrisaRix.Core
                   if (Directory.Exists(k.File.DownloadsPath)) { // Remove any stale directories from in C:\ProgramData\Torritix\PrisaRix\Downloads 
                      // Reset these arrays
                      dlArray = Directory.GetDirectories(k.File.DownloadsPath, "PrisaRix*", SearchOption.TopDirectoryOnly);
-                     // This pass also deletes the new folder created above when its name starts
-                     // with "PrisaRix". It is recreated just below.
-                     foreach (var dir in dlArray) { Directory.Delete(dir, true); }
+                     // This pass skips the folder made and locked down above, so the installer
+                     // is saved under the permissions set there.
+                     foreach (var dir in dlArray) { if (!String.Equals(Path.GetFileName(dir), Path.GetFileNameWithoutExtension(config.AppUrl), StringComparison.OrdinalIgnoreCase)) Directory.Delete(dir, true); }
                   }
                }
             }
@@ -299,7 +299,7 @@ namespace PrisaRix.Core
          // Start Installation
          Log.InfoFormat("Starting upgrade: {0} {1}", "msiexec.exe", installerCmdArgs);
          Log.DebugFormat("Calling createUpgradeServiceTask: {0}", "msiexec.exe");
-         if (!CreateUpgradeServiceTask("msiexec.exe", installerCmdArgs)) Log.DebugFormat("createUpgradeServiceTask failed for: {0}", "msiexec.exe");
+         if (!CreateUpgradeServiceTask("msiexec.exe", installerCmdArgs)) { Log.DebugFormat("createUpgradeServiceTask failed for: {0}", "msiexec.exe"); return false; }
          Log.DebugFormat("createUpgradeServiceTask call successful for: {0}", "msiexec.exe");
 
          return true;

@@ -44,9 +44,10 @@ namespace PrisaRix.Core
             {
                 int len = Marshal.SizeOf(typeof(T));
                 byte[] bytes = new byte[len];
-                // Unmanaged memory is needed because StructureToPtr writes to a raw pointer.
+                // Unmanaged memory is needed because StructureToPtr writes to a raw pointer. It is
+                // fresh, so StructureToPtr has no old structure in it to free.
                 ptr = Marshal.AllocHGlobal(len);
-                Marshal.StructureToPtr(msg, ptr, true);
+                Marshal.StructureToPtr(msg, ptr, false);
                 Marshal.Copy(ptr, bytes, 0, len);
                 return bytes;
             }

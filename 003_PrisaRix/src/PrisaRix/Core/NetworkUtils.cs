@@ -217,7 +217,7 @@ namespace PrisaRix.Core
                             // If we already put HTTPS in the string, add a space
                             // separator first.
                             if (proxyServerString != "") proxyServerString += " ";
-                            proxyServerString += proxy.Replace("https=", "https=https://");
+                            proxyServerString += proxy.Replace("https=", "https=http://");
                         }
                     }
 
@@ -225,7 +225,7 @@ namespace PrisaRix.Core
                     // specifier in the proxy setting, so prefix both schemes.
                     if (proxyServerString == "") // If we have a ProxyServer without the http= or https= in it. We just use it for everything.
                     {
-                        proxyServerString = "http=http://" + proxies[0] + " https=https://" + proxies[0];
+                        proxyServerString = "http=http://" + proxies[0] + " https=http://" + proxies[0];
                     }
                 }
             }

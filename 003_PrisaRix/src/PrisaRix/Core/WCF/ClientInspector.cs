@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
@@ -12,10 +13,11 @@ namespace PrisaRix.Core.WCF
     {
 
         /// <summary>
-        /// Hash codes of client runtimes that have already sent their token. A runtime is added
-        /// only after its first request, so later requests go out without token headers.
+        /// Channels that have already sent their token, each session once. A channel is added
+        /// only after its first request, so later requests go out without token headers. The
+        /// table is thread-safe, compares references and drops a channel once it is collected.
         /// </summary>
-        static readonly IList<int> instanceIdList = new List<int>();
+        static readonly ConditionalWeakTable<IClientChannel, object> sentChannels = new ConditionalWeakTable<IClientChannel, object>();
 
         /// <summary>
         /// unique identifier of process
@@ -47,14 +49,15 @@ namespace PrisaRix.Core.WCF
         public object BeforeSendRequest(ref System.ServiceModel.Channels.Message request,
             System.ServiceModel.IClientChannel channel)
         {
-            // Only the first request through a runtime carries the token. This matches the
+            // Only the first request through a channel carries the token. This matches the
             // service, which verifies once per instance context and then removes the token.
-            if (!instanceIdList.Contains(instance.GetHashCode()))
+            object sent;
+            if (!sentChannels.TryGetValue(channel, out sent))
             {
                 AttachToken(ref request);
                 // Added only after AttachToken returns, so if the lookup throws, the next request
-                // through this runtime tries again.
-                instanceIdList.Add(instance.GetHashCode());
+                // through this channel tries again.
+                sentChannels.GetValue(channel, c => null);
             }
             
             return null;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using PrisaRix.Core;
 using Xunit;
@@ -102,10 +103,50 @@ namespace PrisaRix.Tests
             }
         }
 
+        [Fact]
+        public void UnsignedPluginDoesNotStopTheNextOneLoading()
+        {
+            Register(signed: false, name: "Another"); // read before "Example" here (the registry folder's order)
+            Register(signed: true);
+            using (var service = new ServiceRunner())
+            {
+                service.Start();
+                Assert.Contains("ExamplePlugin: Initialize", service.Log());
+            }
+        }
+
+        [Fact]
+        public void TwoPluginsListTheirUpdatesOnceEach()
+        {
+            Register(signed: true);
+            Register(signed: true, name: "Example2");
+            Serve(silent: false, exitCode: 0);
+            using (var service = new ServiceRunner())
+            {
+                service.Start();
+                Scan(service);
+                Assert.Equal(2, Regex.Matches(service.Log(), "Display Name: +Torritix Example Tool").Count);
+            }
+        }
+
+        [Fact]
+        public void FailedDoUpdateCheckListsNotTheEarlierResult()
+        {
+            Register(signed: true);
+            Serve(silent: false, exitCode: 0);
+            using (var service = new ServiceRunner())
+            {
+                service.Start();
+                Assert.Contains("Example Tool", Scan(service));
+                Serve(silent: false, exitCode: 0, version: "two");
+                Assert.DoesNotContain("Example Tool", Scan(service));
+            }
+        }
+
         /// <summary>
         /// Registers a copy of the built plug-in, signed by Torritix or left unsigned.
         /// </summary>
-        private static void Register(bool signed)
+        private static void Register(bool signed, string name = "Example")
         {
             string built = Path.Combine(StandIns.Repo, "examples", "Plugin", "bin", "Debug", "net48", "ExamplePlugin.dll");
             string dll = InstallHelpers.NewFile("ExamplePlugin.dll");
@@ -113,9 +154,9 @@ namespace PrisaRix.Tests
                 PackageHelpers.Sign(built, dll);
             else
                 File.Copy(built, dll);
-            using (var key = Registry.LocalMachine.CreateSubKey(PluginKey + @"\Example"))
+            using (var key = Registry.LocalMachine.CreateSubKey(PluginKey + @"\" + name))
             {
-                key.SetValue(k.ConfigKey.PlugInName, "Example");
+                key.SetValue(k.ConfigKey.PlugInName, name);
                 key.SetValue(k.ConfigKey.PlugInLocation, dll);
             }
         }
@@ -123,9 +164,9 @@ namespace PrisaRix.Tests
         /// <summary>
         /// Serves the manifest and, unless exitCode is null, a package exiting with it.
         /// </summary>
-        private void Serve(bool silent, int? exitCode)
+        private void Serve(bool silent, int? exitCode, string version = "2.0.0.0")
         {
-            StandIns.Serve("Plugin/manifest.txt", "name=Torritix Example Tool\nversion=2.0.0.0\npackage=https://downloads.example/Plugin/ExampleTool.exe\n" +
+            StandIns.Serve("Plugin/manifest.txt", "name=Torritix Example Tool\nversion=" + version + "\npackage=https://downloads.example/Plugin/ExampleTool.exe\n" +
                 "plugin.host.issilent=" + (silent ? "true" : "false") + "\n");
             if (exitCode != null)
                 StandIns.Serve("Plugin/ExampleTool.exe", PackageHelpers.Build(exitCode.Value, _record).Bytes);

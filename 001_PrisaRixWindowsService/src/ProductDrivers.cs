@@ -150,14 +150,14 @@ namespace PrisaRix.WindowsService
             {
                 if (plugInList.Count > 0)
                 {
-                    var pluginHUToUpdate = new List<SystemUpdateInfo.UpdateInfo>();
                     Random rand = new Random();
                     foreach (var plugIn in plugInList)
                     {
+                        var pluginHUToUpdate = new List<SystemUpdateInfo.UpdateInfo>();
                         // Call PlugIn's PreUpdateCheck function for dynamic download location and ref versions of manifest/upgradelist
                         DownloadInfo dwlResponse = plugIn.PreUpdateCheck();
 
-                        if (dwlResponse.listResources.Count > 0)
+                        if (dwlResponse != null && dwlResponse.listResources != null && dwlResponse.listResources.Count > 0)
                         {
                             // Read in manifest files from downloads
                             var plugInFiles = PlugIn.GetManifestFiles(dwlResponse);
@@ -165,6 +165,8 @@ namespace PrisaRix.WindowsService
                             // Retrieve UpgradeList from the plugin
                             DownloadInfo plugInUpgradeList = plugIn.DoUpdateCheck(plugInFiles[0], plugInFiles[1]);
                             DownloadInfo updateDlI = plugIn.RefreshDownloadList(plugInUpgradeList);
+                            if (updateDlI == null)
+                                continue;
                            
                             if (updateDlI.options != null)
                             {
@@ -378,7 +380,7 @@ namespace PrisaRix.WindowsService
 
                     // Download file to local drive.  Downloaded file will be placed in the
                     // PrisaRix\System\Downloads folder.
-                    using (var webClient = new PrisaRixWebClient(nc: null))
+                    using (var webClient = new PrisaRixWebClient(nc: updateDlI.credentials))
                     {
                         webClient.DownloadFile(address: ri.resourceLocation, fileName: ri.absolutePath);
                     }

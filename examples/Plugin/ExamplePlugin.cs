@@ -1,6 +1,7 @@
 // Example plug-in (plug-ins are other programs, registered under the app key's "plugins" subkeys
 // and loaded by the service's PlugIn/PluginAdaptor): asks the service to fetch its manifest,
 // offers the packages the manifest names and installs them by running each one silently.
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -30,7 +31,7 @@ namespace PrisaRix.Examples
         }
 
         /// <summary>
-        /// Manifest lines are key=value: name, version, package (a URL, one line per package);
+        /// Manifest lines are key=value: name, version (a version number), package (a URL, one line per package);
         /// every other key is an option for the service, e.g. plugin.host.issilent=true.
         /// </summary>
         public DownloadInfo DoUpdateCheck(DownloadInfo manifests, DownloadInfo failed)
@@ -51,7 +52,7 @@ namespace PrisaRix.Examples
                 if (pair[0] == "name")
                     upgrade.applicationName = pair[1];
                 else if (pair[0] == "version")
-                    _version = pair[1];
+                    _version = new Version(pair[1]).ToString();
                 else if (pair[0] == "package")
                     upgrade.listResources.Add(Resource(pair[1]));
                 else

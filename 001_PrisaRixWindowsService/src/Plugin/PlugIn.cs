@@ -50,20 +50,18 @@ namespace PrisaRix.WindowsService.Plugin
 
                         if (File.Exists(path))
                         {
-                            // A failed signature check leaves the loop with break, so registry
-                            // keys after an unsigned DLL are not looked at at all.
+                            // A failed signature check skips this key; the keys after it are still
+                            // looked at.
                             if (FileUtils.IsSignedByTorritix(path) == false)
                             {
-                                break;
+                                continue;
                             }
 
                             ass = Assembly.LoadFrom(path);
                             if (ass == null)
                             {
                                 Log.WarnFormat("  PlugIn: Unable to load DLL {0}", path);
-                                // This also uses break, so a load failure stops the scan of the
-                                // remaining keys.
-                                break;
+                                continue;
                             }
 
                             found = false;
@@ -103,8 +101,13 @@ namespace PrisaRix.WindowsService.Plugin
                         else
                             Log.WarnFormat("  PlugIn {0} DLL {1} not found.", name, path);
                     }
-                    catch
-                    { 
+                    catch (Exception e)
+                    {
+                        Log.WarnFormat("  PlugIn: Unable to load plugIn from registry: {0}", e.Message);
+                    }
+                    finally
+                    {
+                        key?.Close();
                     }
                 }
             }

@@ -317,10 +317,9 @@ namespace PrisaRix.WindowsService.Plugin
             catch (Exception e)
             {
                 Log.WarnFormat("  PlugIn: Exception in DoUpdateCheck from DLL {0}: {1}", _plugInLocation, e.Message);
+                return null;
             }
 
-            // On an exception this returns the field, which may still hold a result from an
-            // earlier call, not null.
             return installInfo;
         }
 
@@ -380,6 +379,7 @@ namespace PrisaRix.WindowsService.Plugin
             catch (Exception e)
             {
                 Log.WarnFormat("  PlugIn: Exception in DoUpdateCheck from DLL {0}: {1}", _plugInLocation, e.Message);
+                return null;
             }
 
             return refreshedInstallInfo;

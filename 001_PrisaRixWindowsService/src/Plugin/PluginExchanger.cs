@@ -63,9 +63,9 @@ namespace PrisaRix.WindowsService.Plugin
 						// parse
 						pInfo.listResources.Add(ParseResourceInfo(respObj));
 						Log.DebugFormat("  PlugIn: Got resourceInfo {0}, {1}, {2}",
-							ParseResourceInfo(respObj).absolutePath,
-							ParseResourceInfo(respObj).resourceLocation,
-							ParseResourceInfo(respObj).signature);
+							ParseResourceInfo(respObj)?.absolutePath,
+							ParseResourceInfo(respObj)?.resourceLocation,
+							ParseResourceInfo(respObj)?.signature);
 					}
 				}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
@@ -162,6 +163,45 @@ namespace PrisaRix.Tests
                 Assert.True(client.Session.Initialize(1, k.WcfAuthKey));
                 Assert.Equal(polled, client.Session.RequestApplicationStatus().LastPollTime);
                 Assert.Contains("AppStateData.LastPollingTime is " + polled, _shared.Runner.Log());
+            }
+        }
+
+        private static ApplicationSettingsBase NewState()
+        {
+            return (ApplicationSettingsBase)Activator.CreateInstance(typeof(UpdateService).Assembly.GetType("PrisaRix.WindowsService.State"), true);
+        }
+
+        /// <summary>
+        /// A state file that is locked at the first load keeps the stored value; one cut off
+        /// takes the value set after the load.
+        /// </summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AStateFileThatCannotBeReadAtTheFirstLoadIsNotLost(bool locked)
+        {
+            _shared.Stop();
+            var marker = new DateTime(2001, 2, 3, 4, 5, 6);
+            byte[] saved = File.Exists(StateFiles[0]) ? File.ReadAllBytes(StateFiles[0]) : null;
+            try
+            {
+                var stored = NewState();
+                stored["LastPollingTime"] = marker;
+                stored.Save();
+                if (!locked)
+                    File.WriteAllText(StateFiles[0], "<?xml version=\"1.0\" encoding=\"utf-8\"?><settings><version>1</version><LastPollingTime>2001-");
+                var state = NewState();
+                using (locked ? new FileStream(StateFiles[0], FileMode.Open, FileAccess.ReadWrite, FileShare.None) : null)
+                    Assert.NotEqual(marker, state["LastPollingTime"]);
+                if (!locked)
+                    state["LastPollingTime"] = marker;
+                state.Save();
+                Assert.Equal(marker, NewState()["LastPollingTime"]);
+            }
+            finally
+            {
+                if (saved != null)
+                    File.WriteAllBytes(StateFiles[0], saved);
             }
         }
 

@@ -36,6 +36,7 @@ namespace PrisaRix.WindowsService
 
     private XmlDocument _settingsXML;
     private string _settingsClassName;
+    private bool _keepUnreadFile;
 
     #endregion
 
@@ -69,7 +70,8 @@ namespace PrisaRix.WindowsService
 
       try
       {        
-        SettingsXML.Save(Path.Combine(GetAppSettingsPath(), GetAppSettingsFilename()));
+        if (!_keepUnreadFile)
+          SettingsXML.Save(Path.Combine(GetAppSettingsPath(), GetAppSettingsFilename()));
       }
       catch (Exception)
       {
@@ -169,10 +171,15 @@ namespace PrisaRix.WindowsService
           {
             Log.Error(String.Format("Can't load settings file {0}",
               GetAppSettingsFilename()), ex);
+            // A file that could not be opened (locked, no access) still holds the stored
+            // settings: the defaults used meanwhile are not saved over it. A file that is not
+            // valid XML is replaced.
+            _keepUnreadFile = !(ex is XmlException);
           }
 
           if (!exists)
           {
+            _settingsXML.RemoveAll(); // What a failed load left, e.g. the declaration of a cut-off file
             XmlDeclaration dec = _settingsXML.CreateXmlDeclaration("1.0", "utf-8", string.Empty);
             _settingsXML.AppendChild(dec);
             XmlNode root = _settingsXML.CreateNode(XmlNodeType.Element, SettingsRoot, "");
@@ -265,6 +272,7 @@ namespace PrisaRix.WindowsService
 
     private XmlDocument _settingsXML;
     private string _settingsClassName;
+    private bool _keepUnreadFile;
 
     #endregion
 
@@ -298,7 +306,8 @@ namespace PrisaRix.WindowsService
 
       try
       {
-        SettingsXML.Save(Path.Combine(GetAppSettingsPath(), GetAppSettingsFilename()));
+        if (!_keepUnreadFile)
+          SettingsXML.Save(Path.Combine(GetAppSettingsPath(), GetAppSettingsFilename()));
       }
       catch (Exception)
       {
@@ -398,10 +407,15 @@ namespace PrisaRix.WindowsService
           {
             Log.Error(String.Format("Can't load settings file {0}",
               GetAppSettingsFilename()), ex);
+            // A file that could not be opened (locked, no access) still holds the stored
+            // settings: the defaults used meanwhile are not saved over it. A file that is not
+            // valid XML is replaced.
+            _keepUnreadFile = !(ex is XmlException);
           }
 
           if (!exists)
           {
+            _settingsXML.RemoveAll(); // What a failed load left, e.g. the declaration of a cut-off file
             XmlDeclaration dec = _settingsXML.CreateXmlDeclaration("1.0", "utf-8", string.Empty);
             _settingsXML.AppendChild(dec);
             XmlNode root = _settingsXML.CreateNode(XmlNodeType.Element, SettingsRoot, "");

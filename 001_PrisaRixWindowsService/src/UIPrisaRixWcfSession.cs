@@ -132,7 +132,12 @@ namespace PrisaRix.WindowsService
       {
         #region checking for security of connection
 
-        if (Clients.Count == 1)
+        List<UiPrisaRixWcfSession> clients;
+        lock (ClientsSync)
+        {
+          clients = Clients.ToList();
+        }
+        if (clients.Count == 1)
         {
           Log.Debug("Clients.Count == 1");
           if (key == "<THIRD_PARTY_AUTH_KEY>")
@@ -151,13 +156,13 @@ namespace PrisaRix.WindowsService
             }
           }
         }
-        else if (Clients.Count > 1)
+        else if (clients.Count > 1)
         {
           Log.Debug("Clients.Count > 1");
           int connectedApps = 0;
           string trayAppExePath = MiscUtils.IsOSx64() ? k.File.PrisaRixTrayAppInstallLocation64 : k.File.PrisaRixTrayAppInstallLocation32;
           List<uint> processIds = GetProcessIdFromExePath(trayAppExePath);
-          foreach (UiPrisaRixWcfSession ui in Clients)
+          foreach (UiPrisaRixWcfSession ui in clients)
           {
             if (ui._key == k.WcfAuthKey && processIds.Contains((uint) ui._processId))
             {
@@ -348,12 +353,15 @@ namespace PrisaRix.WindowsService
     private bool IsTrayAppConnected()
     {
       bool isTrayAppConnected = false;
-      foreach (var ui in Clients)
+      lock (ClientsSync)
       {
-        if (ui._key == k.WcfAuthKey)
+        foreach (var ui in Clients)
         {
-          isTrayAppConnected = true;
-          break;
+          if (ui._key == k.WcfAuthKey)
+          {
+            isTrayAppConnected = true;
+            break;
+          }
         }
       }
       return isTrayAppConnected;
@@ -366,7 +374,7 @@ namespace PrisaRix.WindowsService
     {
       lock (ClientsSync)
       {
-        foreach (var uiPrisaRixWcfSession in Clients)
+        foreach (var uiPrisaRixWcfSession in Clients.ToList())
         {
           if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChanel != null)
           {
@@ -379,7 +387,6 @@ namespace PrisaRix.WindowsService
               Log.ErrorFormat("Error in client callback (ServiceShuttingDown); disposing of client reference: {0}", ex.Message);
               // Assume the remote client is gone for some reason, and stop using it.
               uiPrisaRixWcfSession.Dispose();
-              break;
             }
           }
         }
@@ -390,7 +397,7 @@ namespace PrisaRix.WindowsService
     {
       lock (ClientsSync)
       {
-        foreach (var uiPrisaRixWcfSession in Clients)
+        foreach (var uiPrisaRixWcfSession in Clients.ToList())
         {
           if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChanel != null)
           {
@@ -403,7 +410,6 @@ namespace PrisaRix.WindowsService
               Log.ErrorFormat("Error in client callback (AboutToUpgrade); disposing of client reference: {0}", ex.Message);
               // Assume the remote client is gone for some reason, and stop using it.
               uiPrisaRixWcfSession.Dispose();
-              break;
             }
           }
         }
@@ -444,7 +450,7 @@ namespace PrisaRix.WindowsService
       Log.Debug("Asking Tray App to enable Auto Check for updates");
       lock (ClientsSync)
       {
-        foreach (var uiPrisaRixWcfSession in Clients)
+        foreach (var uiPrisaRixWcfSession in Clients.ToList())
         {
           if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChanel != null && uiPrisaRixWcfSession._key == k.WcfAuthKey)
           {
@@ -458,7 +464,6 @@ namespace PrisaRix.WindowsService
               Log.ErrorFormat("Error in client callback (EnableAutoCheckCallback); disposing of client reference: {0}", ex.Message);
               // Assume the remote client is gone for some reason, and stop using it.
               uiPrisaRixWcfSession.Dispose();
-              break;
             }
           }
         }
@@ -471,7 +476,7 @@ namespace PrisaRix.WindowsService
 
       lock (ClientsSync)
       {
-        foreach (var uiPrisaRixWcfSession in Clients)
+        foreach (var uiPrisaRixWcfSession in Clients.ToList())
         {
           if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChanel != null)
           {
@@ -484,7 +489,6 @@ namespace PrisaRix.WindowsService
               Log.ErrorFormat("Error in client callback (SetAppStateData); disposing of client reference: {0}", ex.Message);
               // Assume the remote client is gone for some reason, and stop using it.
               uiPrisaRixWcfSession.Dispose();
-              break;
             }
           }
         }

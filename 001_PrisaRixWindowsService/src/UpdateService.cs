@@ -96,7 +96,7 @@ namespace PrisaRix.WindowsService
 
             try
             {
-                FileUtils.SetNtfsPermissionsForEveryone(k.File.AppDataPath, FileSystemRights.FullControl, AccessControlType.Allow);
+                FileUtils.SetNtfsPermissionsForUsers(k.File.AppDataPath, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
             }
             catch (Exception ex)
             {
@@ -330,6 +330,8 @@ namespace PrisaRix.WindowsService
                         catch (Exception ex)
                         {
                             Log.ErrorFormat("Unable to get display name from uninstall registry key. {0}", ex.Message);
+                            if (subKey != null)
+                                subKey.Close();
                             continue;
                         }
                         
@@ -343,6 +345,7 @@ namespace PrisaRix.WindowsService
                             catch (Exception ex)
                             {
                                 Log.ErrorFormat("Unable to get version from uninstall registry key.{0}", ex.Message);
+                                subKey.Close();
                                 continue;
                             }
 
@@ -351,6 +354,11 @@ namespace PrisaRix.WindowsService
                             if (new AppVersionInfo(displayVersion).IsEqual(goodVersion))
                             {
                                 Log.DebugFormat("Found installed application '{0}'", displayName);
+                                subKey.Close();
+                                if (hklmx64 != null)
+                                    hklmx64.Close();
+                                if (hklmx86 != null)
+                                    hklmx86.Close();
                                 return false;
                             }
                         }
@@ -375,7 +383,7 @@ namespace PrisaRix.WindowsService
             PreStopOperations();
         }
 
-        bool checkingTrayApp = false;
+        int checkingTrayApp = 0;
 
         // When the service receives notice that the user has logged on or
         // off of the system.
@@ -406,9 +414,8 @@ namespace PrisaRix.WindowsService
 
         private void StartTrayApp()
         {    
-            if (!checkingTrayApp)
+            if (Interlocked.CompareExchange(ref checkingTrayApp, 1, 0) == 0)
             {
-                checkingTrayApp = true;
                 Log.Debug("Pinging tray app.");
                 if (!UiPrisaRixWcfSession.PingTrayApp())
                 {
@@ -417,7 +424,7 @@ namespace PrisaRix.WindowsService
                     ImpersonationHelper.LaunchDefaultTrayApp();
                 }
 
-                checkingTrayApp = false;
+                checkingTrayApp = 0;
             }
         }
 

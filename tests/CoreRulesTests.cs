@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using MiviRex;
 using PrisaRix.Core;
+using PrisaRix.WindowsService.Drivers.RemoteServices;
 using Xunit;
 
 namespace PrisaRix.Tests
@@ -35,8 +36,25 @@ namespace PrisaRix.Tests
             Assert.Equal(0, new BiosVersion("A07").CompareTo(new BiosVersion("A07")));
             Assert.Equal(1, new BiosVersion("1.10.0").CompareTo(new BiosVersion("1.9.2")));
             Assert.Equal(2, new BiosVersion("1.9.2").CompareTo(new BiosVersion("1.10.0")));
+            Assert.Equal(0, new BiosVersion("1.14.0").CompareTo(new BiosVersion("1.14.0")));
             Assert.True(new AppVersionInfo("1.9.0.0").IsLessThan("1.10.0.0"));
             Assert.True(new AppVersionInfo("2.0").IsGreaterThan("1.99.1"));
+        }
+
+        [Fact]
+        public void SalesCatalogPathsStartAtTheTopLevelItemAndFollowTheLatestLoad()
+        {
+            string code = Guid.NewGuid().ToString("N");
+            SalesCatalogItem category = null, product = null;
+            foreach (string name in new[] { "Laptops", "Notebooks" })
+            {
+                category = new SalesCatalogItem { Code = code, Name = name };
+                product = new SalesCatalogItem { Code = code + "-5430", Name = "Corvane 5430" };
+                product.SetParent(code);
+            }
+            Assert.Equal("Notebooks", category.FullName);
+            Assert.Equal("Notebooks/Corvane 5430", product.FullName);
+            Assert.Same(category, product.Parent);
         }
 
         [Fact]

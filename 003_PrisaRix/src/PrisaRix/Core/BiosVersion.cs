@@ -33,8 +33,9 @@ namespace PrisaRix.Core
                     return -1;
 
                 Version v1 = new Version(this.Version);
-                // Only a strictly higher dotted version returns 1; equal or lower returns 2.
+                // A strictly higher dotted version returns 1, an equal one 0, a lower one 2.
                 if (v1.CompareTo(new Version(other.Version)) == 1) return 1;
+                if (v1.CompareTo(new Version(other.Version)) == 0) return 0;
 
 
                 return 2;

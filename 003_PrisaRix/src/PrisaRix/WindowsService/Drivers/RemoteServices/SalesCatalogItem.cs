@@ -33,7 +33,7 @@ namespace PrisaRix.WindowsService.Drivers.RemoteServices
         #region Constructor
         public SalesCatalogItem()
         {
-            // Every instance joins the shared list and is never removed.
+            // Every instance joins the shared list. It leaves it when a later item takes its code.
             _AllItems.Add(this);
         }
         #endregion
@@ -48,17 +48,22 @@ namespace PrisaRix.WindowsService.Drivers.RemoteServices
         public string Code
         {
             get { return _Code; }
-            set { _Code = value; }
+            set
+            {
+                // A reloaded item replaces the earlier one with the same code, so parents resolve
+                // to the latest load and stale items are released.
+                _AllItems.RemoveAll(i => i != this && i.Code == value);
+                _Code = value;
+            }
         }
 
         public string FullName
         {
             get
             {
-                // Top-level entries yield an empty string, so the root's own name is never
-                // included: a child of root "A" named "B" gives "/B". The path is rebuilt on every
-                // read.
-                _FullName = (Parent == null ? "" : Parent.FullName + "/" + _Name);
+                // A top-level entry yields its own name: a child of root "A" named "B" gives "A/B".
+                // The path is rebuilt on every read.
+                _FullName = (Parent == null ? _Name : Parent.FullName + "/" + _Name);
                 return _FullName;
             }
         }
@@ -73,8 +78,8 @@ namespace PrisaRix.WindowsService.Drivers.RemoteServices
         {
             get
             {
-                // Linear search; the earliest-created entry whose Code matches wins when codes
-                // repeat.
+                // Linear search; codes do not repeat in the list, since a later item with the same
+                // code replaces the earlier one.
                 foreach (SalesCatalogItem i in AllItems)
                     if (i.Code == _Parent) return i;
 

@@ -548,12 +548,15 @@ namespace MiviRex
                     // Cuts off arguments after the executable. Example: "c:\\app\\b.exe -- %1"
                     // becomes "c:\\app\\b.exe".
                     if (!val.EndsWith("exe")) val = val.Substring(0, val.LastIndexOf(".exe") + 4);
-                    key.Close();
                 }
             }
             catch
             {
                 return String.Empty;
+            }
+            finally
+            {
+                if (key != null) key.Close();
             }
 
             return val;
@@ -867,10 +870,17 @@ namespace MiviRex
                         SYSTEMTIME oobeCompleteDate = new SYSTEMTIME();
                         int size = Marshal.SizeOf(oobeCompleteDate);
                         IntPtr ptr = Marshal.AllocHGlobal(size);
-                        // Copies exactly sizeof(SYSTEMTIME) bytes, 16 in all. A shorter value
-                        // throws, and the error is logged.
-                        Marshal.Copy(binarydate, 0, ptr, size);
-                        oobeCompleteDate = (SYSTEMTIME)Marshal.PtrToStructure(ptr, oobeCompleteDate.GetType());
+                        try
+                        {
+                            // Copies exactly sizeof(SYSTEMTIME) bytes, 16 in all. A shorter value
+                            // throws, and the error is logged.
+                            Marshal.Copy(binarydate, 0, ptr, size);
+                            oobeCompleteDate = (SYSTEMTIME)Marshal.PtrToStructure(ptr, oobeCompleteDate.GetType());
+                        }
+                        finally
+                        {
+                            Marshal.FreeHGlobal(ptr);
+                        }
                         // Written without zero padding. Example: 2015, 3, 7 gives "2015-3-7".
                         _ocd = oobeCompleteDate.Year + "-" + oobeCompleteDate.Month + "-" + oobeCompleteDate.Day;
                     }

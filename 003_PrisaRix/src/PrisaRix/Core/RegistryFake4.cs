@@ -142,10 +142,12 @@ namespace PrisaRix.Core
             {
                 string keyPath = path.Substring(0, separatorIndex);
                 string valueName = path.Substring(separatorIndex + 1);
-                RegistryKey keyFromKeyName = RegistryFake4.GetKeyFromKeyName(keyPath, view, isWritable);
-                if (keyFromKeyName != null)
+                using (RegistryKey keyFromKeyName = RegistryFake4.GetKeyFromKeyName(keyPath, view, isWritable))
                 {
-                    return keyFromKeyName.GetValue(valueName);
+                    if (keyFromKeyName != null)
+                    {
+                        return keyFromKeyName.GetValue(valueName);
+                    }
                 }
             }
             return null;

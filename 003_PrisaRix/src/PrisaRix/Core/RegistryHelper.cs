@@ -73,7 +73,7 @@ namespace PrisaRix.Core
                 {
                     // If the key is still null, create it.
                     if (subKey == null)
-                        DefaultBaseKey.CreateSubKey(DefaultSubKey);
+                        DefaultBaseKey.CreateSubKey(DefaultSubKey).Close();
                 }
             }
             catch (Exception ex)
@@ -348,10 +348,12 @@ namespace PrisaRix.Core
                         // A missing child key makes keys null, and the foreach throws. The method
                         // then returns null, not an empty list. The caller owns and must dispose
                         // the returned keys.
-                        RegistryKey keys = DefaultKey.OpenSubKey(subKey);
-                        foreach (var currentKey in keys.GetSubKeyNames())
-                            Subkeys.Add(keys.OpenSubKey(currentKey));
-                        return Subkeys;
+                        using (RegistryKey keys = DefaultKey.OpenSubKey(subKey))
+                        {
+                            foreach (var currentKey in keys.GetSubKeyNames())
+                                Subkeys.Add(keys.OpenSubKey(currentKey));
+                            return Subkeys;
+                        }
                     }
                 }
                 catch (Exception ex)

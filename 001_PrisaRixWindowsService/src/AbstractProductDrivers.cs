@@ -75,7 +75,7 @@ namespace PrisaRix.WindowsService
                     // An empty URL means neither download location answered. The first candidate
                     // with a reachable, not-yet-failed package is returned, and later ones are
                     // ignored.
-                    if (driver.DownloadUrl != string.Empty && !DUPAlreadyInstalled(driver.DownloadUrl))
+                    if (driver.DownloadUrl != string.Empty && !DUPAlreadyInstalled(driver.RemoteFilePath))
                         return driver;
                 }
             }
@@ -199,7 +199,7 @@ namespace PrisaRix.WindowsService
                         foreach (var currApp in concurrentList)
                         {
                             app = currApp;
-                            if(app.ApplicableLobs[0].ToUpper().Contains("ALL"))
+                            if(app.ApplicableSystemIds[0].ToUpper().Contains("ALL"))
                             {
                                 tempAppList.Add(app);
                                 break;
@@ -900,8 +900,7 @@ namespace PrisaRix.WindowsService
             {
                 while (driverList.Count > 0)
                 {
-                    var currDriver = new SystemUpdateInfo.UpdateInfo();
-                    currDriver.CatalogPosition = 0;
+                    var currDriver = driverList[0];
 
                     foreach (var driver in driverList)
                     {
@@ -991,6 +990,8 @@ namespace PrisaRix.WindowsService
                     catch (Exception e)
                     {
                         Log.ErrorFormat("Unable to get display name from uninstall registry key. {0}", e.Message);
+                        if (currSubKey != null)
+                            currSubKey.Close();
                         continue;
                     }
                     try
@@ -1000,6 +1001,7 @@ namespace PrisaRix.WindowsService
                     catch (Exception e)
                     {
                         Log.ErrorFormat("Unable to get version from uninstall registry key.{0}", e.Message);
+                        currSubKey.Close();
                         continue;
                     }
 
@@ -1012,6 +1014,11 @@ namespace PrisaRix.WindowsService
                         if (oldAppName.ToUpper().Contains(displayName.ToUpper()))//We found the installed application
                         {
                             Log.DebugFormat("Found installed application '{0}', version {1}", displayName, oldAppVersion);
+                            currSubKey.Close();
+                            if (currKey32 != null)
+                                currKey32.Close();
+                            if (currKey64 != null)
+                                currKey64.Close();
                             
                             var appInfo = new AppVersionInfo(oldAppVersion);
                             if (appInfo.IsLessThan(availableAppVersion))

@@ -98,7 +98,7 @@ namespace PrisaRix.WindowsService
                     int matchScore = 4;
                     string serialCode = "";
 
-                    string[] words = biosName.ToUpper()[0]=='M' || biosName.ToUpper().Contains("AURORA") ? new string[] { biosName.ToUpper().Substring(0, biosName.ToUpper().IndexOf('R')), biosName.ToUpper().Substring(biosName.ToUpper().IndexOf('R')) } : biosName.ToUpper().Split(' ');
+                    string[] words = biosName.ToUpper().IndexOf('R') >= 0 && (biosName.ToUpper()[0]=='M' || biosName.ToUpper().Contains("AURORA")) ? new string[] { biosName.ToUpper().Substring(0, biosName.ToUpper().IndexOf('R')), biosName.ToUpper().Substring(biosName.ToUpper().IndexOf('R')) } : biosName.ToUpper().Split(' ');
                     foreach (string word in words)
                     {
                         var numMatch = new System.Text.RegularExpressions.Regex(@"\d+").Match(word);
@@ -346,9 +346,10 @@ namespace PrisaRix.WindowsService
                         reader = webClient.OpenRead(tempFile);
                     }
 
-                    var zipStream = new GZipStream(reader, CompressionMode.Decompress);
-                    doc.Load(zipStream);
-                    zipStream.Close();
+                    using (var zipStream = new GZipStream(reader, CompressionMode.Decompress))
+                    {
+                        doc.Load(zipStream);
+                    }
                 }
                 try
                 {
@@ -558,7 +559,7 @@ namespace PrisaRix.WindowsService
                                             string hardwareId = devicePnP.Contains("\\") ? devicePnP.Split('\\')[1] : devicePnP;
                                             var hardwareIdItems = hardwareId.Split('&');
 
-                                            if (!hardwareIdItems[0].ToUpper().Contains("VEN") || hardwareIdItems[0].ToUpper().Contains("VID"))
+                                            if (!hardwareIdItems[0].ToUpper().Contains("VEN") && !hardwareIdItems[0].ToUpper().Contains("VID"))
                                             {
                                                 for (int i = 1; i < hardwareIdItems.Length; i++)
                                                 {
@@ -701,7 +702,10 @@ namespace PrisaRix.WindowsService
                         reader = webClient.OpenRead(tempFile);
                     }
 
-                    doc.Load(reader);
+                    using (reader)
+                    {
+                        doc.Load(reader);
+                    }
                 }
                 try
                 {

@@ -27,6 +27,9 @@ namespace PrisaRix.WindowsService.Scanning
         private const int INVALID_HANDLE_VALUE = -1;
         private const int ERROR_INSUFFICIENT_BUFFER = 122;
 
+        [DllImport("setupapi.dll", SetLastError = true)]
+        private static extern bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet);
+
         /// <summary>
         /// Order matters for the last step: GetFirmwareDevices appends to the pnpDevices list, so
         /// that list must already exist when it runs. A firmware entry, when one is found, is
@@ -182,7 +185,7 @@ namespace PrisaRix.WindowsService.Scanning
                             byte[] lpValue = new byte[MAX_PROP_BUFFER_SIZE];
                             IntPtr VoidDrvInfo = Win32Helper.SetupDiGetClassDevs(IntPtr.Zero, IntPtr.Zero,
                                 IntPtr.Zero, (DIGCF_ALLCLASSES | DIGCF_PRESENT));
-                            if (VoidDrvInfo.ToInt32() != INVALID_HANDLE_VALUE)
+                            if (VoidDrvInfo.ToInt64() != INVALID_HANDLE_VALUE)
                             {
                                 var getPropType = new List<SetupDiGetDeviceRegistryPropertyEnum>();
                                 getPropType.Add(SetupDiGetDeviceRegistryPropertyEnum.SPDRP_HARDWAREID);
@@ -199,6 +202,7 @@ namespace PrisaRix.WindowsService.Scanning
                                     DeviceInfoData.cbSize = (uint) Marshal.SizeOf(DeviceInfoData);
                                     bool retval = true;
                                     uint dwMemberIdx = 0;
+                                    int countBeforePass = pnpDevice.pciInfo.Count;
                                     while (retval)
                                     {
                                         retval = Win32Helper.SetupDiEnumDeviceInfo(VoidDrvInfo, dwMemberIdx, ref DeviceInfoData);
@@ -266,13 +270,13 @@ namespace PrisaRix.WindowsService.Scanning
                                                                         ? str.Split('\\')[1]
                                                                         : str;
                                                                     var tmpStringArray = stringCode.Split('&');
-                                                                    // When the first field is not a VEN field, or it
-                                                                    // contains VID, every field shifts left by one and
-                                                                    // the last element stays duplicated. For example,
-                                                                    // "VID_1234&PID_5678" becomes
-                                                                    // ["PID_5678","PID_5678"].
-                                                                    if (!tmpStringArray[0].ToUpper().Contains("VEN") ||
-                                                                        tmpStringArray[0].ToUpper().Contains("VID"))
+                                                                    // When the first field is neither a VEN nor a VID
+                                                                    // field, every field shifts left by one and the
+                                                                    // last element stays duplicated. For example,
+                                                                    // "FUNC_01&VEN_10EC&DEV_0257" becomes
+                                                                    // ["VEN_10EC","DEV_0257","DEV_0257"].
+                                                                    if (!tmpStringArray[0].ToUpper().Contains("VEN") &&
+                                                                        !tmpStringArray[0].ToUpper().Contains("VID"))
                                                                     {
                                                                         for (int j = 1; j < tmpStringArray.Length; j++)
                                                                         {
@@ -420,7 +424,7 @@ namespace PrisaRix.WindowsService.Scanning
                                         }
                                         // Stops scanning devices for this pass as soon as one
                                         // device produced codes.
-                                        if (pnpDevice.pciInfo.Count > 0)
+                                        if (pnpDevice.pciInfo.Count > countBeforePass)
                                         {
                                             break;
                                         }
@@ -434,6 +438,7 @@ namespace PrisaRix.WindowsService.Scanning
                                 {
                                     pnpDevices.Add(pnpDevice);
                                 }
+                                SetupDiDestroyDeviceInfoList(VoidDrvInfo);
                             }
                         }
                         catch
@@ -527,10 +532,13 @@ namespace PrisaRix.WindowsService.Scanning
                 int retval = Win32Helper.CDCI_CreateByCdciType((UInt32)DEVICE_TYPE.CDCI_DEVTYPE_USB_HID, handle);
 
                 // Connect to device
-                if (retval != 0)
+                if (retval == 0)
                     retval = Win32Helper.CDCI_Connect(handle);           
                 if (retval != 0)
+                {
+                    Win32Helper.CDCI_Uninitialize(handle);
                     return false;
+                }
 
                 // Power off device
                 Win32Helper.CDCI_PowerOff(handle, (UInt16)0, 3000);

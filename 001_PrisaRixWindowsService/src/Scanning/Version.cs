@@ -83,7 +83,7 @@ namespace PrisaRix.WindowsService.Scanning
                 }
                 
             }
-            return 0;
+            return VersionParts.Count < other.VersionParts.Count ? -1 : 0;
         }
 
         private void Parse(string version)

@@ -38,8 +38,8 @@ static char hardwareIds[MAX_DEVICES][MAX_ID];
 static char compatibleIds[MAX_DEVICES][MAX_ID];
 static unsigned int deviceCount;
 
-/* The caller keeps one set at a time and never destroys it, so the handle is a plain nonzero
- * value and the set lives in the arrays above. */
+/* The caller keeps one set at a time and destroys it before the next, so the handle is a plain
+ * nonzero value and the set lives in the arrays above. */
 #define DEVICE_SET ((void *)(intptr_t)1)
 
 /* Copies the text of <Property Name="name" ...>text</Property> inside [start, end) into out,
@@ -106,6 +106,11 @@ void *SetupDiGetClassDevs(const void *classGuid, const void *enumerator, void *h
 {
     load_devices();
     return DEVICE_SET;
+}
+
+int SetupDiDestroyDeviceInfoList(void *deviceInfoSet)
+{
+    return 1;
 }
 
 int SetupDiEnumDeviceInfo(void *deviceInfoSet, unsigned int memberIndex, SP_DEVINFO_DATA *deviceInfoData)

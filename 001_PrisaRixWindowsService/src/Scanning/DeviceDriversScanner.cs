@@ -27,9 +27,6 @@ namespace PrisaRix.WindowsService.Scanning
         private const int INVALID_HANDLE_VALUE = -1;
         private const int ERROR_INSUFFICIENT_BUFFER = 122;
 
-        [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet);
-
         /// <summary>
         /// Order matters for the last step: GetFirmwareDevices appends to the pnpDevices list, so
         /// that list must already exist when it runs. A firmware entry, when one is found, is
@@ -438,7 +435,7 @@ namespace PrisaRix.WindowsService.Scanning
                                 {
                                     pnpDevices.Add(pnpDevice);
                                 }
-                                SetupDiDestroyDeviceInfoList(VoidDrvInfo);
+                                Win32Helper.SetupDiDestroyDeviceInfoList(VoidDrvInfo);
                             }
                         }
                         catch

@@ -46,6 +46,7 @@ namespace PrisaRix.Tests
         [InlineData("other signer", -5)]
         [InlineData("checksum", -4)]
         [InlineData("size", -100)]
+        [InlineData("folder in its place", -6)]
         public void AnInvalidFileEndsAsDownloadFailedRemovedAndDeleted(string fault, int exitCode)
         {
             var catalog = DownloadHelpers.TwoUpdates();
@@ -56,6 +57,8 @@ namespace PrisaRix.Tests
                 DownloadHelpers.SetAppAttribute("FileChecksum", new string('A', 64));
             if (fault == "size")
                 DownloadHelpers.SetAppAttribute("FileSize", (catalog.Apps[0].Bytes.Length + 1).ToString());
+            if (fault == "folder in its place")
+                Directory.CreateDirectory(DownloadHelpers.AppPath);
             StandIns.ClearTelemetry();
             using (var service = new ServiceRunner())
             {
@@ -70,6 +73,9 @@ namespace PrisaRix.Tests
                     Assert.Equal(exitCode.ToString(), failed["exitCode"]);
                     Assert.Equal(new[] { "Intel Wi-Fi 6E AX211 Driver" }, client.Session.RequestApplicationStatus().Updates.Select(u => u.Name));
                     Assert.False(File.Exists(DownloadHelpers.AppPath));
+                    // The transfer could not be completed into its file: the job is reported failed.
+                    if (fault == "folder in its place")
+                        Assert.Contains(DownloadHelpers.AppFile + "'. Reason:", service.Log());
                 }
             }
         }

@@ -104,7 +104,16 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
             if (job != null)
             {
                 String url = dd.DownloadUrl;
-                job.AddFile(url, destination);
+                try
+                {
+                    job.AddFile(url, destination);
+                }
+                catch
+                {
+                    // A job whose file was refused is not left in the BITS queue.
+                    job.Cancel();
+                    throw;
+                }
 
                 result.JobInterface = job;
                 result.SetGuid(jobGuid);
@@ -298,15 +307,11 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
                         catch (Exception e)
                         {
                             Log.Error("Error completing job; attempting to cancel job.", e);
-                            try
-                            {
-                                job.Delete();
-                                RemoveJobFromMap(job);
-                            }
-                            catch (Exception) { } // the job may already be gone
+                            // Reported as failed; the failure's handler cancels the job.
+                            ReportAndRemoveFailedJob(job, DownloadErrorType.Unknown, e.Message);
+                            return;
                         }
-                    // Set even when Complete failed, so this job gets no further callbacks and is
-                    // still reported as acknowledged.
+                    // Set so this job gets no further callbacks.
                     job.Ignored = true;
                     job.UpdateState(GenericDownloadState.Acknowledged);
                     _callbackHandler.OnDownloadAcknowledged(job);

@@ -172,8 +172,8 @@ namespace PrisaRix.WindowsService
 				//System.IO.DriveInfo provides more detail than is exposed in HD DISK         
 				DriveInfo[] diList = System.IO.DriveInfo.GetDrives();
 
-				// Index of the physical disk is used directly as a position in the DriveInfo
-				// array, and a missing Index counts as 0.
+				// Each physical disk is matched to the DriveInfo of its first lettered volume,
+				// found through the disk's partitions.
 				ManagementObjectSearcher moDriveSearcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_DiskDrive");
 				foreach (ManagementObject moDrive in moDriveSearcher.Get())
 				{
@@ -189,17 +189,21 @@ namespace PrisaRix.WindowsService
 						if (InterfaceType != "")
 							DriveNode.SetAttribute("InterfaceType", InterfaceType);
 
-						// An index at or past the array length, or a volume that is not ready
+						// A disk without a lettered volume, or a volume that is not ready
 						// (TotalSize and DriveFormat throw), drops only this Drive element through
 						// the inner catch.
-						uint index = (uint)(moDrive["Index"] != null ? ((uint)moDrive["Index"]) : 0);
+						DriveInfo di = null;
+						foreach (ManagementObject moPartition in new ManagementObjectSearcher("root\\CIMV2", "ASSOCIATORS OF {Win32_DiskDrive.DeviceID='" + moDrive["DeviceID"] + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition").Get())
+							foreach (ManagementObject moVolume in new ManagementObjectSearcher("root\\CIMV2", "ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + moPartition["DeviceID"] + "'} WHERE AssocClass = Win32_LogicalDiskToPartition").Get())
+								if (di == null)
+									di = Array.Find(diList, d => d.Name.StartsWith(moVolume["DeviceID"] as string));
 						if (InterfaceType != "")
 							DriveNode.SetAttribute("InterfaceType", InterfaceType);
-						DriveNode.SetAttribute("MappedDrive", diList[index].Name);
-						DriveNode.SetAttribute("TotalSize", Convert.ToString(diList[index].TotalSize));
-						DriveNode.SetAttribute("AvailableFreeSpace", Convert.ToString(diList[index].AvailableFreeSpace));
-						DriveNode.SetAttribute("DriveFormat", diList[index].DriveFormat);
-						DriveNode.SetAttribute("DriveType", diList[index].DriveType.ToString());
+						DriveNode.SetAttribute("MappedDrive", di.Name);
+						DriveNode.SetAttribute("TotalSize", Convert.ToString(di.TotalSize));
+						DriveNode.SetAttribute("AvailableFreeSpace", Convert.ToString(di.AvailableFreeSpace));
+						DriveNode.SetAttribute("DriveFormat", di.DriveFormat);
+						DriveNode.SetAttribute("DriveType", di.DriveType.ToString());
 
 						DrivesNode.AppendChild(DriveNode);
 					}
@@ -393,9 +397,10 @@ namespace PrisaRix.WindowsService
 					DriverNode.SetAttribute("Name", DriverName);
 					DriverNode.SetAttribute("PnPID", PNPID);
 					DriverNode.SetAttribute("Version", DriverVer);
-					// Keeps the yyyymmdd part of the DMTF date. This sits outside the inner try,
-					// so a value shorter than eight characters drops the whole Drivers element.
-					DriverNode.SetAttribute("ReleaseDate", DriverDate.Substring(0,8));
+					// Keeps the yyyymmdd part of the DMTF date; a missing date stays empty. This sits
+					// outside the inner try, so a value of one to seven characters drops the whole
+					// Drivers element.
+					DriverNode.SetAttribute("ReleaseDate", DriverDate != "" ? DriverDate.Substring(0,8) : DriverDate);
 
 					DriversNode.AppendChild(DriverNode);
 				}
@@ -467,6 +472,7 @@ namespace PrisaRix.WindowsService
 					SystemEventErrorsNode.AppendChild(SystemEventNode);
 				}
 			}
+			SystemEventLog.Dispose();
 			EventErrorsNode.AppendChild(SystemEventErrorsNode);
 
 			//Application Events
@@ -488,10 +494,11 @@ namespace PrisaRix.WindowsService
 					ApplicationEventErrorsNode.AppendChild(ApplicationEventNode);
 				}
 			}
+			SystemEventLog.Dispose();
 			EventErrorsNode.AppendChild(ApplicationEventErrorsNode);
 
 			//Security Events
-			XmlElement SecurityEventErrorsNode = xmlDoc.CreateElement("SystemEventErrors");
+			XmlElement SecurityEventErrorsNode = xmlDoc.CreateElement("SecurityEventErrors");
 
 			SystemEventLog = new EventLog("security", ".");
 
@@ -501,7 +508,7 @@ namespace PrisaRix.WindowsService
 			{
 				if (mySecurityEvent.EntryType == EventLogEntryType.Error)
 				{
-					XmlElement SecurityEventNode = xmlDoc.CreateElement("SystemEventError");
+					XmlElement SecurityEventNode = xmlDoc.CreateElement("SecurityEventError");
 					SecurityEventNode.SetAttribute("EventID", mySecurityEvent.InstanceId.ToString());
 					SecurityEventNode.SetAttribute("Source", mySecurityEvent.Source);
 					SecurityEventNode.SetAttribute("TimeGenerated", mySecurityEvent.TimeGenerated.ToShortDateString() + " " + mySecurityEvent.TimeGenerated.ToShortTimeString());
@@ -509,6 +516,7 @@ namespace PrisaRix.WindowsService
 					SecurityEventErrorsNode.AppendChild(SecurityEventNode);
 				}
 			}
+			SystemEventLog.Dispose();
 			EventErrorsNode.AppendChild(SecurityEventErrorsNode);
 			SnapShotNode.AppendChild(EventErrorsNode);
 

@@ -740,8 +740,11 @@ namespace PrisaRix.WindowsService
                             }
                         }
                     }
-                    catch
-                    { }
+                    catch (Exception ex)
+                    {
+                        Log.Error("BIOS installation failed", ex);
+                        AppStateData.AppState = AppState.InstallationComplete;
+                    }
                 }
             }
         }
@@ -1781,7 +1784,7 @@ namespace PrisaRix.WindowsService
                     break;
                 }
             }
-            updateInfo.Installed = true;
+            updateInfo.Installed = arg.Installed;
             updateInfo.Status = UpdateStatus.Completed;
             AppStateData = appState;
 

@@ -15,15 +15,14 @@ namespace PrisaRix.WinSvcAdmin
 
             try
             {
-                ServiceControllerStatus svcStatus = WinServiceUtils.GetServiceStatus("PrisaRix");
+                ServiceControllerStatus svcStatus = WinServiceUtils.GetServiceStatus(k.WinSvcName);
                 Log.DebugFormat("WinSvcAdmin: Windows Service status is '{0}'.", svcStatus);
 
                 Log.Info("Attempting to start windows service.");
-                WinServiceUtils.StartService("PrisaRix");
-                // Read the status again after StartService so the log shows the state after the
-                // attempt; what that reports depends on whether StartService waits for the
-                // service, which this code does not show.
-                svcStatus = WinServiceUtils.GetServiceStatus("PrisaRix");
+                WinServiceUtils.StartService(k.WinSvcName);
+                // Read the status again after StartService, which waits up to 30 seconds for the
+                // service to run, so the log shows the state after the attempt.
+                svcStatus = WinServiceUtils.GetServiceStatus(k.WinSvcName);
                 Log.DebugFormat("WinSvcAdmin: Windows Service status is now '{0}'.", svcStatus);
             }
             catch (Exception ex)

@@ -30,8 +30,7 @@ namespace MiviRex
             // stripped.
             string stringToHash = sb.ToString().TrimEnd(new char[] { '|' });
 
-            string hashedVal = ComputeHash(secretKey, stringToHash);
-            return hashedVal;
+            return ComputeHash(secretKey, stringToHash);
         }
 
         public static string ComputeHash(string secretKey, string stringToHash)
@@ -65,9 +64,7 @@ namespace MiviRex
                 else
                     sb.AppendFormat("{0}={1}|", key, nvc[key]);
             }
-            string stringToHash = sb.ToString().TrimEnd(new char[] { '|' });
-
-            return stringToHash;
+            return sb.ToString().TrimEnd(new char[] { '|' });
         }
     }
 }

@@ -26,8 +26,7 @@ namespace PrisaRix.Core
             GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
             try
             {
-                T msg = (T) Marshal.PtrToStructure(handle.AddrOfPinnedObject() + offset, typeof (T));
-                return msg;
+                return (T) Marshal.PtrToStructure(handle.AddrOfPinnedObject() + offset, typeof (T));
             }
             finally
             {

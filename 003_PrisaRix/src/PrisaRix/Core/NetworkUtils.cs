@@ -115,8 +115,7 @@ namespace PrisaRix.Core
                 // otherwise, return the proxy Uri.
                 if (!bypassed)
                 {
-                    Uri Uproxy = webProxy.GetProxy(testUri);
-                    return Uproxy;
+                    return webProxy.GetProxy(testUri);
                 }
             }
             catch (Exception ex)

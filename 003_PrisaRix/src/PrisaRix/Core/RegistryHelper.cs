@@ -296,8 +296,7 @@ namespace PrisaRix.Core
 
                 if (cKey != null)
                 {
-                    var v = cKey.GetValue(valueName);
-                    return v;
+                    return cKey.GetValue(valueName);
                 }
             }
             catch (Exception ex)

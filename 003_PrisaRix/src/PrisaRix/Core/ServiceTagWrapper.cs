@@ -14,8 +14,7 @@ namespace PrisaRix.Core
         /// </summary>
         public static string GetServiceTag()
         {
-            string serviceTag = _GetServiceTag();
-            return serviceTag;
+            return _GetServiceTag();
         }
     }
 }

@@ -219,10 +219,10 @@ namespace MiviRex
                     {
                         // Only a structure whose type byte is 208 yields the value. Bytes 8 and 9
                         // of that structure are read as a little-endian 16-bit number.
-                        if (smData[i] == (byte)208)
+                        if (smData[i] == 208)
                         {
-                            int hbyte = (int)smData[i + 9];
-                            int lbyte = (int)smData[i + 8];
+                            int hbyte = smData[i + 9];
+                            int lbyte = smData[i + 8];
                             // Example: high byte 0x04 and low byte 0x7A give 4 * 256 + 122 = 1146,
                             // which is formatted as "047A".
                             tVersion = (short)(hbyte * 256 + lbyte);

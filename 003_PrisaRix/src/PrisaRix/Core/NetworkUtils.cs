@@ -280,7 +280,7 @@ namespace PrisaRix.Core
                         // GetOwnerSid fills ownerInfo[0] through the WMI out parameter. If it
                         // fails, that slot stays null, and the null != "" test breaks out with a
                         // null SID.
-                        process.InvokeMethod("GetOwnerSid", (Object[])ownerInfo);
+                        process.InvokeMethod("GetOwnerSid", ownerInfo);
                         usersid = ownerInfo[0];
                         if (usersid != "") break;
                     }

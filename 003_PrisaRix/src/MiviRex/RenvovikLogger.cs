@@ -341,7 +341,7 @@ namespace MiviRex
                     using (MemoryStream memstream = decryptMessageQueueFile(MessageQueuePath))
                         messageQueue = (MessageQueue)GenSerializer.Deserialize(memstream);
 
-                    if (messageQueue.NumOfMessagesQueued >= 200)
+                    if (messageQueue.NumOfMessagesQueued >= k.MaxNumberMessagesInQueue)
                     {
                         //file is too large, delete one message before adding a new one
                         MessageQueue newMessageQueue = new MessageQueue();

@@ -28,7 +28,7 @@ namespace MiviRex
         private static string _serviceTag = String.Empty;
         private static string _platformName = String.Empty;
         private static string _platformId = String.Empty;
-        private static string _eulaAcceptedSring = String.Empty;
+        private static string _eulaAcceptedString = String.Empty;
         private static string _languageCultureName = String.Empty;
         private static Browser _browser = null;
         private static string _osTypeId = String.Empty;
@@ -39,9 +39,9 @@ namespace MiviRex
         private static string _biosVersion = String.Empty;
         private static string _cpuName = String.Empty;
         private static string _geoId = String.Empty;
-        private static string _dnv = String.Empty;
-        private static string _ocd = String.Empty;
-        private static string _isTd = String.Empty;
+        private static string _dotNetVersions = String.Empty;
+        private static string _oobeCompleteDate = String.Empty;
+        private static string _isTestDevice = String.Empty;
         private static readonly ILog Log = Logging.GetWinServiceLogger();
 
         private static class InfoHeaderKeys
@@ -375,15 +375,15 @@ namespace MiviRex
                 // previous value is kept in OldST.bin.
                 if (MiscUtils.ValidateServiceTag(_serviceTag))
                 {
-                    String oldS = "";
-                    if ((oldS = FileUtils.ReadFromLocalFile("ST.bin")) == "")
+                    String oldServiceTag = "";
+                    if ((oldServiceTag = FileUtils.ReadFromLocalFile("ST.bin")) == "")
                         FileUtils.WriteToLocalFile(_serviceTag, "ST.bin");
                     else
                     {
-                        if (oldS.Trim() != _serviceTag.Trim())
+                        if (oldServiceTag.Trim() != _serviceTag.Trim())
                         {
                             FileUtils.WriteToLocalFile(_serviceTag, "ST.bin");
-                            FileUtils.WriteToLocalFile(oldS.Trim(), "OldST.bin");
+                            FileUtils.WriteToLocalFile(oldServiceTag.Trim(), "OldST.bin");
                         }
                     }
                 }
@@ -411,18 +411,18 @@ namespace MiviRex
         {
             try
             {
-                if (_eulaAcceptedSring == String.Empty)
+                if (_eulaAcceptedString == String.Empty)
                 {
                     // The Win7 check runs first and short-circuits, so the XML file is read only
                     // when the registry flag is not "true".
-                    _eulaAcceptedSring = UserHasAgreedToPrisaRixsWin7() || UserHasAgreedToPrisaRixsWin8() ? "1" : "0";
+                    _eulaAcceptedString = UserHasAgreedToPrisaRixsWin7() || UserHasAgreedToPrisaRixsWin8() ? "1" : "0";
                 }
             }
             catch (Exception e)
             {
                 Log.Error("Error getting EULA value.", e);
             }
-            return _eulaAcceptedSring;
+            return _eulaAcceptedString;
         }
 
         public static bool UserHasAgreedToPrisaRixsWin7()
@@ -740,19 +740,19 @@ namespace MiviRex
         {
             try
             {
-                if (_dnv == String.Empty)
+                if (_dotNetVersions == String.Empty)
                 {
-                    foreach (Version zVERSION in DeviceInfo.InstalledDotNetVersions())
-                        _dnv += zVERSION + " ";
+                    foreach (Version version in DeviceInfo.InstalledDotNetVersions())
+                        _dotNetVersions += version + " ";
 
-                    _dnv = _dnv.Trim();
+                    _dotNetVersions = _dotNetVersions.Trim();
                 }
             }
             catch (Exception e)
             {
                 Log.Error("Error getting .NET Versions.", e);
             }
-            return _dnv;
+            return _dotNetVersions;
         }
 
         static public string GetIsTestDevice()
@@ -762,18 +762,18 @@ namespace MiviRex
                 // Only the value "1" is cached. When the device is not a test device the field
                 // stays empty and the check repeats on each call. After an exception "0" is
                 // cached.
-                if (_isTd == String.Empty)
+                if (_isTestDevice == String.Empty)
                 {
                     if (Win32Helper.IsTestDevice())
-                        _isTd = "1";
+                        _isTestDevice = "1";
                 }
             }
             catch (Exception e)
             {
-                _isTd = "0";
+                _isTestDevice = "0";
                 Log.Error("Error getting test device flag.", e);
             }
-            return _isTd;
+            return _isTestDevice;
         }
 
         static public string GetCsup()
@@ -794,34 +794,34 @@ namespace MiviRex
 
         static public Collection<Version> InstalledDotNetVersions()
         {
-            var zInstalledVersions = new Collection<Version>();
+            var installedVersions = new Collection<Version>();
 
-            RegistryKey zRegKeyNdpNode = Registry.LocalMachine.
+            RegistryKey ndpKey = Registry.LocalMachine.
                 OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP");
 
-            if (zRegKeyNdpNode != null)
+            if (ndpKey != null)
             {
-                string[] zSubVersionNames = zRegKeyNdpNode.GetSubKeyNames();
+                string[] subVersionNames = ndpKey.GetSubKeyNames();
 
-                foreach (string zSubVersionName in zSubVersionNames)
+                foreach (string subVersionName in subVersionNames)
                 {
                     // Each version key is checked at three levels: the key itself, then its Client
                     // and Full subkeys. The same version reported at several levels is added only
                     // once.
-                    GetDotNetVersion(zRegKeyNdpNode.OpenSubKey(zSubVersionName), zSubVersionName, zInstalledVersions);
+                    GetDotNetVersion(ndpKey.OpenSubKey(subVersionName), subVersionName, installedVersions);
 
                     // This chain throws if the subkey itself fails to open. Such an exception
                     // propagates to GetDotNetVersions, which logs it and keeps whatever was
                     // collected so far.
-                    GetDotNetVersion(zRegKeyNdpNode.
-                        OpenSubKey(zSubVersionName).OpenSubKey("Client"), zSubVersionName, zInstalledVersions);
+                    GetDotNetVersion(ndpKey.
+                        OpenSubKey(subVersionName).OpenSubKey("Client"), subVersionName, installedVersions);
 
-                    GetDotNetVersion(zRegKeyNdpNode.
-                        OpenSubKey(zSubVersionName).OpenSubKey("Full"), zSubVersionName, zInstalledVersions);
+                    GetDotNetVersion(ndpKey.
+                        OpenSubKey(subVersionName).OpenSubKey("Full"), subVersionName, installedVersions);
                 }
             }
 
-            return zInstalledVersions;
+            return installedVersions;
         }
 
         private static void GetDotNetVersion(RegistryKey parentKey, string subVersionName,
@@ -830,8 +830,8 @@ namespace MiviRex
             // Only keys with Install equal to "1" count.
             if (parentKey != null)
             {
-                string zInstall = Convert.ToString(parentKey.GetValue("Install"));
-                if (zInstall == "1")
+                string install = Convert.ToString(parentKey.GetValue("Install"));
+                if (install == "1")
                 {
                     string versionName = Convert.ToString(parentKey.GetValue("Version"));
 
@@ -857,7 +857,7 @@ namespace MiviRex
         
         public static string GetOobeCompleteDate()
         {
-            if (_ocd == String.Empty)
+            if (_oobeCompleteDate == String.Empty)
             {
                 try
                 {
@@ -882,7 +882,7 @@ namespace MiviRex
                             Marshal.FreeHGlobal(ptr);
                         }
                         // Written without zero padding. Example: 2015, 3, 7 gives "2015-3-7".
-                        _ocd = oobeCompleteDate.Year + "-" + oobeCompleteDate.Month + "-" + oobeCompleteDate.Day;
+                        _oobeCompleteDate = oobeCompleteDate.Year + "-" + oobeCompleteDate.Month + "-" + oobeCompleteDate.Day;
                     }
                 }
                 catch (Exception e)
@@ -891,7 +891,7 @@ namespace MiviRex
                 }
 
             }
-            return _ocd;
+            return _oobeCompleteDate;
         }
 
     }

@@ -194,10 +194,10 @@ namespace MiviRex
             bool bypass = proxy.IsBypassed(new Uri(baseUrl));
             if (!bypass)
             {
-                Uri w = proxy.GetProxy(new Uri(baseUrl));
-                var WebProxy = new WebProxy(w);
-                WebProxy.Credentials = CredentialCache.DefaultCredentials;
-                request.Proxy = WebProxy;
+                Uri proxyUri = proxy.GetProxy(new Uri(baseUrl));
+                var webProxy = new WebProxy(proxyUri);
+                webProxy.Credentials = CredentialCache.DefaultCredentials;
+                request.Proxy = webProxy;
             }
             return request;
         }
@@ -311,10 +311,10 @@ namespace MiviRex
             bool bypass = proxy.IsBypassed(new Uri(baseUrl));
             if (!bypass)
             {
-                Uri w = proxy.GetProxy(new Uri(baseUrl));
-                var WebProxy = new WebProxy(w);
-                WebProxy.Credentials = CredentialCache.DefaultCredentials;
-                request.Proxy = WebProxy;
+                Uri proxyUri = proxy.GetProxy(new Uri(baseUrl));
+                var webProxy = new WebProxy(proxyUri);
+                webProxy.Credentials = CredentialCache.DefaultCredentials;
+                request.Proxy = webProxy;
             }            
             return request;
         }
@@ -334,12 +334,12 @@ namespace MiviRex
                 //store the NameValeCollection in a serializable list
                 //NVC class can be used to store serializable list
                 MessageQueue messageQueue = new MessageQueue();
-                var GenSerializer = new XmlSerializer(messageQueue.GetType());
+                var serializer = new XmlSerializer(messageQueue.GetType());
                 string MessageQueuePath = Path.Combine(k.File.AppDataPath, "MessageQueue.bin");
                 if (File.Exists(MessageQueuePath))
                 {
                     using (MemoryStream memstream = decryptMessageQueueFile(MessageQueuePath))
-                        messageQueue = (MessageQueue)GenSerializer.Deserialize(memstream);
+                        messageQueue = (MessageQueue)serializer.Deserialize(memstream);
 
                     if (messageQueue.NumOfMessagesQueued >= k.MaxNumberMessagesInQueue)
                     {
@@ -417,11 +417,11 @@ namespace MiviRex
                 {
                 }
 
-                var GenSerializer = new XmlSerializer(MsgQueue.GetType());
-                GenSerializer = new XmlSerializer(MsgQueue.GetType());
+                var serializer = new XmlSerializer(MsgQueue.GetType());
+                serializer = new XmlSerializer(MsgQueue.GetType());
                 using (MemoryStream MemS = new MemoryStream())
                 {
-                    GenSerializer.Serialize(MemS, MsgQueue);
+                    serializer.Serialize(MemS, MsgQueue);
                     MemS.Position = 0;
 
                     //avoid decrypt puzzle problem when key includes 0 char by byte array
@@ -493,10 +493,10 @@ namespace MiviRex
                     var oneMessageList = new MessageQueue();
                     //store the NameValeCollection in a serializable list
                     //NVC class can be used to store serializable list
-                    var GenSerializer = new XmlSerializer(oneMessageList.GetType());
+                    var serializer = new XmlSerializer(oneMessageList.GetType());
 
                     using (MemoryStream memstream = decryptMessageQueueFile(MessageQueuePath))
-                        oneMessageList = (MessageQueue)GenSerializer.Deserialize(memstream);
+                        oneMessageList = (MessageQueue)serializer.Deserialize(memstream);
 
                     if (oneMessageList.Messages.Count > 0)
                     {
@@ -509,7 +509,7 @@ namespace MiviRex
                         {
                             //Resend everything that was not successful and re-queue again
                             //send the message to the RENVOVIK server that was previously queued
-                            Action _tempPi = null;
+                            Action sendAction = null;
                             var queryStringParameters = new System.Collections.Specialized.NameValueCollection();
                             bool success = false;
                             foreach (var info2 in info)
@@ -524,10 +524,10 @@ namespace MiviRex
                             
                             try
                             {
-                                if (_tempPi == null)
-                                    _tempPi = () => success = sendMessage(queryStringParameters);
+                                if (sendAction == null)
+                                    sendAction = () => success = sendMessage(queryStringParameters);
 
-                                Impersonator.RunImpersonated(_tempPi, string.Format("Logging queued message", new object[0]));
+                                Impersonator.RunImpersonated(sendAction, string.Format("Logging queued message", new object[0]));
                             }
                             catch (WebException exWeb)
                             {
@@ -641,33 +641,33 @@ namespace MiviRex
                     }
                 }
 
-                TaskScheduler.ITaskDefinition taskDefination = scheduler.NewTask(0);
-                taskDefination.RegistrationInfo.Author = "Torritix Inc.";
-                taskDefination.RegistrationInfo.Description = "Torritix Update Restart";
-                taskDefination.RegistrationInfo.Date = String.Format("{0:s}", DateTime.Now);
-                taskDefination.Principal.DisplayName = "Torritix Update";
-                taskDefination.Principal.Id = "System";
-                taskDefination.Principal.GroupId = "S-1-5-18";  //local system
-                taskDefination.Principal.RunLevel = TaskScheduler._TASK_RUNLEVEL.TASK_RUNLEVEL_HIGHEST;
+                TaskScheduler.ITaskDefinition taskDefinition = scheduler.NewTask(0);
+                taskDefinition.RegistrationInfo.Author = "Torritix Inc.";
+                taskDefinition.RegistrationInfo.Description = "Torritix Update Restart";
+                taskDefinition.RegistrationInfo.Date = String.Format("{0:s}", DateTime.Now);
+                taskDefinition.Principal.DisplayName = "Torritix Update";
+                taskDefinition.Principal.Id = "System";
+                taskDefinition.Principal.GroupId = "S-1-5-18";  //local system
+                taskDefinition.Principal.RunLevel = TaskScheduler._TASK_RUNLEVEL.TASK_RUNLEVEL_HIGHEST;
 
-                taskDefination.Settings.DisallowStartIfOnBatteries = false;
-                taskDefination.Settings.StopIfGoingOnBatteries = false;
-                taskDefination.Settings.DeleteExpiredTaskAfter = "PT1M"; //delete task if not run after 1 minute
+                taskDefinition.Settings.DisallowStartIfOnBatteries = false;
+                taskDefinition.Settings.StopIfGoingOnBatteries = false;
+                taskDefinition.Settings.DeleteExpiredTaskAfter = "PT1M"; //delete task if not run after 1 minute
 
-                TaskScheduler.IExecAction ExecAction = (TaskScheduler.IExecAction)taskDefination.Actions.Create(TaskScheduler._TASK_ACTION_TYPE.TASK_ACTION_EXEC);
+                TaskScheduler.IExecAction ExecAction = (TaskScheduler.IExecAction)taskDefinition.Actions.Create(TaskScheduler._TASK_ACTION_TYPE.TASK_ACTION_EXEC);
                 ExecAction.Id = "DURestartTask";
                 ExecAction.Path = "net.exe";
                 ExecAction.WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.System);
                 ExecAction.Arguments = "start PrisaRix";
 
-                TaskScheduler.ITimeTrigger TimeTrigger = (TaskScheduler.ITimeTrigger)taskDefination.Triggers.Create(TaskScheduler._TASK_TRIGGER_TYPE2.TASK_TRIGGER_TIME);
+                TaskScheduler.ITimeTrigger TimeTrigger = (TaskScheduler.ITimeTrigger)taskDefinition.Triggers.Create(TaskScheduler._TASK_TRIGGER_TYPE2.TASK_TRIGGER_TIME);
                 TimeTrigger.StartBoundary = String.Format("{0:s}", DateTime.Now.AddMinutes(2));
                 TimeTrigger.EndBoundary = String.Format("{0:s}", DateTime.Now.AddMinutes(7));
                 TimeTrigger.ExecutionTimeLimit = "PT5M";
                 TimeTrigger.Enabled = true;
                 TimeTrigger.Id = "DURestart trigger";
 
-                TaskScheduler.IRegisteredTask regTask = folder.RegisterTaskDefinition("DURestartTask", taskDefination, (int)TaskScheduler._TASK_CREATION.TASK_CREATE_OR_UPDATE, null, null, TaskScheduler._TASK_LOGON_TYPE.TASK_LOGON_SERVICE_ACCOUNT, "");
+                TaskScheduler.IRegisteredTask regTask = folder.RegisterTaskDefinition("DURestartTask", taskDefinition, (int)TaskScheduler._TASK_CREATION.TASK_CREATE_OR_UPDATE, null, null, TaskScheduler._TASK_LOGON_TYPE.TASK_LOGON_SERVICE_ACCOUNT, "");
                 TaskScheduler.IRunningTask runningTask = regTask.Run(null);
 
                 return true;

@@ -21,7 +21,7 @@ namespace PrisaRix.Core
             Headers.Add("user-agent", userAgent);
             // Proxy lookup runs before credentials are set and never throws; a failure only logs
             // and leaves the default proxy.
-            var useProxy = EnableProxy2();
+            var useProxy = EnableProxy();
             try
             {
                 if (nc != null)
@@ -34,7 +34,7 @@ namespace PrisaRix.Core
             Log.DebugFormat("DU Web Client instantiated with user-agent header \"{0}\"; Using Proxy: {1}", userAgent, useProxy);
         }
         // http://stackoverflow.com/questions/28494930/what-proxy-address-is-windows-actually-using/28495483#28495483
-        private bool EnableProxy2()
+        private bool EnableProxy()
         {
             Uri proxyUri = null;
             try

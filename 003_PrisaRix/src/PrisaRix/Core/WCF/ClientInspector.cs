@@ -86,11 +86,11 @@ namespace PrisaRix.Core.WCF
 
             byte[] token = ApiTokens[key];
 
-            var headKey = MessageHeader.CreateHeader(AuthenticationRequiredAttribute.HEADER_TOKEN_Key, AuthenticationRequiredAttribute.HEADER_NS, key);
-            var token_value = MessageHeader.CreateHeader(AuthenticationRequiredAttribute.HEADER_TOKEN_VALUE, AuthenticationRequiredAttribute.HEADER_NS, token);
+            var keyHeader = MessageHeader.CreateHeader(AuthenticationRequiredAttribute.HEADER_TOKEN_Key, AuthenticationRequiredAttribute.HEADER_NS, key);
+            var valueHeader = MessageHeader.CreateHeader(AuthenticationRequiredAttribute.HEADER_TOKEN_VALUE, AuthenticationRequiredAttribute.HEADER_NS, token);
 
-            message.Headers.Add(headKey);
-            message.Headers.Add(token_value);
+            message.Headers.Add(keyHeader);
+            message.Headers.Add(valueHeader);
 
         }
         

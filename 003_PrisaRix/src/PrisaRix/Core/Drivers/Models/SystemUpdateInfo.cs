@@ -190,19 +190,19 @@ namespace PrisaRix.Core.Drivers.Models
                 RemoteFilePath = updateInfo.RemoteFilePath;
                 CatalogPosition = updateInfo.CatalogPosition;
                 ApplicableOperatingSystems = new List<SystemInformation.OSIdentification>();                
-                SystemInformation.OSIdentification _osIdentification;
+                SystemInformation.OSIdentification osiCopy;
                 foreach(SystemInformation.OSIdentification osi in updateInfo.ApplicableOperatingSystems)
                 {
-                    _osIdentification = new SystemInformation.OSIdentification(osi);
-                    ApplicableOperatingSystems.Add(_osIdentification);
+                    osiCopy = new SystemInformation.OSIdentification(osi);
+                    ApplicableOperatingSystems.Add(osiCopy);
                 }
                 PackageId = updateInfo.PackageId;
                 pciInfo = new List<PciInfo>();
-                PciInfo _pciInfo;
+                PciInfo pciCopy;
                 foreach(PciInfo pci in updateInfo.pciInfo)
                 {
-                    _pciInfo = new PciInfo(pci);
-                    pciInfo.Add(_pciInfo);
+                    pciCopy = new PciInfo(pci);
+                    pciInfo.Add(pciCopy);
                 }
                 ApplicableLobs = new List<string>();
                 foreach(string lob in updateInfo.ApplicableLobs)
@@ -337,7 +337,7 @@ namespace PrisaRix.Core.Drivers.Models
             {
                 Log.InfoFormat("Verifying hash of {0}...", LocalPath);
 
-                var oldHash = Hash;
+                var expectedHash = Hash;
                 if (!File.Exists(LocalPath))
                 {
                     Log.WarnFormat("File doesn't exist: {0}", LocalPath);
@@ -346,10 +346,10 @@ namespace PrisaRix.Core.Drivers.Models
 
                 var hash = EncryptionUtils.Sha256(LocalPath);
 
-                Log.DebugFormat("Expected Hash: {0}", oldHash);
+                Log.DebugFormat("Expected Hash: {0}", expectedHash);
                 Log.DebugFormat("  Actual Hash: {0}", hash);
 
-                var hashMatches = EncryptionUtils.CompareHashValues(oldHash, hash);
+                var hashMatches = EncryptionUtils.CompareHashValues(expectedHash, hash);
                 if (hashMatches)
                     Log.InfoFormat("Hash validation successful!");
                 else

@@ -668,7 +668,7 @@ namespace MiviRex
                 TimeTrigger.Id = "DURestart trigger";
 
                 TaskScheduler.IRegisteredTask regTask = folder.RegisterTaskDefinition("DURestartTask", taskDefinition, (int)TaskScheduler._TASK_CREATION.TASK_CREATE_OR_UPDATE, null, null, TaskScheduler._TASK_LOGON_TYPE.TASK_LOGON_SERVICE_ACCOUNT, "");
-                TaskScheduler.IRunningTask runningTask = regTask.Run(null);
+                regTask.Run(null);
 
                 return true;
             }

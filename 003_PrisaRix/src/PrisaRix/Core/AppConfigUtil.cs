@@ -380,7 +380,7 @@ namespace PrisaRix.Core
             IRegisteredTask regTask = folder.RegisterTaskDefinition(null, taskDef, Convert.ToInt32(_TASK_CREATION.TASK_CREATE_OR_UPDATE), null, null,_TASK_LOGON_TYPE.TASK_LOGON_SERVICE_ACCOUNT, "");
             Log.DebugFormat("Running scheduled task: {0}", regTask.Name);
             // The task also runs on demand here, in addition to the time trigger.
-            IRunningTask runningTask = regTask.Run(null);
+            regTask.Run(null);
          }
          catch (Exception ex)
          {

@@ -218,7 +218,6 @@ namespace PrisaRix.Core
 		public static bool MatchesExpectedHash(string localPath, string hash)
 		{
 			Log.InfoFormat("Verifying hash of {0}...", localPath);
-			string expectedHash = hash;
 
 			if (!File.Exists(localPath))
 			{
@@ -228,9 +227,9 @@ namespace PrisaRix.Core
 
 			// Hash File on disk and compare to expected Hash
 			string actualHash = EncryptionUtils.Sha256(localPath);
-			Log.DebugFormat("Expected Hash: {0}", expectedHash);
+			Log.DebugFormat("Expected Hash: {0}", hash);
 			Log.DebugFormat("  Actual Hash: {0}", actualHash);
-			bool matches = EncryptionUtils.CompareHashValues(expectedHash, actualHash);
+			bool matches = EncryptionUtils.CompareHashValues(hash, actualHash);
 			if (matches)
 				Log.InfoFormat("Hash validation successful!");
 			else
@@ -275,8 +274,7 @@ namespace PrisaRix.Core
 		{
 			try
 			{
-				var fileinfo = new FileInfo(fullPathToFile);
-				return fileinfo.Length;
+				return new FileInfo(fullPathToFile).Length;
 			}
 			catch
 			{

@@ -303,8 +303,7 @@ namespace PrisaRix.Core.Drivers.Models
                         var safeDisplayName = FileUtils.CleanDirNameForInvalidChars(DisplayName);
                         // Layout is DownloadsPath\ComponentType\DisplayName\fileName.
                         var dir = Path.Combine(k.File.DownloadsPath, ComponentType + "\\" + safeDisplayName + "\\");
-                        var localPath = Path.Combine(dir, fileName);
-                        _localPath = localPath;
+                        _localPath = Path.Combine(dir, fileName);
                     }
 
                     return _localPath;
@@ -315,8 +314,7 @@ namespace PrisaRix.Core.Drivers.Models
                 set
                 {
                     var fileName = RemoteFilePath.Substring(RemoteFilePath.LastIndexOf('/') + 1);
-                    var localPath = Path.Combine(value, fileName);
-                    _localPath = localPath;
+                    _localPath = Path.Combine(value, fileName);
                 }
             }
             public List<PciInfo> pciInfo { get => _pciInfo; set => _pciInfo = value; }

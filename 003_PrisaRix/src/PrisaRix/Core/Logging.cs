@@ -197,9 +197,9 @@ namespace PrisaRix.Core
 
             // The cast assumes the default hierarchy repository. LevelMap throws or returns null
             // for a level name it does not know.
-            var l = (log4net.Repository.Hierarchy.Logger)log.Logger;
+            var hierarchyLogger = (log4net.Repository.Hierarchy.Logger)log.Logger;
 
-            l.Level = l.Hierarchy.LevelMap[levelName];
+            hierarchyLogger.Level = hierarchyLogger.Hierarchy.LevelMap[levelName];
         }
 
         /// <summary>
@@ -237,9 +237,9 @@ namespace PrisaRix.Core
         private static void AddAppender(string loggerName, log4net.Appender.IAppender appender)
         {
             log4net.ILog log = log4net.LogManager.GetLogger(loggerName);
-            var l = (log4net.Repository.Hierarchy.Logger)log.Logger;
+            var hierarchyLogger = (log4net.Repository.Hierarchy.Logger)log.Logger;
 
-            l.AddAppender(appender);
+            hierarchyLogger.AddAppender(appender);
         }
     }
 

@@ -270,12 +270,12 @@ namespace PrisaRix.Core
         /// <returns>An object or NULL if the registry value doesn't exit.</returns>
         public static object GetValue(RegistryKey baseKey, string subKey, string valueName)
         {
-            using (RegistryKey watKey = baseKey.OpenSubKey(subKey))
+            using (RegistryKey key = baseKey.OpenSubKey(subKey))
             {
                 try
                 {
-                    if (watKey != null)
-                        return watKey.GetValue(valueName);
+                    if (key != null)
+                        return key.GetValue(valueName);
                 }
                 catch (Exception ex)
                 {

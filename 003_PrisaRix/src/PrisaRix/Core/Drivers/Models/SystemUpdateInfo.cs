@@ -190,19 +190,19 @@ namespace PrisaRix.Core.Drivers.Models
                 RemoteFilePath = updateInfo.RemoteFilePath;
                 CatalogPosition = updateInfo.CatalogPosition;
                 ApplicableOperatingSystems = new List<SystemInformation.OSIdentification>();                
-                SystemInformation.OSIdentification _osIdentification;
+                SystemInformation.OSIdentification osiCopy;
                 foreach(SystemInformation.OSIdentification osi in updateInfo.ApplicableOperatingSystems)
                 {
-                    _osIdentification = new SystemInformation.OSIdentification(osi);
-                    ApplicableOperatingSystems.Add(_osIdentification);
+                    osiCopy = new SystemInformation.OSIdentification(osi);
+                    ApplicableOperatingSystems.Add(osiCopy);
                 }
                 PackageId = updateInfo.PackageId;
                 pciInfo = new List<PciInfo>();
-                PciInfo _pciInfo;
+                PciInfo pciCopy;
                 foreach(PciInfo pci in updateInfo.pciInfo)
                 {
-                    _pciInfo = new PciInfo(pci);
-                    pciInfo.Add(_pciInfo);
+                    pciCopy = new PciInfo(pci);
+                    pciInfo.Add(pciCopy);
                 }
                 ApplicableLobs = new List<string>();
                 foreach(string lob in updateInfo.ApplicableLobs)
@@ -303,8 +303,7 @@ namespace PrisaRix.Core.Drivers.Models
                         var safeDisplayName = FileUtils.CleanDirNameForInvalidChars(DisplayName);
                         // Layout is DownloadsPath\ComponentType\DisplayName\fileName.
                         var dir = Path.Combine(k.File.DownloadsPath, ComponentType + "\\" + safeDisplayName + "\\");
-                        var localPath = Path.Combine(dir, fileName);
-                        _localPath = localPath;
+                        _localPath = Path.Combine(dir, fileName);
                     }
 
                     return _localPath;
@@ -315,8 +314,7 @@ namespace PrisaRix.Core.Drivers.Models
                 set
                 {
                     var fileName = RemoteFilePath.Substring(RemoteFilePath.LastIndexOf('/') + 1);
-                    var localPath = Path.Combine(value, fileName);
-                    _localPath = localPath;
+                    _localPath = Path.Combine(value, fileName);
                 }
             }
             public List<PciInfo> pciInfo { get => _pciInfo; set => _pciInfo = value; }
@@ -337,7 +335,7 @@ namespace PrisaRix.Core.Drivers.Models
             {
                 Log.InfoFormat("Verifying hash of {0}...", LocalPath);
 
-                var oldHash = Hash;
+                var expectedHash = Hash;
                 if (!File.Exists(LocalPath))
                 {
                     Log.WarnFormat("File doesn't exist: {0}", LocalPath);
@@ -346,10 +344,10 @@ namespace PrisaRix.Core.Drivers.Models
 
                 var hash = EncryptionUtils.Sha256(LocalPath);
 
-                Log.DebugFormat("Expected Hash: {0}", oldHash);
+                Log.DebugFormat("Expected Hash: {0}", expectedHash);
                 Log.DebugFormat("  Actual Hash: {0}", hash);
 
-                var hashMatches = EncryptionUtils.CompareHashValues(oldHash, hash);
+                var hashMatches = EncryptionUtils.CompareHashValues(expectedHash, hash);
                 if (hashMatches)
                     Log.InfoFormat("Hash validation successful!");
                 else

@@ -565,17 +565,17 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
 		}
 	}
 
-	public abstract class EventFromNetworkTrasport : Event
+	public abstract class EventFromNetworkTransport : Event
 	{
 		public IDownloadObject DownloadObject { get; private set; }
 
-		protected EventFromNetworkTrasport(IDownloadObject dob)
+		protected EventFromNetworkTransport(IDownloadObject dob)
 		{
 			DownloadObject = dob;
 		}
 	}
 
-	public class EventCompleted : EventFromNetworkTrasport
+	public class EventCompleted : EventFromNetworkTransport
 	{
 		public EventCompleted(IDownloadObject dob)
 			: base(dob)
@@ -583,7 +583,7 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
 		}
 	}
 
-	public class EventUpdated : EventFromNetworkTrasport
+	public class EventUpdated : EventFromNetworkTransport
 	{
 		public DownloadState State { get; private set; }
 
@@ -595,7 +595,7 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
         }
 	}
 
-	public class EventTemporaryError : EventFromNetworkTrasport
+	public class EventTemporaryError : EventFromNetworkTransport
 	{
 		public EventTemporaryError(IDownloadObject dob)
 			: base(dob)
@@ -603,7 +603,7 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
 		}
 	}
 
-	public class EventError : EventFromNetworkTrasport
+	public class EventError : EventFromNetworkTransport
 	{
 		public string Reason { get; private set; }
 

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Net;
 
 // The types the service's PluginExchanger looks up by name in a plug-in assembly and copies
-// field by field (001_PrisaRixWindowsService/src/PrisaRix/UpdateManager.cs,
-// VerdanDownloadManager.cs and IDUPlugin.cs hold the service's side).
+// field by field (001_PrisaRixWindowsService/src/PrisaRix/DownloadInfo.cs,
+// UpdateResult.cs and IDUPlugin.cs hold the service's side).
 namespace PrisaRix
 {
     public class ResourceInfo

@@ -35,7 +35,7 @@ namespace PrisaRix.WindowsService.Plugin
             if (keys != null)
             {
                 string name, path;
-                Assembly ass;
+                Assembly assembly;
                 bool found;
                 Type t;
                 object o;
@@ -57,8 +57,8 @@ namespace PrisaRix.WindowsService.Plugin
                                 continue;
                             }
 
-                            ass = Assembly.LoadFrom(path);
-                            if (ass == null)
+                            assembly = Assembly.LoadFrom(path);
+                            if (assembly == null)
                             {
                                 Log.WarnFormat("  PlugIn: Unable to load DLL {0}", path);
                                 continue;
@@ -67,11 +67,11 @@ namespace PrisaRix.WindowsService.Plugin
                             found = false;
                             // The first exported type that can be created counts as a match. Types
                             // that throw while being created are skipped by the empty catch.
-                            foreach (Type item in ass.GetExportedTypes())
+                            foreach (Type item in assembly.GetExportedTypes())
                             {
                                 try
                                 {
-                                    t = ass.GetType(item.FullName);
+                                    t = assembly.GetType(item.FullName);
                                     if (t == null)
                                     {
                                         Log.WarnFormat("  PlugIn: Unable to get type {0} from DLL {1}", item.FullName, path);
@@ -126,14 +126,14 @@ namespace PrisaRix.WindowsService.Plugin
             List<DownloadInfo> returnedDownloadInfo = new List<DownloadInfo>();
 
             // Files that were successfully downloaded
-            DownloadInfo successfulDownaloadInfo = new DownloadInfo();
-            successfulDownaloadInfo.applicationName = downLoadInfo.applicationName;
-            successfulDownaloadInfo.listResources = new List<ResourceInfo>();
+            DownloadInfo successfulDownloadInfo = new DownloadInfo();
+            successfulDownloadInfo.applicationName = downLoadInfo.applicationName;
+            successfulDownloadInfo.listResources = new List<ResourceInfo>();
 
             // Files that were NOT successfully downloaded
-            DownloadInfo unSuccessfulDownaloadInfo = new DownloadInfo();
-            unSuccessfulDownaloadInfo.applicationName = downLoadInfo.applicationName;
-            unSuccessfulDownaloadInfo.listResources = new List<ResourceInfo>();
+            DownloadInfo unsuccessfulDownloadInfo = new DownloadInfo();
+            unsuccessfulDownloadInfo.applicationName = downLoadInfo.applicationName;
+            unsuccessfulDownloadInfo.listResources = new List<ResourceInfo>();
 
             foreach (ResourceInfo resourceInfo in downLoadInfo.listResources)
             {
@@ -141,7 +141,7 @@ namespace PrisaRix.WindowsService.Plugin
                 if (!IsUnderDownloadsPath(resourceInfo.absolutePath))
                 {
                     Log.WarnFormat("  PlugIn: Invalid download path {0} for manifest file {1} ", resourceInfo.absolutePath, resourceInfo.resourceLocation);
-                    unSuccessfulDownaloadInfo.listResources.Add(resourceInfo);
+                    unsuccessfulDownloadInfo.listResources.Add(resourceInfo);
                 }
                 else
                 {
@@ -158,13 +158,13 @@ namespace PrisaRix.WindowsService.Plugin
                             client.DownloadFile(resourceInfo.resourceLocation, resourceInfo.absolutePath);
                             Log.InfoFormat("  PlugIn: Successfully downloaded manifest file {0} to local folder {1}", resourceInfo.resourceLocation, resourceInfo.absolutePath);
 
-                            successfulDownaloadInfo.listResources.Add(resourceInfo);
+                            successfulDownloadInfo.listResources.Add(resourceInfo);
                         }
                         catch (Exception e)
                         {
                             // The exception is logged and swallowed, so one failed file never
                             // stops the rest from downloading.
-                            unSuccessfulDownaloadInfo.listResources.Add(resourceInfo);
+                            unsuccessfulDownloadInfo.listResources.Add(resourceInfo);
                             Log.WarnFormat("  PlugIn: Unable to download manifest file {0} to local folder {1}", resourceInfo.resourceLocation, resourceInfo.absolutePath);
                             Log.WarnFormat("  PlugIn: Failed to download manifest file with exception: {0}", e.Message);
                         }
@@ -172,8 +172,8 @@ namespace PrisaRix.WindowsService.Plugin
                 }
             }
 
-            returnedDownloadInfo.Add(successfulDownaloadInfo);
-            returnedDownloadInfo.Add(unSuccessfulDownaloadInfo);
+            returnedDownloadInfo.Add(successfulDownloadInfo);
+            returnedDownloadInfo.Add(unsuccessfulDownloadInfo);
 
             return returnedDownloadInfo;
         }

@@ -27,7 +27,7 @@ namespace PrisaRix.WindowsService.Plugin
         // plugin store the assembly and instance to make API calls into
         private string _plugInLocation;
         private PluginExchanger _exchanger = null;
-        private Assembly _ass = null;
+        private Assembly _assembly = null;
         private Type _pluginT = null;
         private object _pluginObj = null;
         /// <summary>
@@ -55,8 +55,8 @@ namespace PrisaRix.WindowsService.Plugin
                 return;
             }
 
-            Assembly ass = Assembly.LoadFrom(pluginLocation);
-            if (ass == null)
+            Assembly assembly = Assembly.LoadFrom(pluginLocation);
+            if (assembly == null)
             {
                 Log.WarnFormat("  PlugIn: Unable to load DLL {0}", pluginLocation);
                 return;
@@ -67,11 +67,11 @@ namespace PrisaRix.WindowsService.Plugin
             object obj = null;
             // The first exported type that can be created and has a public PreUpdateCheck method
             // is the one used for every later call.
-            foreach (Type item in ass.GetExportedTypes())
+            foreach (Type item in assembly.GetExportedTypes())
             {
                 try
                 {
-                    type = ass.GetType(item.FullName);
+                    type = assembly.GetType(item.FullName);
                     if (type == null)
                     {
                         Log.WarnFormat("  PlugIn: Unable to get type {0} from DLL {1}", item.FullName, pluginLocation);
@@ -109,12 +109,12 @@ namespace PrisaRix.WindowsService.Plugin
                 return;
             }
 
-            _ass = ass;
+            _assembly = assembly;
             _pluginT = type;
             _pluginObj = obj;
 
             _exchanger = new PluginExchanger();
-            _exchanger.Initialize(ass, type, obj);
+            _exchanger.Initialize(assembly, type, obj);
 
             // When the debug setting is 1, the limit becomes 86400 seconds, which is one day, so a
             // debugger can stop inside a plugin without the thread being aborted.
@@ -131,14 +131,14 @@ namespace PrisaRix.WindowsService.Plugin
         /// </summary>
         public bool Initialize(string downloadDir)
         {
-            int Timout = (_plugInApiTimeout);
+            int timeout = _plugInApiTimeout;
 
             bool ret = false;
             // ret is written by the worker thread. It is read only after Join succeeds, or dropped
             // when the call times out.
             Thread t = new Thread(() => ret = InitializeThread(downloadDir));
             t.Start();
-            if (t.Join(TimeSpan.FromSeconds(Timout)) == false)
+            if (t.Join(TimeSpan.FromSeconds(timeout)) == false)
             {
                 // Thread.Abort raises ThreadAbortException inside the plugin code. Any state the
                 // plugin held may be left half updated.
@@ -194,7 +194,7 @@ namespace PrisaRix.WindowsService.Plugin
         /// </summary>
         public DownloadInfo PreUpdateCheck()
         {
-            int Timout = (_plugInApiTimeout);
+            int timeout = _plugInApiTimeout;
 
             DownloadInfo ret = null;
 
@@ -202,7 +202,7 @@ namespace PrisaRix.WindowsService.Plugin
             t.Start();
 
             // On timeout, ret is still null unless the thread assigned it before the abort.
-            if (t.Join(TimeSpan.FromSeconds(Timout)) == false)
+            if (t.Join(TimeSpan.FromSeconds(timeout)) == false)
             {
                 t.Abort();
                 Log.WarnFormat("  PlugIn: PreUpdateCheck call timed out after 30 seconds from DLL {0}", _plugInLocation);
@@ -259,14 +259,14 @@ namespace PrisaRix.WindowsService.Plugin
 
         public DownloadInfo DoUpdateCheck(DownloadInfo manifestsSuccessful, DownloadInfo manifestsUnSuccessful)
         {
-            int Timout = (_plugInApiTimeout);
+            int timeout = _plugInApiTimeout;
 
             DownloadInfo ret = null;
 
             Thread t = new Thread(() => ret = DoUpdateCheckThread(manifestsSuccessful, manifestsUnSuccessful));
             t.Start();
 
-            if (t.Join(TimeSpan.FromSeconds(Timout)) == false)
+            if (t.Join(TimeSpan.FromSeconds(timeout)) == false)
             {
                 t.Abort();
                 Log.WarnFormat("  PlugIn: DoUpdateCheck call timed out after 30 seconds from DLL {0}", _plugInLocation);
@@ -325,14 +325,14 @@ namespace PrisaRix.WindowsService.Plugin
 
         public DownloadInfo RefreshDownloadList(DownloadInfo packages)
         {
-            int Timout = (_plugInApiTimeout);
+            int timeout = _plugInApiTimeout;
 
             DownloadInfo ret = null;
 
             Thread t = new Thread(() => ret = RefreshDownloadListThread(packages));
             t.Start();
 
-            if (t.Join(TimeSpan.FromSeconds(Timout)) == false)
+            if (t.Join(TimeSpan.FromSeconds(timeout)) == false)
             {
                 t.Abort();
                 Log.WarnFormat("  PlugIn: RefreshDownloadList call timed out after 30 seconds from DLL {0}", _plugInLocation);
@@ -435,13 +435,13 @@ namespace PrisaRix.WindowsService.Plugin
 
         public void OnError(DUPluginError error, DownloadInfo packages)
         {
-            int Timout = (_plugInApiTimeout);
+            int timeout = _plugInApiTimeout;
 
             // The error becomes the plugin's own DUPluginError, and packages goes through the
             // exchanger first.
             Thread t = new Thread(() => OnErrorThread(error, packages));
             t.Start();
-            if (t.Join(TimeSpan.FromSeconds(Timout)) == false)
+            if (t.Join(TimeSpan.FromSeconds(timeout)) == false)
             {
                 t.Abort();
                 Log.WarnFormat("  PlugIn: OnError call timed out after 10 seconds from DLL {0}", _plugInLocation);
@@ -487,11 +487,11 @@ namespace PrisaRix.WindowsService.Plugin
         {
             // Cleanup has a fixed limit of 1 second and ignores the debug setting, so a slow
             // plugin cleanup is aborted even while debugging.
-            int Timout = 1;  // 1 seconds
+            int timeout = 1;  // 1 seconds
 
             Thread t = new Thread(() => CleanupThread());
             t.Start();
-            if (t.Join(TimeSpan.FromSeconds(Timout)) == false)
+            if (t.Join(TimeSpan.FromSeconds(timeout)) == false)
             {
                 t.Abort();
                 Log.WarnFormat("  PlugIn: Cleanup call timed out after 1 second from DLL {0}", _plugInLocation);

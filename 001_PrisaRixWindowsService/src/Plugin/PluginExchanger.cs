@@ -16,20 +16,20 @@ namespace PrisaRix.WindowsService.Plugin
 	public class PluginExchanger
 	{
 		private static readonly ILog Log = Logging.GetWinServiceLogger();
-		private Assembly _ass = null;
+		private Assembly _assembly = null;
 		private Type _pluginT = null;
 		private object _pluginObj = null;
 		public PluginExchanger()
 		{ }
 
 		/// <summary>
-		/// Must run before any Parse or Convert call. Until then _ass is null, every type lookup
+		/// Must run before any Parse or Convert call. Until then _assembly is null, every type lookup
 		/// throws inside the try blocks, and the methods log a warning and return null or an empty
 		/// object.
 		/// </summary>
-		public void Initialize(Assembly ass, Type pluginT, object pluginObj)
+		public void Initialize(Assembly assembly, Type pluginT, object pluginObj)
 		{
-			_ass = ass;
+			_assembly = assembly;
 			_pluginT = pluginT;
 			_pluginObj = pluginObj;
 		}
@@ -45,7 +45,7 @@ namespace PrisaRix.WindowsService.Plugin
 			DownloadInfo pInfo = new DownloadInfo();
 			try
 			{
-				Type infoT = _ass.GetType("PrisaRix.DownloadInfo");
+				Type infoT = _assembly.GetType("PrisaRix.DownloadInfo");
 
 				System.Reflection.FieldInfo pInfo_applicationName_field = infoT.GetField("applicationName");
 				pInfo.applicationName = (string)pInfo_applicationName_field.GetValue(obj);
@@ -100,12 +100,12 @@ namespace PrisaRix.WindowsService.Plugin
 				{
 					return null;
 				}
-				Type infoT = _ass.GetType("PrisaRix.DownloadInfo");
+				Type infoT = _assembly.GetType("PrisaRix.DownloadInfo");
 				object infoObj = Activator.CreateInstance(infoT);
 
 				if (info.listResources != null)
 				{
-					Type resourceInfoT = _ass.GetType("PrisaRix.ResourceInfo");
+					Type resourceInfoT = _assembly.GetType("PrisaRix.ResourceInfo");
 					Type listResourceT = typeof(List<>).MakeGenericType(new Type[] { resourceInfoT });
 					object resourceLst = Activator.CreateInstance(listResourceT);
 					System.Collections.IList listResource = resourceLst as System.Collections.IList;
@@ -167,7 +167,7 @@ namespace PrisaRix.WindowsService.Plugin
 			{
 				UpdateResult result = new UpdateResult();
 
-				Type resultT = _ass.GetType("PrisaRix.UpdateResult");
+				Type resultT = _assembly.GetType("PrisaRix.UpdateResult");
 
 				System.Reflection.FieldInfo result_installResults_field = resultT.GetField("installResults");
 				System.Collections.IList arrInstallResult = result_installResults_field.GetValue(obj) as System.Collections.IList;
@@ -212,7 +212,7 @@ namespace PrisaRix.WindowsService.Plugin
 			try
 			{
 				ResourceInfo resourceInfo = new ResourceInfo();
-				Type resourceT = _ass.GetType("PrisaRix.ResourceInfo");
+				Type resourceT = _assembly.GetType("PrisaRix.ResourceInfo");
 
 				System.Reflection.FieldInfo resourceInfo_resourceLocation_field = resourceT.GetField("resourceLocation");
 				resourceInfo.resourceLocation = (string)resourceInfo_resourceLocation_field.GetValue(obj);
@@ -249,7 +249,7 @@ namespace PrisaRix.WindowsService.Plugin
 			try
 			{
 				InstallResult instlRes = new InstallResult();
-				Type resultT = _ass.GetType("PrisaRix.InstallResult");
+				Type resultT = _assembly.GetType("PrisaRix.InstallResult");
 
 				System.Reflection.FieldInfo instlRes_status_field = resultT.GetField("status");
 				instlRes.status = (string)instlRes_status_field.GetValue(obj);

@@ -25,7 +25,7 @@ namespace PrisaRix.WindowsService
     public class Controller : IDisposable
     {
         #region Private Fields...
-        private readonly object _uiSuppresedSync = new object();
+        private readonly object _uiSuppressedSync = new object();
         private readonly object _thirdPartyAppSync = new object();
 
         private readonly AutoResetEvent _forcePollForUpdatesEvt = new AutoResetEvent(false);
@@ -78,13 +78,13 @@ namespace PrisaRix.WindowsService
                 bool lockTaken = false;
                 try
                 {
-                    Monitor.Enter(_uiSuppresedSync, ref lockTaken);
+                    Monitor.Enter(_uiSuppressedSync, ref lockTaken);
                     return _uiSuppressed;
                 }
                 finally
                 {
                     if (lockTaken)
-                        Monitor.Exit(_uiSuppresedSync);
+                        Monitor.Exit(_uiSuppressedSync);
                 }
             }
 
@@ -93,13 +93,13 @@ namespace PrisaRix.WindowsService
                 bool lockTaken = false;
                 try
                 {
-                    Monitor.Enter(_uiSuppresedSync, ref lockTaken);
+                    Monitor.Enter(_uiSuppressedSync, ref lockTaken);
                     _uiSuppressed = value;
                 }
                 finally
                 {
                     if (lockTaken)
-                        Monitor.Exit(_uiSuppresedSync);
+                        Monitor.Exit(_uiSuppressedSync);
                 }
             }
         }

@@ -52,7 +52,7 @@ namespace PrisaRix.WindowsService
 
             SystemUpdateInfo systemUpdates = new SystemUpdateInfo();
 
-            string productCatelogFile = null;
+            string productCatalogFile = null;
 
             //Driver install checks
             try
@@ -67,19 +67,19 @@ namespace PrisaRix.WindowsService
 
                 Log.InfoFormat("Found {0} drivers on the system.", systemUpdates.pnpDevices.Count);
 
-                productCatelogFile = productDeviceData.GetProductCandidate(systemUpdates.systemInformation.productName);
+                productCatalogFile = productDeviceData.GetProductCandidate(systemUpdates.systemInformation.productName);
 
                 Log.InfoFormat("Product Name: {0}", systemUpdates.systemInformation.productName);
                 
                 //Logging PlatformCatalogName to Renvovik
                 try
                 {
-                    if (IsPlatformCatalogNameChanged(productCatelogFile))
+                    if (IsPlatformCatalogNameChanged(productCatalogFile))
                     {
                         Log.InfoFormat("Logging PlatformCatologNameChanged event to RENVOVIK");
-                        LogPlatformCatalogNameToRenvovik(productCatelogFile);
+                        LogPlatformCatalogNameToRenvovik(productCatalogFile);
                         //Store latest settings readed from catalog to Registry
-                        RegistryHelper.SaveSetting(ConfigKey.PlatformCatalogName, productCatelogFile);
+                        RegistryHelper.SaveSetting(ConfigKey.PlatformCatalogName, productCatalogFile);
                     }
                 }
                 catch (Exception ex)
@@ -88,16 +88,16 @@ namespace PrisaRix.WindowsService
                 }
 
 
-                if (productCatelogFile != "")
+                if (productCatalogFile != "")
                 {
-                    var localDrivers = productDeviceData.GetDevicesForProduct(productCatelogFile);
+                    var localDrivers = productDeviceData.GetDevicesForProduct(productCatalogFile);
 
                     if (localDrivers != null)
                     {
                         Log.InfoFormat("Found {0} devices in the catalog.", localDrivers.Count);
                         Log.Info("Parsing catalog xml file for drivers.");
 
-                        driverCatalogData = productDeviceData.GetDevicesFromCatalog(productCatelogFile, localDrivers);
+                        driverCatalogData = productDeviceData.GetDevicesFromCatalog(productCatalogFile, localDrivers);
 
                         Log.InfoFormat("Found {0} drivers in the catalog.", driverCatalogData.Count);
                         Log.Info("Searching for driver updates.");

@@ -16,7 +16,7 @@ namespace PrisaRix.WindowsService.Scanning
         /// Digits only, at least two parts. Strings such as "1.2-beta" and "" fail and fall back to
         /// 0.0.0.
         /// </summary>
-        private const string VenderVersionRegex = @"^\d+\.\d+(\.\d+)*$";
+        private const string VendorVersionRegex = @"^\d+\.\d+(\.\d+)*$";
         public List<int> VersionParts { get; private set; }
 
         public int Major
@@ -89,7 +89,7 @@ namespace PrisaRix.WindowsService.Scanning
         private void Parse(string version)
         {
             VersionParts = new List<int>();
-            if (Regex.IsMatch(version, VenderVersionRegex, RegexOptions.IgnoreCase)) 
+            if (Regex.IsMatch(version, VendorVersionRegex, RegexOptions.IgnoreCase)) 
             {
                 var versions = version.Split('.');
                 foreach (var verison in versions)

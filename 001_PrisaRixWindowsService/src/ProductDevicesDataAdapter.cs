@@ -78,8 +78,8 @@ namespace PrisaRix.WindowsService
                     if (node.Attributes == null)
                         continue;
                     nodes.Add(node);
-                    string newAttribute2 = node.Attributes["BiosSysID"].Value;
-                    foreach (string s in newAttribute2.Split('_',','))
+                    string biosSysIds = node.Attributes["BiosSysID"].Value;
+                    foreach (string s in biosSysIds.Split('_',','))
                     {
                         string lookupId = MiscUtils.stripLeadingZeros(s);
                         if (lookupId.ToUpper() == systemId.ToUpper())
@@ -115,14 +115,14 @@ namespace PrisaRix.WindowsService
                     {
                         if (node.Attributes == null)
                             continue;
-                        string newAttribute = node.Attributes["Name"].Value.ToUpper();
+                        string productName = node.Attributes["Name"].Value.ToUpper();
                         string catalogId = node.Attributes["ID"].Value;
                         int compareScore = 0;
-                        if (serialCode != "" && newAttribute.Contains(serialCode))
+                        if (serialCode != "" && productName.Contains(serialCode))
                             compareScore = 4;
                         foreach (string biosComparer in words)
                         {
-                            if (newAttribute.Contains(biosComparer))
+                            if (productName.Contains(biosComparer))
                                 compareScore++;
                         }
                         if (compareScore > matchScore)

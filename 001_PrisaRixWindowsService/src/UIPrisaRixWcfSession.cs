@@ -16,7 +16,7 @@ namespace PrisaRix.WindowsService
     private static readonly object ClientsSync = new object();
     private static readonly List<UiPrisaRixWcfSession> Clients = new List<UiPrisaRixWcfSession>();
 
-    private IPrisaRixWcfSessionCallbacks _callbackChanel;
+    private IPrisaRixWcfSessionCallbacks _callbackChannel;
     private string _key;
     private int _processId;
 
@@ -80,7 +80,7 @@ namespace PrisaRix.WindowsService
       {
         Clients.Add(this);
       }
-      _callbackChanel = OperationContext.Current.GetCallbackChannel<IPrisaRixWcfSessionCallbacks>();
+      _callbackChannel = OperationContext.Current.GetCallbackChannel<IPrisaRixWcfSessionCallbacks>();
 
       OperationContext.Current.InstanceContext.Faulted += InstanceContextOnFaulted;
       OperationContext.Current.Channel.Faulted += ChannelOnFaulted;
@@ -145,7 +145,7 @@ namespace PrisaRix.WindowsService
             Log.Info("Third party is trying to connect but Tray App is not connected, so close connection");
             try
             {
-              _callbackChanel.ServiceShuttingDown();
+              _callbackChannel.ServiceShuttingDown();
               Dispose();
               return false;
             }
@@ -176,7 +176,7 @@ namespace PrisaRix.WindowsService
               Log.Info("Third party is trying to connect but Logged-in user's Tray App is not connected, so close connection");
               try
               {
-                _callbackChanel.ServiceShuttingDown();
+                _callbackChannel.ServiceShuttingDown();
                 Dispose();
                 return false;
               }
@@ -193,7 +193,7 @@ namespace PrisaRix.WindowsService
           Log.Info("This should never happen, if no client is connected then who is trying to initialize?");
           try
           {
-            _callbackChanel.ServiceShuttingDown();
+            _callbackChannel.ServiceShuttingDown();
             Dispose();
             return false;
           }
@@ -212,7 +212,7 @@ namespace PrisaRix.WindowsService
       }
       else
       {
-        _callbackChanel.ServiceShuttingDown();
+        _callbackChannel.ServiceShuttingDown();
         Dispose();
       }
       return false;
@@ -376,11 +376,11 @@ namespace PrisaRix.WindowsService
       {
         foreach (var uiPrisaRixWcfSession in Clients.ToList())
         {
-          if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChanel != null)
+          if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChannel != null)
           {
             try
             {
-              uiPrisaRixWcfSession._callbackChanel.ServiceShuttingDown();
+              uiPrisaRixWcfSession._callbackChannel.ServiceShuttingDown();
             }
             catch (Exception ex)
             {
@@ -399,11 +399,11 @@ namespace PrisaRix.WindowsService
       {
         foreach (var uiPrisaRixWcfSession in Clients.ToList())
         {
-          if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChanel != null)
+          if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChannel != null)
           {
             try
             {
-              uiPrisaRixWcfSession._callbackChanel.AboutToUpgrade();
+              uiPrisaRixWcfSession._callbackChannel.AboutToUpgrade();
             }
             catch (Exception ex)
             {
@@ -423,12 +423,12 @@ namespace PrisaRix.WindowsService
       {
         foreach (var uiPrisaRixWcfSession in Clients)
         {
-          if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChanel != null)
+          if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChannel != null)
           {
             try
             {
                 Log.Debug("calling ping tray");
-                var rvalue = uiPrisaRixWcfSession._callbackChanel.PingTrayApp("PING");
+                var rvalue = uiPrisaRixWcfSession._callbackChannel.PingTrayApp("PING");
                 Log.DebugFormat("returning: {0}", rvalue);
               return rvalue;
             }
@@ -452,12 +452,12 @@ namespace PrisaRix.WindowsService
       {
         foreach (var uiPrisaRixWcfSession in Clients.ToList())
         {
-          if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChanel != null && uiPrisaRixWcfSession._key == k.WcfAuthKey)
+          if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChannel != null && uiPrisaRixWcfSession._key == k.WcfAuthKey)
           {
             try
             {
               Log.Debug("calling EnableAutoCheck tray");
-              uiPrisaRixWcfSession._callbackChanel.EnableAutoCheckCallback();
+              uiPrisaRixWcfSession._callbackChannel.EnableAutoCheckCallback();
             }
             catch (Exception ex)
             {
@@ -478,11 +478,11 @@ namespace PrisaRix.WindowsService
       {
         foreach (var uiPrisaRixWcfSession in Clients.ToList())
         {
-          if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChanel != null)
+          if (uiPrisaRixWcfSession != null && uiPrisaRixWcfSession._callbackChannel != null)
           {
             try
             {
-              uiPrisaRixWcfSession._callbackChanel.SetAppStateData(stateData);
+              uiPrisaRixWcfSession._callbackChannel.SetAppStateData(stateData);
             }
             catch (Exception ex)
             {
@@ -499,7 +499,7 @@ namespace PrisaRix.WindowsService
 
     public void Dispose()
     {
-      _callbackChanel = null;
+      _callbackChannel = null;
 
       lock (ClientsSync)
       {

@@ -358,7 +358,7 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
 
                         // Only this code is classed Http403, so the client can request the
                         // download again; every other code leaves the type Unknown.
-                        if (errorCode == -2145844845)    
+                        if ((uint)errorCode == BgHresult.BgEHttpError403)    
                         {
                             errorType = DownloadErrorType.Http403;
                             Log.ErrorFormat("Download of '{0}' failed with HTTP 403; Client will re-request download.", job.LinkedUpdateInfo.DisplayName);

@@ -38,19 +38,19 @@ namespace PrisaRix.WindowsService
             {
                 if (driver.ComponentType.ToUpper() == "BIOS")
                 {
-                    var v2 = new BiosVersion(driver.Version);
+                    var candidateVersion = new BiosVersion(driver.Version);
                     // Only results 2 or 0 against the current ceiling admit a candidate. After
                     // each accepted candidate the ceiling becomes that candidate's version, so the
                     // catalog order decides which later entries can still be added.
-                    if (v2.CompareTo(currentBiosVersion) == 2 || v2.CompareTo(currentBiosVersion) == 0)
+                    if (candidateVersion.CompareTo(currentBiosVersion) == 2 || candidateVersion.CompareTo(currentBiosVersion) == 0)
                     {
-                        var v3 = new BiosVersion(scannedDrivers.biosInformation.version);
+                        var installedBiosVersion = new BiosVersion(scannedDrivers.biosInformation.version);
                         // A candidate is kept only if it compares as 1 against the version read
                         // from the machine.
-                        if (v2.CompareTo(v3) == 1)
+                        if (candidateVersion.CompareTo(installedBiosVersion) == 1)
                         {
                             filterList.Add(driver);
-                            currentBiosVersion = v2;
+                            currentBiosVersion = candidateVersion;
                         }
                     }
                 }

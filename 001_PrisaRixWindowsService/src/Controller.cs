@@ -30,7 +30,7 @@ namespace PrisaRix.WindowsService
 
         private readonly AutoResetEvent _forcePollForUpdatesEvt = new AutoResetEvent(false);
         private readonly EventWaitHandle _stopThreadEvt = new EventWaitHandle(false, EventResetMode.ManualReset);
-        private readonly EventWaitHandle _interrupWaitEvt = new EventWaitHandle(false, EventResetMode.AutoReset);
+        private readonly EventWaitHandle _interruptWaitEvt = new EventWaitHandle(false, EventResetMode.AutoReset);
 
         private bool _uiSuppressed = false;
         private bool _uiAppConnected = false;
@@ -469,8 +469,8 @@ namespace PrisaRix.WindowsService
 
         private void CheckStatus(object stateInfo)
         {
-            Process[] p1s = Process.GetProcessesByName("TorritixUpTray");
-            if (p1s.Length > 0 || counter > 30)
+            Process[] trayProcesses = Process.GetProcessesByName("TorritixUpTray");
+            if (trayProcesses.Length > 0 || counter > 30)
             {
                 AutoResetEvent waitStateEvent = (AutoResetEvent)stateInfo;
                 waitStateEvent.Set();
@@ -825,10 +825,10 @@ namespace PrisaRix.WindowsService
                 var milliseconds = seconds * 1000;
                 if (UiSuppressed)
                 {
-                    milliseconds = -1;
+                    milliseconds = Timeout.Infinite;
                 }
 
-                var waitResult = WaitHandle.WaitAny(new WaitHandle[] { _forcePollForUpdatesEvt, _stopThreadEvt, _interrupWaitEvt }, milliseconds);
+                var waitResult = WaitHandle.WaitAny(new WaitHandle[] { _forcePollForUpdatesEvt, _stopThreadEvt, _interruptWaitEvt }, milliseconds);
                 Log.DebugFormat("WaitHandle is {0}", waitResult);
 
                 switch (waitResult)
@@ -838,7 +838,7 @@ namespace PrisaRix.WindowsService
                         _actions.AddLast(CreateActionScanForUpdates());
                         break;
                     case 1:
-                    case 258:
+                    case WaitHandle.WaitTimeout:
                     default:
                         break;
                 }

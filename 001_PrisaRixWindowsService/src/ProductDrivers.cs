@@ -164,17 +164,17 @@ namespace PrisaRix.WindowsService
 
                             // Retrieve UpgradeList from the plugin
                             DownloadInfo plugInUpgradeList = plugIn.DoUpdateCheck(plugInFiles[0], plugInFiles[1]);
-                            DownloadInfo updateDlI = plugIn.RefreshDownloadList(plugInUpgradeList);
-                            if (updateDlI == null)
+                            DownloadInfo refreshedDownloadInfo = plugIn.RefreshDownloadList(plugInUpgradeList);
+                            if (refreshedDownloadInfo == null)
                                 continue;
                            
-                            if (updateDlI.options != null)
+                            if (refreshedDownloadInfo.options != null)
                             {
                                  //  Check for HU "force silent download/install" flag
 
-                               if (updateDlI.options.ContainsKey("plugin.host.issilent")) 
+                               if (refreshedDownloadInfo.options.ContainsKey("plugin.host.issilent")) 
                                {
-                                    if (updateDlI.options["plugin.host.issilent"].ToLower(System.Globalization.CultureInfo.InvariantCulture) == "true")
+                                    if (refreshedDownloadInfo.options["plugin.host.issilent"].ToLower(System.Globalization.CultureInfo.InvariantCulture) == "true")
                                     {
                                         //  Check for network type, WWAN or WLAN?  We do not want to auto download/install HU Plugins on wwan (azure) connections
                                         //  Also check for wifi hotspot setup on metered connection.....
@@ -187,7 +187,7 @@ namespace PrisaRix.WindowsService
                                         {
                                             if ((plugInUpgradeList.listResources != null) && (plugInUpgradeList.listResources.Count > 0))
                                             {
-                                                DownloadAndInstallPluginHU(updateDlI, plugIn);
+                                                DownloadAndInstallPluginHU(refreshedDownloadInfo, plugIn);
                                             }
 
                                             //  Skip rest of the updates as they will get installed on reboot 
@@ -202,20 +202,20 @@ namespace PrisaRix.WindowsService
                             }
                              
                             //  Check for any files to be downloaded after calling RefreshDownloadList for PlugIn's including any optional onesi
-                            if (updateDlI.listResources == null && plugInUpgradeList.listResources != null)
+                            if (refreshedDownloadInfo.listResources == null && plugInUpgradeList.listResources != null)
                             {
                                 //  Create download list
-                                updateDlI = new DownloadInfo();
-                                updateDlI.listResources = new List<ResourceInfo>(); //ener out list and being using it for download
-                                updateDlI.listResources.Add(plugInUpgradeList.listResources[0]);      // If no dependancies, add upgrade exec
-                                updateDlI.applicationName = plugInUpgradeList.applicationName;
-                                updateDlI.credentials = plugInUpgradeList.credentials;
-                            } else if (updateDlI.listResources == null && plugInUpgradeList.listResources == null)
+                                refreshedDownloadInfo = new DownloadInfo();
+                                refreshedDownloadInfo.listResources = new List<ResourceInfo>(); //ener out list and being using it for download
+                                refreshedDownloadInfo.listResources.Add(plugInUpgradeList.listResources[0]);      // If no dependancies, add upgrade exec
+                                refreshedDownloadInfo.applicationName = plugInUpgradeList.applicationName;
+                                refreshedDownloadInfo.credentials = plugInUpgradeList.credentials;
+                            } else if (refreshedDownloadInfo.listResources == null && plugInUpgradeList.listResources == null)
                                 continue;
 
-                            if (updateDlI != null && updateDlI.listResources != null && updateDlI.listResources.Count > 0)
+                            if (refreshedDownloadInfo != null && refreshedDownloadInfo.listResources != null && refreshedDownloadInfo.listResources.Count > 0)
                             {
-                                foreach (var ri in updateDlI.listResources)
+                                foreach (var ri in refreshedDownloadInfo.listResources)
                                 {
                                     // The downloaded file should always be located in the Downloads folder
                                     if (!IsInDownloadsFolder(ri.absolutePath))
@@ -235,8 +235,8 @@ namespace PrisaRix.WindowsService
                                     plugInUpdate.PlugInAdapter = plugIn;
                                     plugInUpdate.RemoteFilePath = ri.resourceLocation;
                                     plugInUpdate.DownloadUrl = ri.resourceLocation;
-                                    plugInUpdate.NetworkCredentials = updateDlI.credentials;
-                                    plugInUpdate.DisplayName = updateDlI.applicationName;
+                                    plugInUpdate.NetworkCredentials = refreshedDownloadInfo.credentials;
+                                    plugInUpdate.DisplayName = refreshedDownloadInfo.applicationName;
                                     plugInUpdate.LocalPath = Path.GetDirectoryName(ri.absolutePath);
                                     plugInUpdate.UniqueId = Guid.NewGuid().ToString();
                                     plugInUpdate.ComponentType = "plugin";
@@ -307,17 +307,17 @@ namespace PrisaRix.WindowsService
         /// <summary>
         /// Download and install plugin HU update immediately
         /// </summary>
-        /// <param name="updateDlI"></param>
+        /// <param name="refreshedDownloadInfo"></param>
         /// <param name="plugIn"></param>
-        private static void DownloadAndInstallPluginHU(DownloadInfo updateDlI, PluginAdaptor plugIn)
+        private static void DownloadAndInstallPluginHU(DownloadInfo refreshedDownloadInfo, PluginAdaptor plugIn)
         {
             var bContinue = true;
 
-            if (updateDlI.listResources != null && updateDlI.listResources.Count > 0)
-                bContinue = DownloadPluginsHUFiles(updateDlI);
+            if (refreshedDownloadInfo.listResources != null && refreshedDownloadInfo.listResources.Count > 0)
+                bContinue = DownloadPluginsHUFiles(refreshedDownloadInfo);
 
             if (bContinue)
-                InstallPluginHU(updateDlI, plugIn);
+                InstallPluginHU(refreshedDownloadInfo, plugIn);
             else
                 plugIn.OnError(DUPluginError.ERR_DOWNLOADS, plugIn.installInfo);
         }
@@ -326,9 +326,9 @@ namespace PrisaRix.WindowsService
         /// <summary>
         /// Download the plugin HU update related plugin files to the local drive
         /// </summary>
-        /// <param name="updateDlI"></param>
+        /// <param name="refreshedDownloadInfo"></param>
         /// <returns></returns>
-        private static bool DownloadPluginsHUFiles(DownloadInfo updateDlI)
+        private static bool DownloadPluginsHUFiles(DownloadInfo refreshedDownloadInfo)
         {
             // Generate a tracking code for RENVOVIK
             var trackingCode = Guid.NewGuid().ToString(); ;
@@ -338,11 +338,11 @@ namespace PrisaRix.WindowsService
                 new MiviRex.Event
                 {
                     EventType = MiviRex.EventType.PluginHUDownloadAttempt,
-                    Url = updateDlI.listResources[0].resourceLocation,
-                    Filename = Path.GetDirectoryName(updateDlI.listResources[0].absolutePath),
-                    FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(updateDlI.listResources[0].absolutePath)),
+                    Url = refreshedDownloadInfo.listResources[0].resourceLocation,
+                    Filename = Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath),
+                    FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath)),
                     FileVersion = "1.0.0.0",
-                    ItemName = updateDlI.applicationName,
+                    ItemName = refreshedDownloadInfo.applicationName,
                     AdditionalData1 = "plugin",
                     EventTrackingCode = trackingCode
                 }, true);
@@ -350,7 +350,7 @@ namespace PrisaRix.WindowsService
             try
             {
                 // Go through the download list returned from the plugin
-                foreach (var ri in updateDlI.listResources)
+                foreach (var ri in refreshedDownloadInfo.listResources)
                 {
                     Log.DebugFormat("  Plugin HU: Downloading file: '{0}'", ri.resourceLocation);
 
@@ -380,7 +380,7 @@ namespace PrisaRix.WindowsService
 
                     // Download file to local drive.  Downloaded file will be placed in the
                     // PrisaRix\System\Downloads folder.
-                    using (var webClient = new PrisaRixWebClient(nc: updateDlI.credentials))
+                    using (var webClient = new PrisaRixWebClient(nc: refreshedDownloadInfo.credentials))
                     {
                         webClient.DownloadFile(address: ri.resourceLocation, fileName: ri.absolutePath);
                     }
@@ -393,11 +393,11 @@ namespace PrisaRix.WindowsService
                     new MiviRex.Event
                     {
                         EventType = MiviRex.EventType.PluginHUDownloadSuccessful,
-                        Url = updateDlI.listResources[0].resourceLocation,
-                        Filename = Path.GetDirectoryName(updateDlI.listResources[0].absolutePath),
-                        FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(updateDlI.listResources[0].absolutePath)),
+                        Url = refreshedDownloadInfo.listResources[0].resourceLocation,
+                        Filename = Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath),
+                        FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath)),
                         FileVersion = "1.0.0.0",
-                        ItemName = updateDlI.applicationName,
+                        ItemName = refreshedDownloadInfo.applicationName,
                         AdditionalData1 = "plugin",
                         EventTrackingCode = trackingCode
                     }, true);
@@ -412,11 +412,11 @@ namespace PrisaRix.WindowsService
                     new MiviRex.Event
                     {
                         EventType = MiviRex.EventType.PluginHUDownloadFailed,
-                        Url = updateDlI.listResources[0].resourceLocation,
-                        Filename = Path.GetDirectoryName(updateDlI.listResources[0].absolutePath),
-                        FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(updateDlI.listResources[0].absolutePath)),
+                        Url = refreshedDownloadInfo.listResources[0].resourceLocation,
+                        Filename = Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath),
+                        FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath)),
                         FileVersion = "1.0.0.0",
-                        ItemName = updateDlI.applicationName,
+                        ItemName = refreshedDownloadInfo.applicationName,
                         AdditionalData1 = "plugin",
                         EventTrackingCode = trackingCode
                     }, true);
@@ -429,9 +429,9 @@ namespace PrisaRix.WindowsService
         /// <summary>
         /// Install a plugin HU update
         /// </summary>
-        /// <param name="updateDlI"></param>
+        /// <param name="refreshedDownloadInfo"></param>
         /// <param name="plugIn"></param>
-        private static void InstallPluginHU(DownloadInfo updateDlI, PluginAdaptor plugIn)
+        private static void InstallPluginHU(DownloadInfo refreshedDownloadInfo, PluginAdaptor plugIn)
         {
 
             Log.DebugFormat("  PlugIn: Calling InitiateUpdate for plugin {0}", plugIn.installInfo.applicationName);
@@ -446,11 +446,11 @@ namespace PrisaRix.WindowsService
                     new MiviRex.Event
                     {
                         EventType = MiviRex.EventType.PluginHUInstallAttempt,
-                        Url = updateDlI.listResources[0].resourceLocation,
-                        Filename = Path.GetDirectoryName(updateDlI.listResources[0].absolutePath),
-                        FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(updateDlI.listResources[0].absolutePath)),
+                        Url = refreshedDownloadInfo.listResources[0].resourceLocation,
+                        Filename = Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath),
+                        FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath)),
                         FileVersion = "1.0.0.0",
-                        ItemName = updateDlI.applicationName,
+                        ItemName = refreshedDownloadInfo.applicationName,
                         AdditionalData1 = "plugin",
                         EventTrackingCode = trackingCode
                     }, true);
@@ -466,10 +466,10 @@ namespace PrisaRix.WindowsService
                             new MiviRex.Event
                             {
                                 EventType = MiviRex.EventType.PluginHUInstallFailed,
-                                Url = updateDlI.listResources[0].resourceLocation,
-                                Filename = Path.GetDirectoryName(updateDlI.listResources[0].absolutePath),
+                                Url = refreshedDownloadInfo.listResources[0].resourceLocation,
+                                Filename = Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath),
                                 ExitCode = -1,
-                                FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(updateDlI.listResources[0].absolutePath)),
+                                FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath)),
                                 FileVersion = installResult.version,
                                 ItemName = installResult.appName,
                                 AdditionalData1 = installResult.status,
@@ -482,10 +482,10 @@ namespace PrisaRix.WindowsService
                             new MiviRex.Event
                             {
                                 EventType = MiviRex.EventType.PluginHUInstallSuccessful,
-                                Url = updateDlI.listResources[0].resourceLocation,
-                                Filename = Path.GetDirectoryName(updateDlI.listResources[0].absolutePath),
+                                Url = refreshedDownloadInfo.listResources[0].resourceLocation,
+                                Filename = Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath),
                                 ExitCode = -1,
-                                FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(updateDlI.listResources[0].absolutePath)),
+                                FileSize = FileUtils.SafeNullableFileSize(Path.GetDirectoryName(refreshedDownloadInfo.listResources[0].absolutePath)),
                                 FileVersion = installResult.version,
                                 ItemName = installResult.appName,
                                 AdditionalData1 = installResult.status,

@@ -92,11 +92,11 @@ namespace PrisaRix.WindowsService.Scanning
             if (Regex.IsMatch(version, VendorVersionRegex, RegexOptions.IgnoreCase)) 
             {
                 var versions = version.Split('.');
-                foreach (var verison in versions)
+                foreach (var versionPart in versions)
                 {
                     // A part that overflows int, such as "99999999999", still matches the pattern
                     // but becomes 0.
-                    VersionParts.Add(TryParseInt(verison));
+                    VersionParts.Add(TryParseInt(versionPart));
                 }
             } else
             {

@@ -431,7 +431,7 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
                                 }
                             }
                         }
-                        else if (errorCode == -2145386480) // BG_E_INSUFFICIENT_RANGE_SUPPORT
+                        else if ((uint)errorCode == BgHresult.BgENetworkDisconnected)
                         {
                             // BITS retries this on its own.
                             Log.ErrorFormat("Transient error 0x{0:x} has occured for download DID:{1}-PID:{2} (err: {3}. {4})",
